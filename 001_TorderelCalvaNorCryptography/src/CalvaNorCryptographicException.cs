@@ -1,0 +1,58 @@
+using System;
+using System.Diagnostics.CodeAnalysis;
+using System.Security;
+using System.Security.Cryptography;
+
+namespace Torderel.CalvaNor.Cryptography
+{
+  /// <exclude />
+  [SuppressMessage("Microsoft.Design", "CA1032:ImplementStandardExceptionConstructors")]
+  internal class CalvaNorCryptographicException : CryptographicException
+  {
+    public CalvaNorCryptographicException()
+    {
+    }
+
+    public CalvaNorCryptographicException(string message) : base(message)
+    {
+    }
+
+    [SecuritySafeCritical]
+    public CalvaNorCryptographicException(int hr) : base(hr)
+    {
+    }
+
+    [SecuritySafeCritical]
+    public CalvaNorCryptographicException(uint hr) : base((int) hr)
+    {
+    }
+
+    /// <summary>
+    /// The code goes through uint so values with the high bit set keep their bits as a negative
+    /// HResult.
+    /// </summary>
+    [SecuritySafeCritical]
+    public CalvaNorCryptographicException(Torderel.CalvaNor.Cryptography.Native.Define hr) : base((int) (uint) hr)
+    {
+    }
+
+    public CalvaNorCryptographicException(string format, string insert) : base(format, insert)
+    {
+    }
+
+    public CalvaNorCryptographicException(string message, Exception inner) : base(message, inner)
+    {
+    }
+
+    /// <summary>
+    /// Trimmed because system error texts usually end in a line break.
+    /// </summary>
+    public override string Message
+    {
+      get
+      {
+        return  base.Message.Trim();
+      }
+    }
+  }
+}

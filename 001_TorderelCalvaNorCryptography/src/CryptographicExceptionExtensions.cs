@@ -1,0 +1,101 @@
+using System.Security.Cryptography;
+
+namespace Torderel.CalvaNor.Cryptography;
+
+#pragma warning disable CS1591
+/// <summary>
+/// Each helper compares only the exception's HResult, so wrapped or rethrown exceptions with a
+/// different HResult never match.
+/// </summary>
+public static class CryptographicExceptionExtensions
+{
+  #region Methods
+
+  public static bool SmartcardNotPresent(this CryptographicException e)
+  {
+    // The cast keeps the sign bit; the Define values must be the negative 32-bit forms of these
+    // HRESULTs for the comparison to succeed.
+    Native.Define code = (Native.Define)e.HResult;
+    if (code == Native.Define.SCARD_E_NO_SMARTCARD ||
+        code == Native.Define.SCARD_E_NO_READERS_AVAILABLE)
+    {
+      return true;
+    }
+    else
+    {
+      return false;
+    }
+  }
+
+  public static bool SmartcardPinIsWrong(this CryptographicException e)
+  {
+    // falsche PIN eingegeben
+    const int SCARD_W_WRONG_CHV = unchecked((int)0x8010106b);
+
+    // The constants are unchecked casts because HRESULTs with the high bit set exceed int.MaxValue
+    // as literals.
+    return (e.HResult == SCARD_W_WRONG_CHV);
+  }
+
+  public static bool SmartcardNotAuthenticated(this CryptographicException e)
+  {
+    // Karte wurde nicht authentifiziert
+    const int SCARD_W_CARD_NOT_AUTHENTICATED = unchecked((int)0x8010106f);
+    return (e.HResult == SCARD_W_CARD_NOT_AUTHENTICATED);
+  }
+
+  public static bool SmartCardParameterIsInvalid(this CryptographicException e)
+  {
+    // ungültiger Parameter
+    const int SCARD_E_INVALID_PARAMETER = unchecked((int)0x80100004);
+    return (e.HResult == SCARD_E_INVALID_PARAMETER);
+  }
+
+  /// <summary>
+  /// Covers both the CNG and the certificate-store form of not found; callers use it to treat a
+  /// missing optional property as absent.
+  /// </summary>
+  public static bool ObjectOrPropertyNotFound(this CryptographicException e)
+  {
+    Native.Define code = (Native.Define)e.HResult;
+    if (code == Native.Define.NTE_NOT_FOUND ||
+        code == Native.Define.CRYPT_E_NOT_FOUND)
+    {
+      return true;
+    }
+    else
+    {
+      return false;
+    }
+  }
+
+  public static bool ProviderDoesNotExist(this CryptographicException e)
+  {
+    // Provider wurde nicht gefunden
+    const int NTE_PROV_TYPE_NOT_DEF = unchecked((int)0x80090019);
+    return (e.HResult == NTE_PROV_TYPE_NOT_DEF);
+  }
+
+  public static bool KeyContainerCouldNotOpened(this CryptographicException e)
+  {
+    // Key Container wurde nicht gefunden
+    const int NTE_BAD_KEYSET = unchecked((int)0x80090016);
+    return (e.HResult == NTE_BAD_KEYSET);
+  }
+
+  public static bool KeyDoesNotExist(this CryptographicException e)
+  {
+    // Key Container mit der angegebenen Bezeichnung wurde nicht gefunden
+    const int NTE_NO_KEY = unchecked((int)0x8009000D);
+    return (e.HResult == NTE_NO_KEY);
+  }
+
+  public static bool KeyHasBadType(this CryptographicException e)
+  {
+    // falscher Typ
+    const int NTE_BAD_TYPE = unchecked((int)0x8009000A);
+    return (e.HResult == NTE_BAD_TYPE);
+  }
+
+  #endregion
+}

@@ -1,0 +1,32 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace Torderel.CalvaNor.Cryptography.Native.NCryptApi;
+
+/// <summary>
+/// Base for memory that NCrypt allocates and that must be released with NCryptFreeBuffer, as
+/// opposed to objects released with NCryptFreeObject.
+/// </summary>
+internal class SafeCngBufferHandle : SafeHandle
+{
+    protected SafeCngBufferHandle()
+      : base(IntPtr.Zero, true)
+    {
+    }
+
+    protected SafeCngBufferHandle(IntPtr hProvider, bool ownsHandle)
+      : base(hProvider, ownsHandle)
+    {
+    }
+
+    /// <summary>
+    /// A zero pointer counts as invalid, so ReleaseHandle is never run for an unset handle.
+    /// </summary>
+    public override bool IsInvalid => handle == IntPtr.Zero;
+
+    protected override bool ReleaseHandle()
+    {
+        var status = NCryptDll.NCryptFreeBuffer(handle);
+        return status == SECURITY_STATUS.ERROR_SUCCESS;
+    }
+}

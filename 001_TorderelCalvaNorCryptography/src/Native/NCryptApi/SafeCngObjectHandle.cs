@@ -1,0 +1,34 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace Torderel.CalvaNor.Cryptography.Native.NCryptApi;
+
+/// <summary>
+/// Base for provider and key handles, released with NCryptFreeObject. Release reports success only
+/// on ERROR_SUCCESS.
+/// </summary>
+internal class SafeCngObjectHandle : SafeHandle
+{
+    protected SafeCngObjectHandle()
+      : base(IntPtr.Zero, true)
+    {
+    }
+
+
+    /// <summary>
+    /// With ownsHandle false, the handle is never freed here. The handle wrappers in NCrypt rely on
+    /// this when borrowing another owner's handle.
+    /// </summary>
+    protected SafeCngObjectHandle(IntPtr hProvider, bool ownsHandle)
+      : base(hProvider, ownsHandle)
+    {
+    }
+
+    public override bool IsInvalid => handle == IntPtr.Zero;
+
+    protected override bool ReleaseHandle()
+    {
+        var status = NCryptDll.NCryptFreeObject(handle);
+        return status == SECURITY_STATUS.ERROR_SUCCESS;
+    }
+}

@@ -1,0 +1,67 @@
+using System;
+using System.Security;
+using System.Security.Cryptography;
+
+namespace Torderel.CalvaNor.Cryptography
+{
+    public static class RSAExtensions
+    {
+        /// <summary>
+        /// ExportParameters(false) never includes private fields, so this works even for keys held
+        /// on a card.
+        /// </summary>
+        public static PublicRSAParameters ExportPublicRSAParameters(this RSA rsa)
+        {
+            // even if rsaPrivateParameters is a private key only those parts without the private exponent 'd' are accessible
+            var rsaPrivateParameters = rsa.ExportParameters(false);
+
+            return new PublicRSAParameters
+            {
+                Modulus = rsaPrivateParameters.Modulus,
+                Exponent = rsaPrivateParameters.Exponent
+            };
+        }
+
+        public static RSACryptographicKey GetCryptographicKey(this RSA rsa)
+        {
+            // The dispatch depends on the runtime type. Any RSA other than these two throws
+            // NotImplementedException.
+            if (rsa is RSACryptoServiceProvider) return (rsa as RSACryptoServiceProvider).GetCryptographicKey();
+            if (rsa is RSACng) return (rsa as RSACng).GetCryptographicKey();
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// verify the the PIN for SCard or PIN Pad (STAR CONTROLLER) devices.
+        /// PIN pad is a device connected to a desktop computer. It works like a SmartCard: it has a key built-in, but the PIN resides with the user.
+        /// The private keys path has the signature and the key exchange key path.
+        /// For SHA256without1Prikey: a single keyPair is used for signature and key exchange and the path is null.
+        /// </summary>
+        /// <param name="rsa">the instance to be verified for</param>
+        /// <param name="silentMode">value to control invocation of prompt for missing PIN</param>
+        /// <exception>source of exceptions</exception>
+        ///<exception cref="CryptographicException">source of exceptions</exception>
+        public static void VerifySmartcardPin(this RSA rsa, SilentMode silentMode)
+        {
+            // The CryptoAPI path checks the PIN through the key password, while the CNG path
+            // checks it through the SmartCardPin property.
+            if (rsa is RSACryptoServiceProvider) (rsa as RSACryptoServiceProvider).VerifyKeyPassword(silentMode);
+            else if (rsa is RSACng) (rsa as RSACng).VerifySmartcardPin(silentMode);
+            else throw new NotImplementedException();
+        }
+
+        public static void VerifySmartcardPin(this RSA rsa, SecureString pin, SilentMode silentMode)
+        {
+            if (rsa is RSACryptoServiceProvider) (rsa as RSACryptoServiceProvider).VerifyKeyPassword(pin, silentMode);
+            else if (rsa is RSACng) (rsa as RSACng).VerifySmartcardPin(pin, silentMode);
+            else throw new NotImplementedException();
+        }
+
+        public static void ResetTorderelSmartcardPin(this RSA rsa)
+        {
+            if (rsa is RSACryptoServiceProvider) (rsa as RSACryptoServiceProvider).ResetTorderelSmartcardPin();
+            else if (rsa is RSACng) (rsa as RSACng).ResetTorderelSmartcardPin();
+            else throw new NotImplementedException();
+        }
+    }
+}

@@ -1,0 +1,54 @@
+using System.Security;
+using System.Text;
+
+namespace Torderel.CalvaNor.Cryptography
+{
+    /// <summary>
+    /// The magical pin_cache_reset_pin to flush the transient pin cache of the HSC card providers. 
+    /// It is a common behaviour to save the PIN (resp. an authorization flag to be compared with the one in the card) for
+    /// subsequent means of operations on the private keys in an session established for this. The purpose is to reduce 
+    /// the frequency of required user PIN inputs for EID card applications. 
+    /// </summary>
+    internal class TorderelResetPinCachePin
+    {
+        // use of lower case is deliberate
+        /// <summary>
+        /// lower case string to be used magical to flush a cached PIN of a smart card provider
+        /// </summary>
+        private const string ResetPinCachePin = "torderel_magical_pin_cache_reset_pin";
+
+        /// <summary>
+        /// as string for the magical pin_cache_reset_pin
+        /// </summary>
+        public static string String => ResetPinCachePin;
+
+        /// <summary>
+        /// as unicode bytes for the magical pin_cache_reset_pin
+        /// </summary>
+        public static byte[] BytesUnicode => Encoding.Unicode.GetBytes(ResetPinCachePin);  // CryptGetProvParam with PP_KEYEXCHANGE_PIN, PP_SIGNATURE_PIN
+
+        /// <summary>
+        /// as ascii bytes for the magical pin_cache_reset_pin
+        /// </summary>
+        public static byte[] BytesAscii => Encoding.ASCII.GetBytes(ResetPinCachePin); // AcquireContext with windows crypto service providers (PIN_PROMPT)
+
+        /// <summary>
+        /// as secure string for the magical pin_cache_reset_pin
+        /// </summary>
+        public static SecureString SecureString
+        {
+            get
+            {
+                // A new SecureString is built on each access, so each caller owns and disposes its
+                // own copy.
+                var password = new SecureString();
+                foreach (var character in ResetPinCachePin)
+                {
+                    password.AppendChar(character);
+                }
+
+                return password;
+            }
+        }
+    }
+}

@@ -1,0 +1,13 @@
+namespace Torderel.Security.SmartVerify.App.ViewModels.Contract
+{
+    /// <summary>
+    /// Unknown is the default for an unset state.
+    /// </summary>
+    public enum TransactionState
+    {
+        Unknown,
+        Active,
+        Posted,
+        Expired
+    }
+}

@@ -1,0 +1,34 @@
+using System;
+using System.Windows;
+using System.Windows.Interop;
+
+using Torderel.Security.SmartVerify.SmartCard.Contract;
+
+using Microsoft.Extensions.DependencyInjection;
+
+namespace Torderel.Security.SmartVerify.App.Views
+{
+    /// <summary>
+    /// Interaktionslogik für MainWindow.xaml
+    /// </summary>
+    public partial class MainWindow : Window
+    {
+        public MainWindow()
+        {
+            InitializeComponent();
+        }
+
+        /// <summary>
+        /// The window handle exists only from this point. The shared ICalvaNorHostApi receives this
+        /// window's messages and its handle.
+        /// </summary>
+        protected override void OnSourceInitialized(EventArgs e)
+        {
+            base.OnSourceInitialized(e);
+            var windowHwndHost = (HwndSource)HwndSource.FromVisual(this);
+            ICalvaNorHostApi loginAdapter = App.ServiceProvider.GetRequiredService<ICalvaNorHostApi>();
+            windowHwndHost.AddHook(loginAdapter.WndProc);
+            loginAdapter.SetWndHandlePtr(windowHwndHost.Handle);
+        }
+    }
+}
