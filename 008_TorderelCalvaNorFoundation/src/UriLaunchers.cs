@@ -2,6 +2,9 @@ using System.Diagnostics;
 
 namespace Torderel.CalvaNor.Foundation;
 
+/// <summary>
+/// Handles URIs of exactly one scheme, given by UriScheme.
+/// </summary>
 public interface IUriLaunchDelegate
 {
     string UriScheme { get; }
