@@ -8,5 +8,5 @@ public static class Constants
     /// Used for both the input and output pipe buffers, in bytes.
     /// </summary>
     public const int DefaultBufferSize = 2048;
-    public const InterProcessAccess DefaultInterProcessAccess = InterProcessAccess.ReadWrite;
+    public const InterProcessAccess DefaultInterProcessAccess = InterProcessAccess.ThisSession;
 }

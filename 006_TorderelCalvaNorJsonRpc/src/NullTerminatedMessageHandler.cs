@@ -5,6 +5,8 @@ using System.IO.Pipelines;
 using System.Text;
 using System.Threading;
 
+using Microsoft;
+
 using Nerdbank.Streams;
 
 using StreamJsonRpc;
@@ -81,14 +83,21 @@ public class NullTerminatedMessageHandler : PipeMessageHandler
     }
 
     /// <summary>
-    /// Returns the position just past the first occurrence of value, or null when it is absent.
+    /// Returns the position of the first occurrence of value that starts on a character boundary,
+    /// or null when there is none.
     /// </summary>
     public SequencePosition? PositionOf(ReadOnlySequence<byte> source, ReadOnlyMemory<byte> value)
     {
         var reader = new SequenceReader<byte>(source);
-        if (reader.TryReadTo(out ReadOnlySequence<byte> readToSeq, value.Span))
+        while (reader.TryReadTo(out ReadOnlySequence<byte> readToSeq, value.Span))
         {
-            return readToSeq.End;
+            // U+0100 followed by '"' is 01 00 00 22: zero bytes that span two characters.
+            if ((reader.Consumed - value.Length) % value.Length == 0)
+            {
+                return readToSeq.End;
+            }
+
+            reader.Rewind(value.Length - 1);
         }
 
         return null;
