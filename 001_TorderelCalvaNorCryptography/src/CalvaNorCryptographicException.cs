@@ -6,6 +6,9 @@ using System.Security.Cryptography;
 namespace Torderel.CalvaNor.Cryptography
 {
   /// <exclude />
+  /// <summary>
+  /// Exception regarding cryptographic operations.
+  /// </summary>
   [SuppressMessage("Microsoft.Design", "CA1032:ImplementStandardExceptionConstructors")]
   internal class CalvaNorCryptographicException : CryptographicException
   {
@@ -47,10 +50,19 @@ namespace Torderel.CalvaNor.Cryptography
     /// <summary>
     /// Trimmed because system error texts usually end in a line break.
     /// </summary>
+    /// <remarks>
+    /// 
+    /// client example:
+    /// 
+    /// CryptographicException(SCARD_E_NO_SERVICE / SCARD_E_SERVICE_STOPPED service not running stopped)
+    /// message {"Der Systemdienst \"Smartcard\" wird nicht ausgef\u00fchrt.  : 80100010"} System.Exception {System.Security.Cryptography.CryptographicException}
+    /// </remarks>
     public override string Message
     {
       get
       {
+        // Provider messages can end with trailing whitespace or a line break, which is
+        // removed here.
         return  base.Message.Trim();
       }
     }

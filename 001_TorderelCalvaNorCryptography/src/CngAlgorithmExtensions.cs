@@ -49,6 +49,7 @@ internal static class CngAlgorithmExtensions
       return KeyAlgorithm.EcDiffieHellman;
     }
 
+    // Every other algorithm becomes Unknown, so Create builds a plain CryptographicKey for it.
     return KeyAlgorithm.Unknown;
   }
 

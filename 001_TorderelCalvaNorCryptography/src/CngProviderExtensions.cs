@@ -1,6 +1,7 @@
 using Torderel.CalvaNor.Cryptography.Native;
 using Torderel.CalvaNor.Cryptography.X509Certificates;
 using Microsoft.Win32;
+using NCryptApi = Torderel.CalvaNor.Cryptography.Native.NCryptApi;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 
@@ -27,6 +28,8 @@ public static class CngProviderExtensions
       throw new CalvaNorCryptographicException(Define.REGDB_E_KEYMISSING);
     }
 
+    // The stored value must already have type T; a REG_DWORD comes back as int, so T = int
+    // matches it and a string value fails the check.
     if (result is T castedResult)
     {
       return castedResult;
@@ -62,6 +65,10 @@ public static class CngProviderExtensions
   /// <summary>
   /// Returns a collection with all keys provided by the given provider matching the given parameters
   /// </summary>
+  /// <remarks>
+  /// Opens the provider silently and lists each key with its length, implementation flags and
+  /// certificate, if any; the provider handle is released when the method returns.
+  /// </remarks>
   internal static CryptographicKeyCollection QueryCryptographicKeys(this CngProvider cngProvider, CryptographicContext cryptographicContext, CryptographicKeyStoreParams parameters)
   {
     CryptographicKeyCollection result = new CryptographicKeyCollection();
@@ -94,6 +101,7 @@ public static class CngProviderExtensions
         return result;
       }
 
+      // Keys are listed in the given context, which tells whether user or machine keys are seen.
       List<NCryptApi.NCryptKeyName> keyNameList = NCrypt.EnumKeys(providerHandle, cryptographicContext);
 
       // Created lazily and at most once per call, only when some key lacks a certificate, and
@@ -140,6 +148,8 @@ public static class CngProviderExtensions
 
               // Any other CryptographicException from opening or reading a key aborts the whole
               // enumeration, and no partial collection is returned.
+              // Each key handle is disposed before the next key is opened, so at most one key is
+              // open at a time.
               result.Add(CryptographicKey.Create(cryptographicContext, cngProvider.Provider, ProviderType.Cng, keyName.Name, keyName.KeyNumber, keyName.AlgId.ToKeyAlgorithm(), providerImplementationFlags, keyLength, keyCertificate));
             }
           }

@@ -13,6 +13,7 @@ namespace Torderel.CalvaNor.Cryptography
   /// <summary>
   /// Extension methods over a CryptoAPI provider that list its containers and keys, each with
   /// algorithm, length, implementation type and certificate.
+  /// Extends certain methods for <see cref="CryptoServiceProvider"/>
   /// </summary>
   public static class CryptoServiceProviderExtensions
   {
@@ -20,6 +21,9 @@ namespace Torderel.CalvaNor.Cryptography
     /// Reads a per-provider value under the machine-wide CryptoAPI provider defaults key;
     /// defaultValue is returned when the key exists but the value does not.
     /// </summary>
+    /// <param name="csp">the instance whose registry setting is to be read</param>
+    /// <returns>the value or throws otherwise an exception</returns>
+    /// <exception cref="CryptographicException"/> source of exceptions
     private static T GetRegistrySetting<T>(this CryptoServiceProvider csp, string name, T defaultValue)
     {
       var value = Microsoft.Win32.Registry.GetValue(
@@ -52,6 +56,12 @@ namespace Torderel.CalvaNor.Cryptography
     /// Only the Microsoft Base Smart Card Crypto Provider has this setting; every other provider
     /// yields 0, so callers then wait only their own margin.
     /// </summary>
+    /// <remarks>
+    /// Provides the value stored in the `TransactionTimeoutMilliseconds` registry value data, if not existing, the constant
+    /// value of 1500, otherwise 0. 
+    /// Services from `Microsoft.Basecsp` suffers from an issue, when there are fast accessed cryptographic transactions, when
+    /// the last transaction is not finished. Subsequently transactions will be blocking.
+    /// </remarks>
     internal static int GetTransactionTimeoutMilliseconds(this CryptoServiceProvider csp)
     {
       if (csp.Provider != CryptoServiceProvider.MicrosoftBaseSmartCardCryptoProvider.Provider)
@@ -62,13 +72,21 @@ namespace Torderel.CalvaNor.Cryptography
       return GetRegistrySetting<int>(csp, "TransactionTimeoutMilliseconds", 1500);
     }
 
+    /// <summary>
+    /// checks whether the given provider can be acquired.
+    /// </summary>
+    /// <param name="csp">the instance to be queried for being able to be acquired</param>
+    /// <exception cref="CryptographicException">source of exceptions</exception>
     [SuppressMessage("Microsoft.Usage", "CA1806:DoNotIgnoreMethodResults", MessageId = "Torderel.CalvaNor.Cryptography.Native.Advapi32.SafeCryptContextHandle.#Close()")]
     private static void IsAcquireable(this CryptoServiceProvider csp, CryptographicContext cryptographicContext)
     {
+      // The acquire is always silent, so probing a provider never raises a PIN prompt.
       var acquireContextFlags = Crypt.GetAcquireContextFlags(SilentMode.On, cryptographicContext);
 
       try
       {
+        // A null container with no verify-context flag opens the default container. The
+        // handle is closed at once because only whether the acquire succeeds matters.
         Crypt.AcquireContext(null, csp.Provider, csp.ProviderType, acquireContextFlags).Close();
       }
       catch (CryptographicException ex) when (ex.KeyContainerCouldNotOpened())
@@ -77,6 +95,15 @@ namespace Torderel.CalvaNor.Cryptography
       }
     }
 
+    /// <summary>
+    /// Queries the cryptographic key of the given crypto service provider with given container name and key specification. 
+    /// </summary>
+    /// <param name="csp">the instance to be queried for a specific cryptographic key</param>
+    /// <param name="cryptographicContext">user or machine key to be queried</param>
+    /// <param name="containerName">the container name in where to look for the key, null for the default container name</param>
+    /// <param name="keySpec">key specification of signature or exchange</param>
+    /// <returns>the cryptographic key</returns>
+    /// <exception cref="CryptographicException">source of exceptions</exception>
     [SuppressMessage("Microsoft.Usage", "CA2208:InstantiateArgumentExceptionsCorrectly", MessageId = "System.ArgumentNullException.#ctor(System.String,System.String)")]
     public static CryptographicKey QueryCryptographicKey(
       this CryptoServiceProvider csp,
@@ -98,6 +125,8 @@ namespace Torderel.CalvaNor.Cryptography
     {
       var acquireContextFlags = Crypt.GetAcquireContextFlags(SilentMode.On, cryptographicContext);
 
+      // The acquire stays silent. A card that needs a PIN makes this throw instead of
+      // prompting.
       using (var hProvider = Crypt.AcquireContext(containerName, csp.Provider, csp.ProviderType, acquireContextFlags))
       {
         return _QueryCryptographicKey(csp, cryptographicContext, containerName, hProvider, keySpec);
@@ -117,6 +146,7 @@ namespace Torderel.CalvaNor.Cryptography
       var keyAlgorithm = Crypt.GetUserKeyAlgorithm(hKey);
 
       ProviderImplementation implementation;
+      // COSS API reports not signal for unknown HardwareStationController devices
       try
       {
         implementation = Crypt.GetImplementionFlags(hProvider);
@@ -169,7 +199,14 @@ namespace Torderel.CalvaNor.Cryptography
     /// <summary>
     /// Lists every key in one named container; an unopenable container gives an empty collection,
     /// not an exception.
+    /// Please notice, that querying all containers without access rights for the keys of a specific
+    /// provider may lead to a dialogue of prompting for a PIN or asking for blocking access (SUN Java). 
+    /// This behaviour cannot be influenced by the client, because the bypassing QueryContextParameter with
+    /// the constant Api.KeyExchangeKeypair will prompt for a PIN or asking for blocking access. 
     /// </summary>
+    /// <param name="csp">the instance to be queried for all cryptographic keys of all container names</param>
+    /// <param name="cryptographicContext">user or machine key to be queried</param>
+    /// <param name="containerName">the container name in where to look for the keys</param>
     public static CryptographicKeyCollection QueryCryptographicKeys(this CryptoServiceProvider csp, CryptographicContext cryptographicContext, string containerName)
     {
       IsAcquireable(csp, cryptographicContext);
@@ -184,9 +221,11 @@ namespace Torderel.CalvaNor.Cryptography
       
       try
       {
+        // container name null will acquire the default container for this provider
         using (var hProvider = Crypt.AcquireContext(containerName, csp.Provider, csp.ProviderType, acquireContextFlags))
         {
           // Every KeyNumber value is tried; a container usually holds only some of them.
+          // do not change the enum querying order here, the key collection must sorted exchange firstly then the signature i.e. 1 then 2.
           var keySpecs = Enum.GetValues(typeof(KeyNumber));
           var keys = new List<CryptographicKey>();
           foreach (var keySpec in keySpecs)
@@ -197,17 +236,14 @@ namespace Torderel.CalvaNor.Cryptography
 
               keys.Add(cryptographicKey);
             }
-            catch (CryptographicException ex)
+            catch (CryptographicException ex) when (ex.KeyDoesNotExist() || ex.KeyHasBadType())
             {
-              // Missing and malformed keys are skipped alike; only the KeyDoesNotExist check
-              // decides nothing, as any CryptographicException here is swallowed.
-              if (!ex.KeyDoesNotExist())
-              {
-                ex.KeyHasBadType();
-                // siegel and stuff... 
-                // for reset pin restore: there are unknown container without
-                // keys number or with invalid algorithm!
-              }
+              // Key doesn't exist, these are a valid states for a container of a service provider.
+              // Missing keys and keys of a bad type are skipped; any other error leaves the
+              // container without keys (see the catch below).
+              // siegel and stuff... 
+              // for reset pin restore: there are unknown container without
+              // keys number or with invalid algorithm!
             }
           }
 
@@ -219,11 +255,22 @@ namespace Torderel.CalvaNor.Cryptography
       catch (CryptographicException)
       {
         // no cryptographic keys ...
+        // container name is malformed,... nothing to do anything
       }
 
       return cryptographicKeys;
     }
 
+    /// <summary>
+    /// Queries all cryptographic keys of all active cryptographic containers with its legacy key specifications.
+    /// Please notice, that querying all containers without access rights for the keys of a specific provider
+    /// may lead to a dialogue to prompt PIN or to ask for blocking access to the security device (SUN Java implementation). 
+    /// This behaviour cannot be influenced by the client, because the bypassing QueryContextParameter (!!! for CNG only !!!) with
+    /// the constant Api.KeyExchangeKeypair (!!! for KeyNumber.EXCHANGE_KEY only !!!) will prompt for a PIN or ask for blocking access. 
+    /// </summary>
+    /// <param name="csp">the instance to be queried</param>
+    /// <param name="cryptographicContext">user or machine key to be queried</param>
+    /// <exception cref="CryptographicException">source of exceptions</exception>
     public static CryptographicKeyCollection QueryCryptographicKeys(this CryptoServiceProvider csp, CryptographicContext cryptographicContext)
     {
       IsAcquireable(csp, cryptographicContext);
@@ -292,6 +339,7 @@ namespace Torderel.CalvaNor.Cryptography
         names = Crypt.EnumContainers(hProvider);
       }
 
+      // query all private keys with synchron access to avoid unnecessary smart card blinking 
       foreach (var containerName in names)
       {
         if (parameters.ContainsContainerOrKeyName(containerName))

@@ -4,6 +4,8 @@ namespace Torderel.CalvaNor.Cryptography;
 
 #pragma warning disable CS1591
 /// <summary>
+/// Tests a CryptographicException's HResult against known CryptoAPI, NCrypt and smart card error
+/// codes.
 /// Each helper compares only the exception's HResult, so wrapped or rethrown exceptions with a
 /// different HResult never match.
 /// </summary>
@@ -11,6 +13,9 @@ public static class CryptographicExceptionExtensions
 {
   #region Methods
 
+  /// <summary>
+  /// Both "no card" and "no reader available" count as no smart card being present.
+  /// </summary>
   public static bool SmartcardNotPresent(this CryptographicException e)
   {
     // The cast keeps the sign bit; the Define values must be the negative 32-bit forms of these
@@ -27,10 +32,15 @@ public static class CryptographicExceptionExtensions
     }
   }
 
+  /// <summary>
+  /// The PIN is incorrect.
+  /// </summary>
   public static bool SmartcardPinIsWrong(this CryptographicException e)
   {
     // falsche PIN eingegeben
-    const int SCARD_W_WRONG_CHV = unchecked((int)0x8010106b);
+    // Matches only this single HResult; any other error returns false, even if it is also
+    // about the PIN.
+    const int SCARD_W_WRONG_CHV = unchecked((int)0x8010006B);
 
     // The constants are unchecked casts because HRESULTs with the high bit set exceed int.MaxValue
     // as literals.
@@ -40,7 +50,7 @@ public static class CryptographicExceptionExtensions
   public static bool SmartcardNotAuthenticated(this CryptographicException e)
   {
     // Karte wurde nicht authentifiziert
-    const int SCARD_W_CARD_NOT_AUTHENTICATED = unchecked((int)0x8010106f);
+    const int SCARD_W_CARD_NOT_AUTHENTICATED = unchecked((int)0x8010006F);
     return (e.HResult == SCARD_W_CARD_NOT_AUTHENTICATED);
   }
 
@@ -69,6 +79,15 @@ public static class CryptographicExceptionExtensions
     }
   }
 
+  ///	The object cannot be found.
+  public static bool ObjectNotFound(this CryptographicException e)
+  {
+    // Used as the soft-fail code while enumerating: a missing implementation flag or
+    // certificate is not treated as an error.
+    return (e.HResult == unchecked((int)0x80090011));
+  }
+
+  ///	The provider does not exist.
   public static bool ProviderDoesNotExist(this CryptographicException e)
   {
     // Provider wurde nicht gefunden
@@ -76,6 +95,7 @@ public static class CryptographicExceptionExtensions
     return (e.HResult == NTE_PROV_TYPE_NOT_DEF);
   }
 
+  ///	The key container could not be opened.
   public static bool KeyContainerCouldNotOpened(this CryptographicException e)
   {
     // Key Container wurde nicht gefunden
@@ -83,6 +103,7 @@ public static class CryptographicExceptionExtensions
     return (e.HResult == NTE_BAD_KEYSET);
   }
 
+  ///	Key does not exist.
   public static bool KeyDoesNotExist(this CryptographicException e)
   {
     // Key Container mit der angegebenen Bezeichnung wurde nicht gefunden
@@ -90,6 +111,7 @@ public static class CryptographicExceptionExtensions
     return (e.HResult == NTE_NO_KEY);
   }
 
+  ///	Key type is not valid for use in the specified cryptographic provider.
   public static bool KeyHasBadType(this CryptographicException e)
   {
     // falscher Typ

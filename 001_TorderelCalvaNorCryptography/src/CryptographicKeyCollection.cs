@@ -1,322 +1,470 @@
-namespace Torderel.CalvaNor.Cryptography;
-
-using System;
-using System.Collections;
-using System.Collections.Generic;
-using System.Linq;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 
+namespace Torderel.CalvaNor.Cryptography;
+
 /// <summary>
-/// A collection of cryptographic keys that can be filtered by their attributes
+/// Represents a collection of cryptographic keys
 /// </summary>
 public class CryptographicKeyCollection : IReadOnlyList<CryptographicKey>
 {
-    /// <summary>
-    /// Picks smart card keys of the requested Torderel types by container name pattern, then by
-    /// certificate issuer. The flag may combine several types.
-    /// </summary>
-    public CryptographicKeyCollection FindByTorderelKeyAttribute(TorderelKeyType torderelKeyType, bool excludeHistory = false)
-    {
-        // Only keys whose provider has both the Hardware and Removable flags take part.
-        var keys = FindByProviderAttribute(ProviderImplementation.Hardware | ProviderImplementation.Removable);
-        var returnValue = new CryptographicKeyCollection();
+  /// <summary>
+  /// Finds the keys matching the given key types
+  /// </summary>
+  /// <remarks>
+  /// Picks smart card keys of the requested Torderel types by container name pattern, then by
+  /// certificate issuer. The flag may combine several types.
+  /// </remarks>
+  public CryptographicKeyCollection FindByTorderelKeyAttribute(TorderelKeyType torderelKeyType, bool excludeHistory = false)
+  {
+    // Despite the name, this keeps only keys whose provider has both the Hardware and Removable
+    // flags, since HasFlag requires every bit given.
+    var softwareKeyCollection = FindByProviderAttribute(ProviderImplementation.Hardware | ProviderImplementation.Removable);
 
-        // Goes through every enum value and keeps those contained in the requested flags.
-        foreach (var eachTorderelKeyType in Enum.GetValues<TorderelKeyType>())
+    var result = new CryptographicKeyCollection();
+    // Each requested flag adds its own matches, so a key that fits two requested types is added
+    // twice, and results stay grouped by type in enum order.
+    foreach (TorderelKeyType enumTorderelKeyType in Enum.GetValues(typeof(TorderelKeyType)))
+    {
+      if (torderelKeyType.HasFlag(enumTorderelKeyType))
+      {
+        var fittingKeys = new CryptographicKeyCollection();
+
+        switch (enumTorderelKeyType)
         {
-            if (!torderelKeyType.HasFlag(eachTorderelKeyType))
+          case TorderelKeyType.User:
+            // With excludeHistory, only the current names match exactly, e.g. s;<id> or e;<id>;01.
+            if (excludeHistory)
             {
-                continue;
+              // for example Calvanor:s;19990437 Wallet:e;19990437;01
+              fittingKeys.AddRange(softwareKeyCollection.Where(x => x.ContainerOrKeyName == $@"s;{x.Certificate.TorderelUserId}" || x.ContainerOrKeyName == $@"e;{x.Certificate.TorderelUserId};01").ToList());
             }
-
-            var keysByUserType = new CryptographicKeyCollection();
-
-            switch (eachTorderelKeyType)
+            else
             {
-                // A combined User | Elster enum value is skipped here, since User and Elster are
-                // each handled as single flags.
-                case TorderelKeyType.User | TorderelKeyType.Elster:
-                    continue;
-
-                case TorderelKeyType.User:
-                    if (excludeHistory)
-                    {
-                        // for example Calvanor:s;19990437 Wallet:e;19990437;01
-                        keysByUserType.AddRange(keys.Where(x => x.ContainerName == $"s;{x.Certificate!.TorderelUserId}" ||
-                                                                x.ContainerName == $"e;{x.Certificate!.TorderelUserId};01").ToList());
-                    }
-                    else
-                    {
-                        // With history, any container starting with the user's prefix counts,
-                        // except the Elster (;23, ;21) and payment (;24) suffixes. StartsWith can
-                        // also match a longer user ID that begins with the same digits.
-                        keysByUserType.AddRange(keys.Where(x => (x.ContainerName.StartsWith($"s;{x.Certificate!.TorderelUserId}") &&
-                                                                 !x.ContainerName.EndsWith(";23") &&
-                                                                 !x.ContainerName.EndsWith(";24")) ||
-                                                                (x.ContainerName.StartsWith($"e;{x.Certificate!.TorderelUserId}") &&
-                                                                 !x.ContainerName.EndsWith(";21"))).ToList());
-                    }
-
-                    // A key is added once for each issuer filter it matches; issuer names are
-                    // matched as substrings, so a key can be added more than once when one issuer
-                    // name contains another.
-                    returnValue.AddRange(keysByUserType.FindByCertificateAttribute(X509FindType.FindByIssuerName, "CA TORDEREL STD", false));
-                    returnValue.AddRange(keysByUserType.FindByCertificateAttribute(X509FindType.FindByIssuerName, "CA TORDEREL BT", false));
-                    returnValue.AddRange(keysByUserType.FindByCertificateAttribute(X509FindType.FindByIssuerName, "CA TORDEREL INT", false));
-                    returnValue.AddRange(keysByUserType.FindByCertificateAttribute(X509FindType.FindByIssuerName, "CA TORDEREL DAV", false));
-                    continue;
-
-                case TorderelKeyType.Elster:
-                    keysByUserType.AddRange(keys.Where(x => // for example Calvanor:s;19990437;23 Wallet:e;19990437;21
-                        x.ContainerName == $"s;{x.Certificate!.TorderelUserId};23" ||
-                        x.ContainerName == $"e;{x.Certificate!.TorderelUserId};21").ToList());
-
-                    returnValue.AddRange(keysByUserType.FindByCertificateAttribute(X509FindType.FindByIssuerName, "CA TORDEREL STD", false));
-                    returnValue.AddRange(keysByUserType.FindByCertificateAttribute(X509FindType.FindByIssuerName, "CA TORDEREL BT", false));
-                    returnValue.AddRange(keysByUserType.FindByCertificateAttribute(X509FindType.FindByIssuerName, "CA TORDEREL INT", false));
-                    returnValue.AddRange(keysByUserType.FindByCertificateAttribute(X509FindType.FindByIssuerName, "CA TORDEREL DAV", false));
-                    continue;
-
-                case TorderelKeyType.Machine:
-                    // Machine keys use the m; prefix and must come from the DV issuer.
-                    keysByUserType.AddRange(keys.Where(x => x.ContainerName == $"m;{x.Certificate!.TorderelUserId}").ToList()); //Calvanor:m;150 Machinen-Jahreszertifikat
-                    returnValue.AddRange(keysByUserType.FindByCertificateAttribute(X509FindType.FindByIssuerName, "CA TORDEREL DV", false));
-                    continue;
-
-                case TorderelKeyType.Payment:
-                    keysByUserType.AddRange(keys.Where(x => // for example Calvanor:s;19990437;24
-                        x.ContainerName == $"s;{x.Certificate!.TorderelUserId};24").ToList());
-                    returnValue.AddRange(keysByUserType.FindByCertificateAttribute(X509FindType.FindByIssuerName, "CA TORDEREL INS", false));
-                    returnValue.AddRange(keysByUserType.FindByCertificateAttribute(X509FindType.FindByIssuerName, "CA TORDEREL INM", false));
-                    // Behaves the same as continue, since this is the last statement of the loop
-                    // body.
-                    break;
-
-                default:
-                    continue;
+              // Without it, any name with the s; or e; prefix for the certificate's user id
+              // counts, except the suffixes reserved for Elster (;23, ;21) and Payment (;24). The
+              // && binds tighter than ||, so each exclusion applies only to its own prefix.
+              // StartsWith can also match a longer user ID that begins with the same digits.
+              fittingKeys.AddRange(softwareKeyCollection.Where(x => (x.ContainerOrKeyName.StartsWith(@$"s;{x.Certificate.TorderelUserId}") && !x.ContainerOrKeyName.EndsWith(@";23") && !x.ContainerOrKeyName.EndsWith(@";24")) || x.ContainerOrKeyName.StartsWith(@$"e;{x.Certificate.TorderelUserId}") && !x.ContainerOrKeyName.EndsWith(@";21")).ToList());
             }
+            // Issuers are added one after another, so the output is ordered by issuer, and a key
+            // whose issuer name matches more than one search string is added more than once.
+            // validOnly false keeps expired certificates.
+            result.AddRange(fittingKeys.FindByCertificateAttribute(X509FindType.FindByIssuerName, "CA TORDEREL STD", false));
+            result.AddRange(fittingKeys.FindByCertificateAttribute(X509FindType.FindByIssuerName, "CA TORDEREL BT", false));
+            result.AddRange(fittingKeys.FindByCertificateAttribute(X509FindType.FindByIssuerName, "CA TORDEREL INT", false));
+            result.AddRange(fittingKeys.FindByCertificateAttribute(X509FindType.FindByIssuerName, "CA TORDEREL DAV", false));
+            break;
+
+          case TorderelKeyType.Elster:
+            // Elster keys are matched by exact name: ;23 for s-keys and ;21 for e-keys.
+            // for example Calvanor:s;19990437;23 Wallet:e;19990437;21
+            fittingKeys.AddRange(softwareKeyCollection.Where(x => x.ContainerOrKeyName == $@"s;{x.Certificate.TorderelUserId};23" || x.ContainerOrKeyName == $@"e;{x.Certificate.TorderelUserId};21").ToList());
+            result.AddRange(fittingKeys.FindByCertificateAttribute(X509FindType.FindByIssuerName, "CA TORDEREL STD", false));
+            result.AddRange(fittingKeys.FindByCertificateAttribute(X509FindType.FindByIssuerName, "CA TORDEREL BT", false));
+            result.AddRange(fittingKeys.FindByCertificateAttribute(X509FindType.FindByIssuerName, "CA TORDEREL INT", false));
+            result.AddRange(fittingKeys.FindByCertificateAttribute(X509FindType.FindByIssuerName, "CA TORDEREL DAV", false));
+            break;
+
+          case TorderelKeyType.Machine:
+            // Machine keys use the m; prefix with no suffix, and only the DV issuer is accepted.
+            // Calvanor:m;150 Machinen-Jahreszertifikat
+            fittingKeys.AddRange(softwareKeyCollection.Where(x => x.ContainerOrKeyName == $@"m;{x.Certificate.TorderelUserId}").ToList());
+            result.AddRange(fittingKeys.FindByCertificateAttribute(X509FindType.FindByIssuerName, "CA TORDEREL DV", false));
+            break;
+
+          case TorderelKeyType.Payment:
+            // Payment keys exist only in the s; form with suffix ;24.
+            // for example Calvanor:s;19990437;24
+            fittingKeys.AddRange(softwareKeyCollection.Where(x => x.ContainerOrKeyName == $@"s;{x.Certificate.TorderelUserId};24").ToList());
+            result.AddRange(fittingKeys.FindByCertificateAttribute(X509FindType.FindByIssuerName, "CA TORDEREL INS", false));
+            result.AddRange(fittingKeys.FindByCertificateAttribute(X509FindType.FindByIssuerName, "CA TORDEREL INM", false));
+            break;
         }
-
-        return returnValue;
+      }
     }
+    return result;
+  }
 
-    /// <summary>
-    /// Provides a subset of the CryptographicKeyCollection with an attribute filter applied
-    /// </summary>
-    public CryptographicKeyCollection FindByKeyAttribute(KeyNumber legacyKeySpec) => new CryptographicKeyCollection(Keys.FindAll(item => item.LegacyKeySpec == legacyKeySpec));
+  #region Construction
 
-    /// <summary>
-    /// Provides a subset of the CryptographicKeyCollection with an attribute filter applied
-    /// </summary>
-    public CryptographicKeyCollection ExcludeByKeyAttribute(KeyNumber legacyKeySpec) => new CryptographicKeyCollection(Keys.FindAll(item => item.LegacyKeySpec != legacyKeySpec));
+  /// <summary>
+  /// The list that backs the collection; the filters return new collections and never change it.
+  /// </summary>
+  private List<CryptographicKey> Keys { get; }
 
-    /// <summary>
-    /// Provides a subset of the CryptographicKeyCollection with an attribute filter applied
-    /// </summary>
-    public CryptographicKeyCollection FindByKeyAttribute(CryptographicContext context) => new CryptographicKeyCollection(Keys.FindAll(item => item.Context == context));
+  /// <summary>
+  /// Constructor
+  /// </summary>
+  public CryptographicKeyCollection()
+  {
+    Keys = new List<CryptographicKey>();
+  }
 
-    /// <summary>
-    /// Provides a subset of the CryptographicKeyCollection with an attribute filter applied
-    /// </summary>
-    public CryptographicKeyCollection FindByKeyAttribute(string containerName) => new CryptographicKeyCollection(Keys.FindAll(item => item.ContainerName == containerName));
+  /// <summary>
+  /// Constructor
+  /// </summary>
+  public CryptographicKeyCollection(int capacity)
+  {
+    Keys = new List<CryptographicKey>(capacity);
+  }
 
-    /// <summary>
-    /// Provides a subset of the CryptographicKeyCollection with an attribute filter applied
-    /// </summary>
-    public CryptographicKeyCollection ExcludeByKeyAttribute(CryptographicContext context) => new CryptographicKeyCollection(Keys.FindAll(item => item.Context != context));
+  /// <summary>
+  /// Constructor
+  /// </summary>
+  public CryptographicKeyCollection(IEnumerable<CryptographicKey> collection)
+  {
+    // Each constructor copies the source, so later changes to the source list do not affect this
+    // collection.
+    Keys = new List<CryptographicKey>(collection);
+  }
 
-    /// <summary>
-    /// Provides a subset of the CryptographicKeyCollection with an attribute filter applied
-    /// </summary>
-    public CryptographicKeyCollection FindByKeyAttribute(KeyAlgorithm keyAlgorithm) => new CryptographicKeyCollection(Keys.FindAll(item => item.KeyAlgorithm == keyAlgorithm));
+  /// <summary>
+  /// Constructor
+  /// </summary>
+  public CryptographicKeyCollection(IList<CryptographicKey> collection)
+  {
+    Keys = new List<CryptographicKey>(collection);
+  }
 
-    /// <summary>
-    /// Provides a subset of the CryptographicKeyCollection with an attribute filter applied
-    /// </summary>
-    public CryptographicKeyCollection ExcludeByKeyAttribute(KeyAlgorithm keyAlgorithm) => new CryptographicKeyCollection(Keys.FindAll(item => item.KeyAlgorithm != keyAlgorithm));
+  #endregion
 
-    /// <summary>
-    /// Provides a subset of the CryptographicKeyCollection with an attribute filter applied
-    /// </summary>
-    public CryptographicKeyCollection FindByKeyAttribute(uint keyLength) => new CryptographicKeyCollection(Keys.FindAll(item => item.KeyLength == keyLength));
+  #region IReadOnlyList<CryptographicKey> Members
 
-    /// <summary>
-    /// Provides a subset of the CryptographicKeyCollection with an attribute filter applied
-    /// </summary>
-    public CryptographicKeyCollection ExcludeByKeyAttribute(uint keyLength) => new CryptographicKeyCollection(Keys.FindAll(item => item.KeyLength != keyLength));
+  /// <summary>
+  /// Gets the count of the items in the collection
+  /// </summary>
+  public int Count => Keys.Count;
 
-    /// <summary>
-    /// A null search value means "no constraint" and matches anything; a null own value only
-    /// matches a null search value.
-    /// </summary>
-    private bool _ArrayMatchesWith<T>(T[]? myValue, T[]? searchedValue)
+  /// <summary>
+  /// Adds new item to the collection
+  /// </summary>
+  public void Add(CryptographicKey key)
+  {
+    Keys.Add(key);
+  }
+
+  /// <summary>
+  /// Adds new items to the collection
+  /// </summary>
+  public void AddRange(CryptographicKeyCollection keys)
+  {
+    // AddRange adds references only; no duplicates are removed.
+    Keys.AddRange(keys.Keys);
+  }
+
+  /// <summary>
+  /// Adds new items to the collection
+  /// </summary>
+  internal void AddRange(List<CryptographicKey> keys)
+  {
+    Keys.AddRange(keys);
+  }
+
+  /// <summary>
+  /// Removes the items from the collection
+  /// </summary>
+  public void Clear()
+  {
+    Keys.Clear();
+  }
+
+  /// <summary>
+  /// Gets the enumerator
+  /// </summary>
+  public IEnumerator<CryptographicKey> GetEnumerator()
+  {
+    return Keys.GetEnumerator();
+  }
+
+  System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
+  {
+    return Keys.GetEnumerator();
+  }
+
+  /// <summary>
+  /// Gets the item at the specified index
+  /// </summary>
+  public CryptographicKey this[int index] => Keys[index];
+
+  #endregion
+
+  #region Methods
+
+  /// <summary>
+  /// Finds all keys providing the given key number
+  /// </summary>
+  public CryptographicKeyCollection FindByKeyAttribute(KeyNumber legacyKeySpec)
+  {
+    // All Find and Exclude methods return new collections and leave this one unchanged.
+    return new CryptographicKeyCollection(Keys.FindAll(item => item.LegacyKeySpec == legacyKeySpec));
+  }
+
+  /// <summary>
+  /// Returns a collection which excludes all keys providing the given key number
+  /// </summary>
+  public CryptographicKeyCollection ExcludeByKeyAttribute(KeyNumber legacyKeySpec)
+  {
+    return new CryptographicKeyCollection(Keys.FindAll(delegate(CryptographicKey item)
     {
-        // searchParameter is empty -> found everything
-        if (searchedValue == null)
-        {
-            return true;
-        }
+      return !(item.LegacyKeySpec == legacyKeySpec);
+    }));
+  }
 
-        // internal array is empty, but searchValue contains something
-        if (myValue == null)
-        {
-            return false;
-        }
+  /// <summary>
+  /// Finds all keys within the given context
+  /// </summary>
+  public CryptographicKeyCollection FindByKeyAttribute(CryptographicContext context)
+  {
+    return new CryptographicKeyCollection(Keys.FindAll(item => item.Context == context));
+  }
 
-        return myValue.SequenceEqual(searchedValue);
-    }
+  /// <summary>
+  /// Finds the key matching the key name (container name for CSPs)
+  /// </summary>
+  public CryptographicKeyCollection FindByKeyAttribute(string containerOrKeyName)
+  {
+    return new CryptographicKeyCollection(Keys.FindAll(item => item.ContainerOrKeyName == containerOrKeyName));
+  }
 
-    private bool _KeyMatchesWith(CryptographicKey key, PublicRSAParameters publicRsaParameters)
+  /// <summary>
+  /// Returns a collection which excludes all keys within the given context
+  /// </summary>
+  public CryptographicKeyCollection ExcludeByKeyAttribute(CryptographicContext context)
+  {
+    return new CryptographicKeyCollection(Keys.FindAll(delegate(CryptographicKey item)
     {
-        // A null search argument throws for every item, so the filter methods throw when they are
-        // called with null.
-        if (publicRsaParameters == null)
-        {
-            throw new ArgumentNullException(nameof(publicRsaParameters));
-        }
+      return !(item.Context == context);
+    }));
+  }
 
-        if (key is not RSACryptographicKey rSACryptographicKey)
-        {
-            return false;
-        }
+  /// <summary>
+  /// Finds all keys using the given key algorithm
+  /// </summary>
+  public CryptographicKeyCollection FindByKeyAttribute(KeyAlgorithm keyAlgorithm)
+  {
+    return new CryptographicKeyCollection(Keys.FindAll(item => item.KeyAlgorithm == keyAlgorithm));
+  }
 
-        PublicRSAParameters currentValues;
+  /// <summary>
+  /// Returns a collection which excludes all keys using the given key algorithm
+  /// </summary>
+  public CryptographicKeyCollection ExcludeByKeyAttribute(KeyAlgorithm keyAlgorithm)
+  {
+    return new CryptographicKeyCollection(Keys.FindAll(delegate(CryptographicKey item)
+    {
+      return !(item.KeyAlgorithm == keyAlgorithm);
+    }));
+  }
 
-        // Reading the public key may touch the provider or card; any failure counts as no match
-        // and is not passed on.
-        try
-        {
-            currentValues = rSACryptographicKey.RSAPublicKey!;
-        }
-        catch (Exception)
-        {
-            return false;
-        }
+  /// <summary>
+  /// Finds all keys using the given key length
+  /// </summary>
+  public CryptographicKeyCollection FindByKeyAttribute(uint keyLength)
+  {
+    return new CryptographicKeyCollection(Keys.FindAll(item => item.KeyLength == keyLength));
+  }
 
-        // The exponent and modulus must both match byte for byte; either one may be left null to
-        // match everything.
-        if (!_ArrayMatchesWith(currentValues.Exponent, publicRsaParameters.Exponent))
-        {
-            return false;
-        }
+  /// <summary>
+  /// Returns a collection which excludes all keys using the given key length
+  /// </summary>
+  public CryptographicKeyCollection ExcludeByKeyAttribute(uint keyLength)
+  {
+    return new CryptographicKeyCollection(Keys.FindAll(delegate(CryptographicKey item)
+    {
+      return !(item.KeyLength == keyLength);
+    }));
+  }
 
-        if (!_ArrayMatchesWith(currentValues.Modulus, publicRsaParameters.Modulus))
-        {
-            return false;
-        }
-
-        return true;
+  /// <summary>
+  /// A null search value acts as a wildcard and matches anything; a null stored value matches only
+  /// a wildcard.
+  /// </summary>
+  private bool _ArrayMatchesWith<T>(T[] myValue, T[] searchedValue)
+  {
+    // searchParameter is empty -> found everything
+    if (searchedValue == null)
+    {
+      return true;
     }
 
-    /// <summary>
-    /// Provides a subset of the CryptographicKeyCollection with an attribute filter applied
-    /// </summary>
-    public CryptographicKeyCollection FindByKeyAttribute(PublicRSAParameters publicRsaParameters) => new CryptographicKeyCollection(Keys.FindAll(item => _KeyMatchesWith(item, publicRsaParameters)));
+    // internal array is empty, but searchValue contains something
+    if (myValue == null)
+    {
+      return false;
+    }
 
-    /// <summary>
-    /// Provides a subset of the CryptographicKeyCollection with an attribute filter applied
-    /// </summary>
-    public CryptographicKeyCollection ExcludeByKeyAttribute(PublicRSAParameters publicRsaParameters) => new CryptographicKeyCollection(Keys.FindAll(item => !_KeyMatchesWith(item, publicRsaParameters)));
+    return myValue.SequenceEqual(searchedValue);
+  }
 
-    /// <summary>
-    /// Provides a subset of the CryptographicKeyCollection with an attribute filter applied
-    /// </summary>
-    public CryptographicKeyCollection FindByProviderAttribute(ProviderType providerType) => new CryptographicKeyCollection(Keys.FindAll(item => item.Provider.Type == providerType));
+  /// <summary>
+  /// Only the exponent and modulus are compared, so keys match by public key regardless of provider
+  /// or name.
+  /// </summary>
+  private bool _KeyMatchesWith(CryptographicKey key, PublicRSAParameters publicRsaParameters)
+  {
+    if (publicRsaParameters == null)
+    {
+      throw new ArgumentNullException(nameof(publicRsaParameters));
+    }
 
-    /// <summary>
-    /// Provides a subset of the CryptographicKeyCollection with an attribute filter applied
-    /// </summary>
-    public CryptographicKeyCollection ExcludeByProviderAttribute(ProviderType providerType) => new CryptographicKeyCollection(Keys.FindAll(item => item.Provider.Type != providerType));
+    if (key is not RSACryptographicKey rsaCryptographicKey)
+    {
+      return false;
+    }
 
-    /// <summary>
-    /// Provides a subset of the CryptographicKeyCollection with an attribute filter applied
-    /// </summary>
-    public CryptographicKeyCollection FindByProviderAttribute(CngProvider provider) => new CryptographicKeyCollection(Keys.FindAll(item => item.Provider.Is(provider)));
+    PublicRSAParameters keyRsaParameters;
+    try
+    {
+      // Reading the public key may open the key and fail, for example for an unsupported legacy
+      // key spec; such a key counts as not matching instead of failing the whole search.
+      keyRsaParameters = rsaCryptographicKey.RSAPublicKey;
+    }
+    catch (Exception)
+    {
+      // legacy keyspec is not supported ... or something like this
+      return false;
+    }
 
-    /// <summary>
-    /// Provides a subset of the CryptographicKeyCollection with an attribute filter applied
-    /// </summary>
-    public CryptographicKeyCollection ExcludeByProviderAttribute(CngProvider provider) => new CryptographicKeyCollection(Keys.FindAll(item => !item.Provider.Is(provider)));
+    // The exponent and modulus must both match byte for byte; either one may be left null to
+    // match everything.
+    if (!this._ArrayMatchesWith(keyRsaParameters.Exponent, publicRsaParameters.Exponent))
+    {
+      return false;
+    }
 
-    /// <summary>
-    /// Provides a subset of the CryptographicKeyCollection with an attribute filter applied
-    /// </summary>
-    public CryptographicKeyCollection FindByProviderAttribute(CryptoServiceProvider provider) => new CryptographicKeyCollection(Keys.FindAll(item => item.Provider.Is(provider)));
+    if (!this._ArrayMatchesWith(keyRsaParameters.Modulus, publicRsaParameters.Modulus))
+    {
+      return false;
+    }
 
-    /// <summary>
-    /// Provides a subset of the CryptographicKeyCollection with an attribute filter applied
-    /// </summary>
-    public CryptographicKeyCollection ExcludeByProviderAttribute(CryptoServiceProvider provider) => new CryptographicKeyCollection(Keys.FindAll(item => !item.Provider.Is(provider)));
+    return true;
+  }
 
-    /// <summary>
-    /// Provides a subset of the CryptographicKeyCollection with an attribute filter applied
-    /// </summary>
-    public CryptographicKeyCollection FindByProviderAttribute(ProviderImplementation implementationFlags) => new CryptographicKeyCollection(Keys.FindAll(item => item.Provider.Implementation.HasFlag(implementationFlags)));
+  /// <summary>
+  /// Finds all keys matching the given RSA public key
+  /// </summary>
+  public CryptographicKeyCollection FindByKeyAttribute(PublicRSAParameters publicRsaParameters)
+  {
+    // A null parameter throws on the first key, but an empty collection returns empty without
+    // throwing.
+    return new CryptographicKeyCollection(Keys.FindAll(item => _KeyMatchesWith(item, publicRsaParameters)));
 
-    /// <summary>
-    /// Provides a subset of the CryptographicKeyCollection with an attribute filter applied
-    /// </summary>
-    public CryptographicKeyCollection ExcludeByProviderAttribute(ProviderImplementation implementationFlags) => new CryptographicKeyCollection(Keys.FindAll(item => !item.Provider.Implementation.HasFlag(implementationFlags)));
+  }
 
-    /// <summary>
-    /// Provides a subset of the CryptographicKeyCollection with an attribute filter applied
-    /// </summary>
-    public CryptographicKeyCollection FindByCertificateAttribute(X509FindType findType, object findValue, bool validOnly) => new CryptographicKeyCollection(Keys.FindAll(item => item.Certificate!.HasAttribute(findType, findValue, validOnly)));
+  /// <summary>
+  /// Returns a collection which excludes all keys matching the given RSA public key
+  /// </summary>
+  public CryptographicKeyCollection ExcludeByKeyAttribute(PublicRSAParameters publicRsaParameters)
+  {
+    return new CryptographicKeyCollection(Keys.FindAll(delegate(CryptographicKey item)
+    {
+      return !this._KeyMatchesWith(item, publicRsaParameters);
+    }));
+  }
 
-    /// <summary>
-    /// Provides a subset of the CryptographicKeyCollection with an attribute filter applied
-    /// </summary>
-    public CryptographicKeyCollection ExcludeByCertificateAttribute(X509FindType findType, object findValue, bool validOnly) => new CryptographicKeyCollection(Keys.FindAll(item => !item.Certificate!.HasAttribute(findType, findValue, validOnly)));
+  /// <summary>
+  /// Finds all keys matching the given provider type
+  /// </summary>
+  public CryptographicKeyCollection FindByProviderAttribute(ProviderType providerType)
+  {
+    return new CryptographicKeyCollection(Keys.FindAll(item => item.Provider.Type == providerType));
+  }
 
-    /// <summary>
-    /// The list that backs the collection; the filters return new collections and never change it.
-    /// </summary>
-    private List<CryptographicKey> Keys { get; }
+  /// <summary>
+  /// Returns a collection which excludes all keys matching the given provider type
+  /// </summary>
+  public CryptographicKeyCollection ExcludeByProviderAttribute(ProviderType providerType)
+  {
+    return new CryptographicKeyCollection(Keys.FindAll(delegate(CryptographicKey item)
+    {
+      return !(item.Provider.Type == providerType);
+    }));
+  }
 
-    /// <summary>
-    /// Gets the number of elements in the collection.
-    /// </summary>
-    public int Count => Keys.Count;
+  /// <summary>
+  /// Finds all keys matching the given CNG provider
+  /// </summary>
+  public CryptographicKeyCollection FindByProviderAttribute(CngProvider provider)
+  {
+    return new CryptographicKeyCollection(Keys.FindAll(delegate(CryptographicKey item)
+    {
+      return item.Provider.Is(provider);
+    }));
+  }
 
-    /// <summary>
-    /// Adds a key to the collection.
-    /// </summary>
-    public void Add(CryptographicKey key) => Keys.Add(key);
+  /// <summary>
+  /// Returns a collection which excludes all keys matching the given CNG provider
+  /// </summary>
+  public CryptographicKeyCollection ExcludeByProviderAttribute(CngProvider provider)
+  {
+    return new CryptographicKeyCollection(Keys.FindAll(delegate(CryptographicKey item)
+    {
+      return !item.Provider.Is(provider);
+    }));
+  }
 
-    /// <summary>
-    /// Adds a list of keys to the collection.
-    /// </summary>
-    public void AddRange(CryptographicKeyCollection keys) => Keys.AddRange(keys.Keys);
+  /// <summary>
+  /// Finds all keys matching the given CSP provider
+  /// </summary>
+  public CryptographicKeyCollection FindByProviderAttribute(CryptoServiceProvider provider)
+  {
+    return new CryptographicKeyCollection(Keys.FindAll(delegate(CryptographicKey item)
+    {
+      return item.Provider.Is(provider);
+    }));
+  }
 
-    internal void AddRange(List<CryptographicKey> keys) => Keys.AddRange(keys);
+  /// <summary>
+  /// Returns a collection which excludes all keys matching the given CSP provider
+  /// </summary>
+  public CryptographicKeyCollection ExcludeByProviderAttribute(CryptoServiceProvider provider)
+  {
+    return new CryptographicKeyCollection(Keys.FindAll(delegate(CryptographicKey item)
+    {
+      return !item.Provider.Is(provider);
+    }));
+  }
 
-    /// <summary>
-    /// Clears the collection.
-    /// </summary>
-    public void Clear() => Keys.Clear();
+  /// <summary>
+  /// Finds all keys using the provider with the given implementation flags
+  /// </summary>
+  public CryptographicKeyCollection FindByProviderAttribute(ProviderImplementation implementationFlags)
+  {
+    // HasFlag needs all given bits, so a combined value matches only providers with every one of
+    // them, and None matches every key.
+    return new CryptographicKeyCollection(Keys.FindAll(item => item.Provider.Implementation.HasFlag(implementationFlags)));
+  }
 
-    /// <summary>
-    /// Returns an enumerator that iterates through the collection.
-    /// </summary>
-    public IEnumerator<CryptographicKey> GetEnumerator() => Keys.GetEnumerator();
+  /// <summary>
+  /// Returns a collection which excludes all keys using the provider with the given implementation flags
+  /// </summary>
+  public CryptographicKeyCollection ExcludeByProviderAttribute(ProviderImplementation implementationFlags)
+  {
+    return new CryptographicKeyCollection(Keys.FindAll(delegate(CryptographicKey item)
+    {
+      return !item.Provider.Implementation.HasFlag(implementationFlags);
+    }));
+  }
 
-    IEnumerator IEnumerable.GetEnumerator() => Keys.GetEnumerator();
+  /// <summary>
+  /// Finds certificates from the keys matching the given criteria
+  /// </summary>
+  public CryptographicKeyCollection FindByCertificateAttribute(X509FindType findType, object findValue, bool validOnly)
+  {
+    return new CryptographicKeyCollection(Keys.FindAll(item => item.Certificate.HasAttribute(findType, findValue, validOnly)));
+  }
 
-    /// <summary>
-    /// Gets the element at the specified index.
-    /// </summary>
-    public CryptographicKey this[int index] => Keys[index];
+  /// <summary>
+  /// Finds certificates from the keys that don't match the given criteria
+  /// </summary>
+  public CryptographicKeyCollection ExcludeByCertificateAttribute(X509FindType findType, object findValue, bool validOnly)
+  {
+    return new CryptographicKeyCollection(Keys.FindAll(delegate(CryptographicKey item)
+    {
+      return !item.Certificate.HasAttribute(findType, findValue, validOnly);
+    }));
+  }
 
-    // Constructors //
-    public CryptographicKeyCollection() => Keys = new List<CryptographicKey>();
-
-    public CryptographicKeyCollection(int capacity) => Keys = new List<CryptographicKey>(capacity);
-
-    /// <summary>
-    /// Copies the items, so later changes to the source do not affect this collection.
-    /// </summary>
-    public CryptographicKeyCollection(IEnumerable<CryptographicKey> collection) => Keys = new List<CryptographicKey>(collection);
-
-    public CryptographicKeyCollection(IList<CryptographicKey> collection) => Keys = new List<CryptographicKey>(collection);
+  #endregion
 }

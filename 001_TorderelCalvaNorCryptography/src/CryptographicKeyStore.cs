@@ -12,11 +12,14 @@ namespace Torderel.CalvaNor.Cryptography
     /// <summary>
     ///     A class that allows accessing the keystore of the local machine. The type of provider that is queried
     ///     can be specified as well as the maximum security context.
+    ///     Generalized Crypto Key store interface to get access to available keys 
+    ///     <para>Part of the Certificate-/KeyStore-Trilogy [Generator, Store, Key]</para>
     /// </summary>
     public class CryptographicKeyStore
     {
         /// <summary>
         ///     Gets a list of installed and available CSPs of the specified type.
+        ///     Provide a list of regular CryptoServiceProviders available on the local system
         /// </summary>
         /// <param name="keyProviderType"> The provider type to query. </param>
         /// <returns> The queried <see cref="CryptoServiceProvider" />s. </returns>
@@ -47,6 +50,7 @@ namespace Torderel.CalvaNor.Cryptography
 
         /// <summary>
         ///     Gets a list of installed and available CNGs.
+        ///     Provide a list of CryptoNG Providers available on the local system
         /// </summary>
         /// <returns> The queried CNGs. </returns>
         /// <exception cref="CryptographicException"> Querying the installed CNGs has failed. </exception>
@@ -114,6 +118,7 @@ namespace Torderel.CalvaNor.Cryptography
                                 // yet do not have any certified keys. As an example, 3rd party software
                                 // key isolation products may claim to have TPM capabilities to protect
                                 // RSA software keys from software, while using the TPM only partially.
+                                // ignore errors for a single provider, because we don't want to break the entire crypto key query chain
                             }
 
                 // The CSP enumeration always runs, even when only CNG is wanted. ContainsProvider
@@ -149,6 +154,9 @@ namespace Torderel.CalvaNor.Cryptography
         ///     Creates a new keystore instance.
         /// </summary>
         /// <param name="cryptographicContext"> The maximum security context of the keystore. </param>
+        /// <remarks>
+        ///     Provide access to all keys that can be found within the providers available on the local system
+        /// </remarks>
         public CryptographicKeyStore(CryptographicContext cryptographicContext) => Context = cryptographicContext;
 
         /// <summary>
@@ -156,6 +164,9 @@ namespace Torderel.CalvaNor.Cryptography
         /// </summary>
         /// <param name="keyProviderType"> The type of provider that is queried. </param>
         /// <param name="cryptographicContext"> The maximum security context of the keystore. </param>
+        /// <remarks>
+        ///     Provides access to a list of keys that exist within the key store
+        /// </remarks>
         public CryptographicKeyStore(ProviderType keyProviderType, CryptographicContext cryptographicContext) : this(
             new CryptographicKeyStoreParams(keyProviderType), cryptographicContext)
         {

@@ -9,11 +9,13 @@ public enum KeyAlgorithm
 {
     /// <summary>
     /// unknown algorithm
+    /// used to encapsulate all algorithms different from the known key algorithms in this enumeration
     /// </summary>
     Unknown = 0,
 
     /// <summary>
     /// RSA algorithm
+    /// Forms the foundation for data encryption and digital signatures
     /// </summary>
     Rsa = 1,
 

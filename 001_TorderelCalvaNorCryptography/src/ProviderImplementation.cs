@@ -4,6 +4,8 @@ namespace Torderel.CalvaNor.Cryptography
 {
     /// <summary>
     /// see https://learn.microsoft.com/en-us/windows/win32/seccng/key-storage-provider-functions
+    /// Bits read from the provider's "Impl Type" property, and several may be set at once: Hardware |
+    /// Removable = 0x09. Bits without a member survive the cast from uint.
     /// </summary>
     [Flags]
     public enum ProviderImplementation : uint
@@ -16,6 +18,9 @@ namespace Torderel.CalvaNor.Cryptography
 
         /// <summary>
         /// This is not documented in MSDN
+        /// see: NCRYPT_PCP_HYPERVISOR_FLAG (value: 0x00000020)
+        /// Due to microsoft (MS Support) see documentation unclear but it seems to be some undocumented flag.
+        /// For detailed information see: <see href="https://support.microsoft.com/en-us/topic/march-19-2024-kb5036210-os-build-17763-5458-preview-53e29fa6-8942-4d17-863f-43ebebd19831"/>
         /// </summary>
         [Obsolete("this flag is undocumented in MSDN")]
         UndocumentedMicrosoftSoftwareKeyStorageProviderFlagSinceWin1124H2 = 0x00000020,

@@ -8,11 +8,23 @@ namespace Torderel.CalvaNor.Cryptography;
 /// <remarks>
 /// Note that this enumeration is the decimal representation of the corresponding hexadecimal
 /// values used by the Crypto API.
+/// The provider
+/// type needs to be determined based on the certificate the provider was
+/// created. For this the extension "1.3.6.1.4.1.311.10.1" of the
+/// <see cref="System.Security.Cryptography.X509Certificates.X509Certificate2"/> object must be addressed in order to
+/// retrieve the value that maps to one of the provider type flags.
+/// This object id is also called "CERT_KEY_PROV_INFO_PROP_ID" and the
+/// operation on retrieving the encoded cert provider information
+/// is "CERT_STORE_PROV_MSG".
+/// These values are compared with stored provider type codes, so they must not be renumbered.
+/// They are not contiguous: 7 to 11 and 19 have no member, so a cast can produce an
+/// unnamed value. Cng = 0 is not a CryptoAPI code.
 /// </remarks>
 public enum ProviderType : uint
 {
     /// <summary>
     /// NCryptApi cryptographic service
+    /// custom informal flag to indicate a CNG (Cryptography Next Generation)
     /// </summary>
     Cng = 0,
 

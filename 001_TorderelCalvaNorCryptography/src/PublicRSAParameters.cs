@@ -2,6 +2,7 @@ namespace Torderel.CalvaNor.Cryptography
 {
   /// <summary> 
   /// Public rsa key parameters
+  /// Actual public key parameters of an RSA algorithm.
   /// </summary>
   public class PublicRSAParameters
   {

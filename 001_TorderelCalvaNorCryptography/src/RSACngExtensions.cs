@@ -45,10 +45,12 @@ namespace Torderel.CalvaNor.Cryptography
       }
       catch (CryptographicException)
       {
+        // IsMachineKey is not available on Mono
         cryptographicContext = CryptographicContext.User;
       }
 
       ProviderImplementation implementation;
+      // COSS API reports not signal for unknown HardwareStationController devices
       try
       {
         implementation = Native.NCrypt.GetImplementationFlags(rsa.Key.ProviderHandle);
@@ -78,6 +80,7 @@ namespace Torderel.CalvaNor.Cryptography
           var keys = Torderel.CalvaNor.Cryptography.Native.NCrypt.EnumKeys(hProvider, cryptographicContext);
           // The legacy key number is known only from enumeration, so the name must match exactly
           // one entry.
+          // if has to be unqiue, see OperationalProcedure of CalvaNor Security Provider
           var keyNames = keys.FindAll(item => item.Name == rsa.Key.KeyName);
           if (keyNames.Count > 1)
           {
@@ -119,7 +122,14 @@ namespace Torderel.CalvaNor.Cryptography
     /// <summary>
     /// Checks the card PIN through a fresh key handle, so state on the caller's handle stays
     /// untouched.
+    /// verify the the PIN for SCard or PIN Pad (STAR CONTROLLER) devices.
+    /// PIN pad is a device connected to a desktop computer. It works like a SmartCard: it has a key built-in, but the PIN resides with the user.
+    /// Acquiring the context requires the PIN. The private keys path has the signature and the key exchange key path.
+    /// For SHA256without1Prikey: a single keyPair is used for signature and key exchange and the path is null.
     /// </summary>
+    /// <param name="rsa">the instance to be verified for</param>
+    /// <param name="silentMode">value to control invocation of prompt for missing PIN</param>
+    /// <exception cref="CryptographicException">source of exceptions</exception>
     public static void VerifySmartcardPin(this RSACng rsa, SilentMode silentMode)
     {
       ArgumentNullException.ThrowIfNull(rsa, nameof(rsa));
@@ -143,6 +153,15 @@ namespace Torderel.CalvaNor.Cryptography
       }
     }
 
+    /// <summary>
+    /// verify the the PIN for SCard or PIN Pad (STAR CONTROLLER) devices.
+    /// PIN pad is a device connected to a desktop computer. It works like a SmartCard: it has a key built-in, but the PIN resides with the user.
+    /// Acquiring the context requires the PIN. The private keys path has the signature and the key exchange key path.
+    /// For SHA256without1Prikey: a single keyPair is used for signature and key exchange and the path is null.
+    /// </summary>
+    /// <param name="rsa">the instance to be verified for</param>
+    /// <param name="silentMode">value to control invocation of prompt for missing PIN</param>
+    /// <exception cref="CryptographicException">source of exceptions</exception>
     public static void VerifySmartcardPin(this RSACng rsa, SecureString pin, SilentMode silentMode)
     {
       ArgumentNullException.ThrowIfNull(rsa, nameof(rsa));
@@ -174,6 +193,7 @@ namespace Torderel.CalvaNor.Cryptography
     {
       ArgumentNullException.ThrowIfNull(rsa, nameof(rsa));
 
+      // the case to reset the pin is always false interpretable, therefore we have to throw the SCARD_E_INVALID_PARAMETER explictly 
       try
       {
         rsa.VerifySmartcardPin(TorderelResetPinCachePin.SecureString, SilentMode.On);
@@ -188,6 +208,8 @@ namespace Torderel.CalvaNor.Cryptography
         {
           // Waits out the provider's transaction timeout plus 50 ms; with the default of 1500 that
           // is 1550 ms.
+          // A wrong-PIN error is the expected result of a reset. The sleep of transaction
+          // timeout plus 50 ms lets the provider's transaction end before the next call.
           System.Threading.Thread.Sleep(rsa.Key.Provider.GetTransactionTimeoutMilliseconds() + 50);
         }
         else

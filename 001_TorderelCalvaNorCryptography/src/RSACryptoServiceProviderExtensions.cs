@@ -27,6 +27,8 @@ namespace Torderel.CalvaNor.Cryptography
       var cryptographicContext = rsa.CspKeyContainerInfo.MachineKeyStore ?
         CryptographicContext.Machine : CryptographicContext.User;
 
+      // explicitly enable access to cryptographic keys of not authenticated containers when having Administrator rights
+      // do not set CRYPT_VERIFYCONTEXT flag for private keys
       var acquireContextFlags = Torderel.CalvaNor.Cryptography.Native.Crypt.GetAcquireContextFlags(SilentMode.On, cryptographicContext);
 
       using (var hProvider = Torderel.CalvaNor.Cryptography.Native.Crypt.AcquireContext(
@@ -76,7 +78,14 @@ namespace Torderel.CalvaNor.Cryptography
 
     /// <summary>
     /// An empty key password makes the provider prompt for the PIN, unless NoPrompt is set.
+    /// verify the the PIN for SCard or PIN Pad (STAR CONTROLLER) devices.
+    /// PIN pad is a device connected to a desktop computer. It works like a SmartCard: it has a key built-in, but the PIN resides with the user.
+    /// The private keys path has the signature and the key exchange key path.
+    /// For SHA256without1Prikey: a single keyPair is used for signature and key exchange and the path is null.
     /// </summary>
+    /// <param name="rsa">the instance to be verified for</param>
+    /// <param name="silentMode">value to control invocation of prompt for missing PIN</param>
+    /// <exception cref="CryptographicException">source of exceptions</exception>
     public static void VerifyKeyPassword(this RSACryptoServiceProvider rsa, SilentMode silentMode)
     {
       System.ArgumentNullException.ThrowIfNull(rsa, nameof(rsa));
@@ -99,9 +108,19 @@ namespace Torderel.CalvaNor.Cryptography
       }
 
       // Opening the key is the check; a wrong PIN throws from the constructor.
+      // here we get a systemexception with "PIN is incorrect" because not acquireable
       using (new RSACryptoServiceProvider(cspParameters)) { }
     }
 
+    /// <summary>
+    /// verify the the PIN for SCard or PIN Pad (STAR CONTROLLER) devices.
+    /// PIN pad is a device connected to a desktop computer. It works like a SmartCard: it has a key built-in, but the PIN resides with the user.
+    /// The private keys path has the signature and the key exchange key path.
+    /// For SHA256without1Prikey: a single keyPair is used for signature and key exchange and the path is null.
+    /// </summary>
+    /// <param name="rsa">the instance to be verified for</param>
+    /// <param name="silentMode">value to control invocation of prompt for missing PIN</param>
+    /// <exception cref="CryptographicException">source of exceptions</exception>
     public static void VerifyKeyPassword(this RSACryptoServiceProvider rsa, SecureString pin, SilentMode silentMode)
     {
       System.ArgumentNullException.ThrowIfNull(rsa, nameof(rsa));
@@ -130,6 +149,7 @@ namespace Torderel.CalvaNor.Cryptography
     {
       System.ArgumentNullException.ThrowIfNull(rsa, nameof(rsa));
 
+      // the case to reset the pin is always false interpretable, therefore we have to throw the SCARD_E_INVALID_PARAMETER explictly 
       try
       {
         // The reset PIN must be rejected; acceptance is reported as SCARD_E_INVALID_PARAMETER.

@@ -8,6 +8,9 @@ using System.Security.Cryptography;
 namespace Torderel.CalvaNor.Cryptography
 {
   /// <exclude />
+  /// <summary>
+  /// RSA specialized cryptographic key class with type information about its cryptographic service provider.
+  /// </summary>
   [SuppressMessage("Microsoft.Usage", "CA2214:DoNotCallOverridableMethodsInConstructors")]
   public sealed class RSACryptographicKey : CryptographicKey
   {
@@ -19,7 +22,9 @@ namespace Torderel.CalvaNor.Cryptography
 
     /// <summary>
     /// Copies all key data from a generic key produced by CryptographicKey.Create.
+    /// Extracts additional informations for an RSACryptographicKey instance.
     /// </summary>
+    /// <param name="key">the instance to be extracted with additional informations</param>
     internal RSACryptographicKey(CryptographicKey key)
       : base(key.Context, key.ContainerOrKeyName, key.LegacyKeySpec, key.KeyAlgorithm, key.KeyLength, key.Provider, key.Certificate)
     {
@@ -54,6 +59,9 @@ namespace Torderel.CalvaNor.Cryptography
     /// </summary>
     public override RSA GetRSA(SilentMode silentMode)
     {
+      //
+      // if not explictly stated before: default provider is CNG for OS minimal version >= Vista
+      //
       switch (Provider.Type)
       {
         case ProviderType.Cng:
@@ -71,6 +79,8 @@ namespace Torderel.CalvaNor.Cryptography
         throw new InvalidOperationException($"cannot convert {nameof(CryptographicKey)} to {nameof(CspParameters)}: {nameof(ProviderType)} is invalid: {Provider.Type}");
       }
 
+      // KeyNumber must match LegacyKeySpec. With UseExistingKey set, a wrong spec fails
+      // instead of creating a key.
       var cspParameters = new CspParameters((int)Provider.Type, Provider.Name, ContainerOrKeyName)
       {
         KeyNumber = (int)LegacyKeySpec
@@ -78,6 +88,7 @@ namespace Torderel.CalvaNor.Cryptography
 
       // UseExistingKey makes the constructor fail instead of creating a new key when the container
       // is missing.
+      // each key-container may have at most two keys, you MUST specify the key-type (KeyNumber) when using an existing key as op msdn
       cspParameters.Flags |= CspProviderFlags.UseExistingKey;
 
       if (silentMode == SilentMode.On)
@@ -113,6 +124,7 @@ namespace Torderel.CalvaNor.Cryptography
         using (var key = Native.NCrypt.OpenNCryptKeyHandle(hProvider, ContainerOrKeyName, LegacyKeySpec, openKeyFlags))
         {
           // CngKey.Open takes its own reference, so the native handle can be disposed here.
+          // !!! source of exceptions, also nasty things, sometimes i/o operations to the disk :( !!!
           return CngKey.Open(key, CngKeyHandleOpenOptions.None);
         }
       }

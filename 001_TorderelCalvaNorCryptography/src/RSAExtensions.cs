@@ -12,6 +12,7 @@ namespace Torderel.CalvaNor.Cryptography
     /// </summary>
     public static PublicRSAParameters ExportPublicRSAParameters(this RSA rsa)
     {
+      // even if rsaPrivateParameters is a private key only those parts without the private exponent 'd' are accessible
       var paramters = rsa.ExportParameters(false);
 
       return new PublicRSAParameters
@@ -44,7 +45,14 @@ namespace Torderel.CalvaNor.Cryptography
     /// <summary>
     /// The CryptoAPI path checks the key password and the CNG path the smart-card PIN; other types
     /// throw.
+    /// verify the the PIN for SCard or PIN Pad (STAR CONTROLLER) devices.
+    /// PIN pad is a device connected to a desktop computer. It works like a SmartCard: it has a key built-in, but the PIN resides with the user.
+    /// The private keys path has the signature and the key exchange key path.
+    /// For SHA256without1Prikey: a single keyPair is used for signature and key exchange and the path is null.
     /// </summary>
+    /// <param name="rsa">the instance to be verified for</param>
+    /// <param name="silentMode">value to control invocation of prompt for missing PIN</param>
+    /// <exception cref="CryptographicException">source of exceptions</exception>
     public static void VerifySmartcardPin(this RSA rsa, SilentMode silentMode)
     {
       if (rsa is RSACryptoServiceProvider rsaCsp)

@@ -6,6 +6,9 @@ namespace Torderel.CalvaNor.Cryptography;
 
 /// <summary>
 /// Wrapper for type <see cref="X509Certificate2"/>. Allow easy null checking.
+/// A class which encapsulates a quantity of available properties present in an x509 certificate via
+/// a newly defined interface. This class becomes obsolete, if all needed properties will be provided
+/// by the .NET core class X509Certificate2 ... 
 /// </summary>
 public class X509Certificate2Info
 {
@@ -25,6 +28,7 @@ public class X509Certificate2Info
 
     /// <summary>
     /// User id part of the certificate's SerialNumber. Null if the certificate does not exist.
+    /// decodes the actual "TORDEREL-UserId" oid value of certificate into a string. The oid's value is assumend to be nvarchar encoded. 
     /// </summary>
     public string? TorderelUserId => X509Certificate2?.GetTorderelUserId();
 
@@ -60,6 +64,8 @@ public class X509Certificate2Info
 
     /// <summary>
     /// True if current instance <see cref="X509Certificate2Info"/> has an X509Certificate2.
+    /// This is false when the key had no certificate. The string properties are then null and
+    /// the dates are default(DateTime).
     /// </summary>
     public bool HasCertificate => X509Certificate2 != null;
 

@@ -8,6 +8,10 @@ namespace Torderel.CalvaNor.Cryptography.Native;
 
 internal class Cert
 {
+    /// <summary>
+    /// The returned structure is copied out of unmanaged memory before the buffer handle is
+    /// disposed.
+    /// </summary>
     public static CRYPT_KEY_PROV_INFO GetKeyProviderInfo(IntPtr pCertContext)
     {
         using SafeHGlobalMemoryHandle safeHGlobalMemoryHandle = GetCertificateContextProperty(pCertContext, CertificateContextProperties.CERT_KEY_PROV_INFO_PROP_ID);
@@ -40,6 +44,14 @@ internal class Cert
         return size;
     }
 
+    /// <summary>
+    /// Gets the properties of a certificate context.
+    /// 
+    /// See https://msdn.microsoft.com/en-us/library/windows/desktop/aa376079
+    /// </summary>
+    /// <exception cref="CalvaNorCryptographicException">
+    /// the function failed while trying to retrieve the property
+    /// </exception>
     private static SafeHGlobalMemoryHandle GetCertificateContextProperty(
         IntPtr pCertContext,
         CertificateContextProperties dwPropId)
@@ -69,6 +81,8 @@ internal class Cert
     {
         var size = 0u;
 
+        // Size query for the store property, following the same two-call pattern as for
+        // certificate properties.
         if (!Crypt32Dll.CertGetStoreProperty(
             hCertStore,
             dwPropId,
@@ -81,6 +95,14 @@ internal class Cert
         return size;
     }
 
+    /// <summary>
+    /// Gets the properties of a certificate store.
+    /// 
+    /// See https://msdn.microsoft.com/en-us/library/aa376080
+    /// </summary>
+    /// <exception cref="CalvaNorCryptographicException">
+    /// the function failed while trying to retrieve the property
+    /// </exception>
     private static SafeHGlobalMemoryHandle GetStoreProperty(
         IntPtr hCertStore,
         CertificateStoreProperties dwPropId)

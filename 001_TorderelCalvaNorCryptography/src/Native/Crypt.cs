@@ -12,6 +12,7 @@ namespace Torderel.CalvaNor.Cryptography.Native
 
     /// <summary>
     /// Managed wrapper around the CryptoAPI functions of Advapi32.dll and Crypt32.dll.
+    /// Manifests a pure crypt api by wrapping standard c functions in a more comfortable manner.
     /// </summary>
     internal class Crypt
     {
@@ -20,8 +21,13 @@ namespace Torderel.CalvaNor.Cryptography.Native
         /// </summary>
         private const uint CERT_NCRYPT_KEY_SPEC = 0xFFFFFFFF;
 
+        /// <summary>
+        /// Check given boolean value and deceide is it is a success or error by default.
+        /// </summary>
         private static Define EvalSuccess(bool success)
         {
+            // Turns the BOOL result into an error code, so loops can compare against
+            // ERROR_NO_MORE_ITEMS instead of throwing.
             if (!success)
             {
                 // GetLastWin32Error must be read right after the P/Invoke call, before any other
@@ -35,6 +41,8 @@ namespace Torderel.CalvaNor.Cryptography.Native
         /// <summary>
         /// Calling CryptGetProvParam with a null buffer only reports the required byte count. Any
         /// failure, including an unsupported parameter, throws here.
+        /// The value is read again in a second call, so a size that grows in between makes that
+        /// second call fail.
         /// </summary>
         private static uint GetRawProvParamSize(SafeCspProviderHandle hProvider, ProvParam dwProvParam, GetProvParamFlags dwFlags)
         {
@@ -47,6 +55,9 @@ namespace Torderel.CalvaNor.Cryptography.Native
             return pdwDataLen;
         }
 
+        /// <summary>
+        /// Gets a raw prov param
+        /// </summary>
         private static SafeHGlobalMemoryHandle GetRawProvParam(SafeCspProviderHandle hProvider, ProvParam dwProvParam, GetProvParamFlags dwFlags)
         {
             uint pdwDataLen = GetRawProvParamSize(hProvider, dwProvParam, dwFlags);
@@ -56,6 +67,8 @@ namespace Torderel.CalvaNor.Cryptography.Native
         /// <summary>
         /// pdwDataLen is the buffer size on input. After the call, Size is set to the length
         /// actually written, which may be smaller, so later reads see only the valid bytes.
+        /// The handle is returned to the caller, who owns and disposes it. If the native call
+        /// fails, the exception leaves this allocation to the handle's finalizer.
         /// </summary>
         private static SafeHGlobalMemoryHandle GetRawProvParam(SafeCspProviderHandle hProvider, ProvParam dwProvParam, GetProvParamFlags dwFlags, uint pdwDataLen)
         {
@@ -71,6 +84,7 @@ namespace Torderel.CalvaNor.Cryptography.Native
 
         /// <summary>
         /// A DWORD parameter always occupies 4 bytes, so the size query round trip is skipped.
+        /// A parameter longer than 4 bytes makes the native call fail and throws.
         /// </summary>
         private static uint GetDWORDProvParam(SafeCspProviderHandle hProvider, ProvParam dwProvParam, GetProvParamFlags dwFlags)
         {
@@ -81,12 +95,18 @@ namespace Torderel.CalvaNor.Cryptography.Native
             }
         }
 
+        /// <summary>
+        /// Gets a BLOB prov param
+        /// </summary>
         private static byte[] GetBLOBProvParam(SafeCspProviderHandle hProvider, ProvParam dwProvParam, GetProvParamFlags dwFlags)
         {
             using var lease = GetRawProvParam(hProvider, dwProvParam, dwFlags);
             return lease.ReadBytes();
         }
 
+        /// <summary>
+        /// Gets ANSI string prov param
+        /// </summary>
         private static string GetAnsiStringProvParam(SafeCspProviderHandle hProvider, ProvParam dwProvParam, GetProvParamFlags dwFlags)
         {
             using var lease = GetRawProvParam(hProvider, dwProvParam, dwFlags);
@@ -108,6 +128,9 @@ namespace Torderel.CalvaNor.Cryptography.Native
             return pdwDataLen;
         }
 
+        /// <summary>
+        /// Gets a raw key param
+        /// </summary>
         private static SafeHGlobalMemoryHandle GetRawKeyParam(SafeCspUserKeyHandle hKey, KeyParam dwKeyParam, GetKeyParamFlags dwFlags)
         {
             uint pdwDataLen = GetRawKeyParamSize(hKey, dwKeyParam, dwFlags);
@@ -122,12 +145,15 @@ namespace Torderel.CalvaNor.Cryptography.Native
                 throw new CalvaNorCryptographicException(Marshal.GetLastWin32Error());
             }
 
+            // Size is trimmed to the bytes actually written, so ReadBytes does not return trailing
+            // padding.
             safeHandle.Size = pdwDataLen;
             return safeHandle;
         }
 
         /// <summary>
         /// A DWORD parameter always occupies 4 bytes, so the size query round trip is skipped.
+        /// It is used for KP_ALGID and KP_KEYLEN.
         /// </summary>
         private static uint GetDWORDKeyParam(SafeCspUserKeyHandle hKey, KeyParam dwKeyParam, GetKeyParamFlags dwFlags)
         {
@@ -138,12 +164,18 @@ namespace Torderel.CalvaNor.Cryptography.Native
             }
         }
 
+        /// <summary>
+        /// Gets a BLOB key param
+        /// </summary>
         private static byte[] GetBLOBKeyParam(SafeCspUserKeyHandle hKey, KeyParam dwKeyParam, GetKeyParamFlags dwFlags)
         {
             using var lease = GetRawKeyParam(hKey, dwKeyParam, dwFlags);
             return lease.ReadBytes();
         }
 
+        /// <summary>
+        /// Gets ANSI string key param
+        /// </summary>
         private static string GetAnsiStringKeyParam(SafeCspUserKeyHandle hKey, KeyParam dwKeyParam, GetKeyParamFlags dwFlags)
         {
             using var lease = GetRawKeyParam(hKey, dwKeyParam, dwFlags);
@@ -175,6 +207,8 @@ namespace Torderel.CalvaNor.Cryptography.Native
                     throw new CalvaNorCryptographicException(e);
                 }
 
+                // The buffer is sized in bytes from the first pass, which already counts the
+                // terminating wide null that ReadStringUni needs.
                 using (SafeHGlobalMemoryHandle safeProviderNameHandle = SafeHGlobalMemoryHandle.AllocHGlobal(bufferSize))
                 {
                     e = EvalSuccess(Advapi32Dll.CryptEnumProvidersW(index, IntPtr.Zero, EnumProvidersFlags.None, out pdwType, safeProviderNameHandle, ref bufferSize));
@@ -194,6 +228,8 @@ namespace Torderel.CalvaNor.Cryptography.Native
                     list.Add(new CryptoServiceProvider(safeProviderNameHandle.ReadStringUni(), pdwType));
                 }
 
+                // The index advances only after a successful read, so a failure never skips a
+                // provider silently; it throws instead.
                 index++;
             }
 
@@ -207,6 +243,8 @@ namespace Torderel.CalvaNor.Cryptography.Native
         public static AcquireContextFlags GetAcquireContextFlags(SilentMode silentMode, CryptographicContext cryptographicContext)
         {
             AcquireContextFlags flags = AcquireContextFlags.None;
+            // CRYPT_SILENT forbids any provider UI, so operations that need user input fail
+            // instead of prompting.
             if (SilentMode.On == silentMode)
             {
                 flags |= AcquireContextFlags.CRYPT_SILENT;
@@ -214,6 +252,8 @@ namespace Torderel.CalvaNor.Cryptography.Native
 
             if (CryptographicContext.Machine == cryptographicContext)
             {
+                // Selects the machine key set instead of the current user's. Container names are
+                // looked up in that scope only.
                 flags |= AcquireContextFlags.CRYPT_MACHINE_KEYSET;
             }
 
@@ -275,17 +315,27 @@ namespace Torderel.CalvaNor.Cryptography.Native
             }
             else
             {
+                // Any other key spec means a legacy CSP provider handle, which is released with
+                // CryptReleaseContext and no flags.
                 result = new CryptoServiceProviderOrCngKeyHandle(new SafeCspProviderHandle(phCryptProvOrNCryptKey, pfCallerFreeProvOrNCryptKey, ReleaseContextFlags.None), hWnd);
             }
 
             return result;
         }
 
+        /// <summary>
+        /// Gets max size of container names
+        /// </summary>
         private static uint GetMaxContainerNameSize(SafeCspProviderHandle hProvider)
         {
+            // The size reported for PP_ENUMCONTAINERS with CRYPT_FIRST is the maximum over all
+            // container names, not the length of the first name.
             return GetRawProvParamSize(hProvider, ProvParam.PP_ENUMCONTAINERS, GetProvParamFlags.CRYPT_FIRST);
         }
 
+        /// <summary>
+        /// Enumerates all containers
+        /// </summary>
         public static List<string> EnumContainers(SafeCspProviderHandle hProvider)
         {
             List<string> list = new List<string>();
@@ -299,6 +349,9 @@ namespace Torderel.CalvaNor.Cryptography.Native
 
             // The first call uses CRYPT_FIRST and later calls use CRYPT_NEXT. ERROR_NO_MORE_ITEMS
             // ends the loop, so a provider with no containers returns an empty list.
+            // CRYPT_FIRST restarts the provider's internal enumeration cursor. Later calls must use
+            // CRYPT_NEXT on the same handle.
+            // Any other error throws, and the names read so far are dropped.
             for (Define e = EvalSuccess(Advapi32Dll.CryptGetProvParam(hProvider, ProvParam.PP_ENUMCONTAINERS, handle, ref dataLen, GetProvParamFlags.CRYPT_FIRST));
                 e != Define.ERROR_NO_MORE_ITEMS;
                 e = EvalSuccess(Advapi32Dll.CryptGetProvParam(hProvider, ProvParam.PP_ENUMCONTAINERS, handle, ref dataLen, GetProvParamFlags.CRYPT_NEXT)))
@@ -318,21 +371,35 @@ namespace Torderel.CalvaNor.Cryptography.Native
             return list;
         }
 
+        /// <summary>
+        /// Gets container name
+        /// </summary>
         public static string GetContainerName(SafeCspProviderHandle hProvider)
         {
+            // PP_CONTAINER and PP_UNIQUE_CONTAINER are returned as null-terminated ANSI strings, not
+            // wide strings, unlike the provider names.
             return GetAnsiStringProvParam(hProvider, ProvParam.PP_CONTAINER, GetProvParamFlags.None);
         }
 
+        /// <summary>
+        /// Gets unique container name
+        /// </summary>
         public static string GetUniqueContainerName(SafeCspProviderHandle hProvider)
         {
             return GetAnsiStringProvParam(hProvider, ProvParam.PP_UNIQUE_CONTAINER, GetProvParamFlags.None);
         }
 
+        /// <summary>
+        /// Gets ProviderImplementation flags
+        /// </summary>
         public static ProviderImplementation GetImplementionFlags(SafeCspProviderHandle hProvider)
         {
             return (ProviderImplementation)GetDWORDProvParam(hProvider, ProvParam.PP_IMPTYPE, GetProvParamFlags.None);
         }
 
+        /// <summary>
+        /// Gets Userkey by given type
+        /// </summary>
         public static SafeCspUserKeyHandle GetUserKey(SafeCspProviderHandle hProvider, KeyNumber dwKeySpec)
         {
             if (!Advapi32Dll.CryptGetUserKey(hProvider, dwKeySpec, out SafeCspUserKeyHandle handle))
@@ -343,17 +410,24 @@ namespace Torderel.CalvaNor.Cryptography.Native
             return handle;
         }
 
+        /// <summary>
+        /// Gets algo type of key
+        /// </summary>
         public static AlgId GetUserKeyAlgId(SafeCspUserKeyHandle hKey)
         {
             return (AlgId)GetDWORDKeyParam(hKey, KeyParam.KP_ALGID, GetKeyParamFlags.None);
         }
 
+        /// <summary>
+        /// Gets length of key
+        /// </summary>
         public static uint GetUserKeyLength(SafeCspUserKeyHandle hKey)
         {
             return GetDWORDKeyParam(hKey, KeyParam.KP_KEYLEN, GetKeyParamFlags.None);
         }
 
         /// <summary>
+        /// Gets key algorithm type
         /// Algorithm ids without a mapping here, including symmetric ones, map to Unknown instead
         /// of throwing.
         /// </summary>
@@ -370,6 +444,7 @@ namespace Torderel.CalvaNor.Cryptography.Native
         }
 
         /// <summary>
+        /// Gets certificate embedded in key param
         /// KP_CERTIFICATE returns the certificate stored with the key as an encoded blob. If the
         /// key has no certificate, the parameter query fails and throws.
         /// </summary>

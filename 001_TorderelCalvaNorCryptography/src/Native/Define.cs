@@ -3,6 +3,8 @@ namespace Torderel.CalvaNor.Cryptography.Native;
 /// <summary>
 /// This enum mixes Win32 error codes, NCrypt flags and HRESULTs. HRESULTs with the high bit set are
 /// written as unchecked negative ints so they fit uint, for example -2146893811 equals 0x8009000D.
+/// Comparing them with a signed int status needs an unchecked cast. SCARD_ codes come from the
+/// smart card subsystem, while NTE_ codes come from the key storage layer.
 /// </summary>
 internal enum Define : uint
 {
@@ -34,7 +36,12 @@ internal enum Define : uint
     NCRYPT_SILENT_FLAG = 0x00000040,
 
     /// <summary>
-    /// NCryptOpenKey: Opens the key with NCRYPT_SILENT_FLAG set.
+    /// Prevents NCryptOpenKey from requesting a handle to the parent object.
+    /// Closing the handle to the parent object releases the persisted object itself.
+    /// (Certutil.exe automatically specifies this flag.)
+    /// Since the remarks section of the related Microsft Windows documentation is not clear about
+    /// the default flag value and the propagated alternatives, it is questionable whether
+    /// this flag is used sensefull since in this context no value is provided as default in the code.
     /// </summary>
     NCRYPT_AUTHORITY_KEY_FLAG = 0x00000100,
 

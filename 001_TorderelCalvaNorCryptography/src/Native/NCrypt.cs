@@ -11,12 +11,14 @@ namespace Torderel.CalvaNor.Cryptography.Native;
 /// <summary>
 /// Static wrappers over NCrypt calls. Any status other than ERROR_SUCCESS is thrown as
 /// CalvaNorCryptographicException carrying the raw status code.
+/// Callers never receive a partly filled result.
 /// </summary>
 internal class NCrypt
 {
     /// <summary>
     /// This is the first half of a two-call pattern. A zero buffer with length 0 makes
     /// NCryptGetProperty only write the needed byte count into propertySize.
+    /// A missing property already fails here, before anything is allocated.
     /// </summary>
     private static uint GetRawPropertySize(SafeCngObjectHandle hObject, string propertyName, GetPropertyFlags dwFlags)
     {
@@ -47,6 +49,8 @@ internal class NCrypt
 
     /// <summary>
     /// The caller owns the returned buffer and must dispose it.
+    /// propertySize gives the bytes to allocate, and the native call rewrites it with the bytes
+    /// written.
     /// </summary>
     private static SafeHGlobalMemoryHandle GetRawProperty(SafeCngObjectHandle hObject, string propertyName,
                                                           GetPropertyFlags dwFlags,
@@ -93,9 +97,11 @@ internal class NCrypt
     }
 
     /// <summary>
+    /// Determines the flags for opening a CNG key storage provider (KSP) implementation.
     /// The context adds no flag here. It is only validated, so any value other than User or Machine
     /// throws ArgumentException.
     /// </summary>
+    /// <param name="silentMode">https://docs.microsoft.com/en-us/windows/win32/api/ncrypt/nf-ncrypt-ncryptopenstorageprovider#remarks</param>
     public static OpenStorageProviderFlags GetOpenStorageProviderFlags(SilentMode silentMode,
                                                                        CryptographicContext cryptographicContext)
     {
@@ -117,6 +123,7 @@ internal class NCrypt
     }
 
     /// <summary>
+    /// Queries the storage provider for a list of all the providers installed.
     /// Lists all storage providers without UI. The result is empty when the count is 0.
     /// </summary>
     public static List<CngProvider> EnumStorageProviders()
@@ -151,6 +158,10 @@ internal class NCrypt
         }
     }
 
+    /// <summary>
+    /// Open a handle to a CNG key storage provider (KSP) implementation.
+    /// The caller owns the returned handle; disposing it calls NCryptFreeObject.
+    /// </summary>
     public static SafeCngProviderHandle OpenProvider(string name,
                                                      OpenStorageProviderFlags openStorageProviderFlags)
     {
@@ -172,6 +183,8 @@ internal class NCrypt
     {
         // The silent flag makes property reads fail instead of prompting the user. The property
         // name string must match the native identifier exactly.
+        // The raw value is cast straight to ProviderImplementation, so set bits without a named
+        // member are kept.
         const GetPropertyFlags dwFlags = GetPropertyFlags.NCRYPT_SILENT_FLAG;
         var implementationFlags = (ProviderImplementation)GetDWORDProperty(hProvider, "Impl Type", dwFlags);
 
@@ -179,6 +192,11 @@ internal class NCrypt
     }
 
     /// <inheritdoc cref="GetImplementationFlags(Torderel.CalvaNor.Cryptography.Native.NCryptApi.SafeCngProviderHandle)" />
+    /// <remarks>
+    /// The wrapper is created with ownsHandle false, so it never frees the handle. hProvider
+    /// stays the owner and must remain open until the call returns. The other overloads for
+    /// platform handles follow the same rule.
+    /// </remarks>
     public static ProviderImplementation GetImplementationFlags(SafeNCryptProviderHandle hProvider) =>
         GetImplementationFlags(new SafeCngProviderHandle(hProvider.DangerousGetHandle(), false));
 
@@ -186,6 +204,7 @@ internal class NCrypt
     /// Machine context adds NCRYPT_MACHINE_KEY_FLAG. User context adds nothing. Other values throw
     /// ArgumentException.
     /// </summary>
+    /// <param name="silentMode">https://docs.microsoft.com/en-us/windows/win32/api/ncrypt/nf-ncrypt-ncryptopenkey#remarks</param>
     public static OpenKeyFlags GetOpenKeyFlags(SilentMode silentMode,
                                                CryptographicContext cryptographicContext)
     {
@@ -214,9 +233,12 @@ internal class NCrypt
     }
 
     /// <summary>
+    /// Retrieves the key's metadata - name, algorithm association, and the security descriptor.
     /// Repeats NCryptEnumKeys until NTE_NO_MORE_ITEMS. enumState carries the position between
     /// calls, so it must be passed by ref and kept across iterations.
     /// </summary>
+    /// <exception cref="CalvaNorCryptographicException">Global error codes</exception>
+    /// <exception cref="CalvaNorCryptographicException">NCrypt error codes</exception>
     public static List<NCryptKeyName> EnumKeys(SafeCngProviderHandle safeCngProviderHandle,
                                                CryptographicContext cryptographicContext)
     {
@@ -262,6 +284,7 @@ internal class NCrypt
         finally
         {
             // The enumeration state is freed even if an exception ends the loop early.
+            // A state that was never set stays zero, and SafeHandle skips release for an invalid handle.
             enumState.Close();
         }
 
@@ -269,14 +292,21 @@ internal class NCrypt
     }
 
     /// <summary>
+    /// Opens a handle to an existing persisted key.
     /// The caller owns the returned key handle and must dispose it.
     /// </summary>
+    /// <param name="safeCngProviderHandle">The handle to the CNG key storage provider (KSP).</param>
+    /// <param name="keyName">A pointer to an unicode string that contains the name of the key to open.</param>
+    /// <param name="legacyKeySpec">A KeyNumber enumeration (equivalent to a legacy AT_ value) that identifies the legacy key type.</param>
+    /// <param name="openKeyFlags">The flags that modify the behavior of opening the key.</param>
+    /// <exception cref="CalvaNorCryptographicException">Global error codes</exception>
+    /// <exception cref="CalvaNorCryptographicException">NCrypt error codes</exception>
     public static SafeCngKeyHandle OpenCngKeyHandle(SafeCngProviderHandle safeCngProviderHandle,
                                                     string keyName,
                                                     KeyNumber legacyKeySpec,
                                                     OpenKeyFlags openKeyFlags)
     {
-        var status = NCryptDll.NCryptOpenKey(safeCngProviderHandle, out var hKey, keyName,
+        var status = NCryptDll.NCryptOpenKey(safeCngProviderHandle, out SafeCngKeyHandle hKey, keyName,
                                              legacyKeySpec, openKeyFlags);
 
         if (status != SECURITY_STATUS.ERROR_SUCCESS)
@@ -288,15 +318,20 @@ internal class NCrypt
     }
 
     /// <summary>
+    /// Opens a handle to an existing persisted key.
     /// This is the same native call as OpenCngKeyHandle, but it returns the framework handle type.
     /// The caller owns it.
     /// </summary>
+    /// <param name="safeCngProviderHandle">The handle to the CNG key storage provider (KSP).</param>
+    /// <param name="keyName">A pointer to an unicode string that contains the name of the key to open.</param>
+    /// <param name="legacyKeySpec">A KeyNumber enumeration (equivalent to a legacy AT_ value) that identifies the legacy key type.</param>
+    /// <param name="openKeyFlags">The flags that modify the behavior of opening the key.</param>
     public static SafeNCryptKeyHandle OpenNCryptKeyHandle(SafeCngProviderHandle safeCngProviderHandle,
                                                           string keyName,
                                                           KeyNumber legacyKeySpec,
                                                           OpenKeyFlags openKeyFlags)
     {
-        var status = NCryptDll.NCryptOpenKey(safeCngProviderHandle, out var safeKeyHandle, keyName,
+        var status = NCryptDll.NCryptOpenKey(safeCngProviderHandle, out SafeNCryptKeyHandle safeKeyHandle, keyName,
                                              legacyKeySpec, openKeyFlags);
 
         if (status != SECURITY_STATUS.ERROR_SUCCESS)
@@ -310,10 +345,13 @@ internal class NCrypt
     /// <summary>
     ///     See https://learn.microsoft.com/de-de/windows/win32/seccng/key-storage-property-identifiers
     ///     Key Type = 0x00000010: algorithm
+    ///     Determines the key type.
     /// </summary>
+    /// <param name="hKey">key handle</param>
     public static CngKeyType GetKeyType(NCryptApi.SafeCngKeyHandle hKey)
     {
         const GetPropertyFlags dwFlags = GetPropertyFlags.NCRYPT_SILENT_FLAG;
+        // IsMachineKey reads the machine bit from this same property.
         return (CngKeyType)GetDWORDProperty(hKey, "Key Type", dwFlags);
     }
 
@@ -349,6 +387,8 @@ internal class NCrypt
 
     /// <summary>
     /// Reads the Key Type property and tests only the NCRYPT_MACHINE_KEY_FLAG bit.
+    /// Machine scope comes from the key's own "Key Type" property, not from the flags the key
+    /// was opened with.
     /// </summary>
     public static bool IsMachineKey(SafeCngKeyHandle hKey)
     {
@@ -362,13 +402,16 @@ internal class NCrypt
     /// <summary>
     ///     See https://learn.microsoft.com/en-us/windows/win32/seccng/key-storage-property-identifiers
     ///     Algorithm Name = 0x0000000b: unicode string
+    ///     Gets the key CNG algorithm.
     /// </summary>
+    /// <param name="hKey">key handle</param>
     public static CngAlgorithm GetCngAlgorithm(SafeCngKeyHandle hKey)
     {
         const GetPropertyFlags dwFlags = GetPropertyFlags.NCRYPT_SILENT_FLAG;
-        // The property name passed here is "Algorithm pszName", and the native call must accept it
-        // exactly as written.
-        return new CngAlgorithm(GetUnicodeStringProperty(hKey, "Algorithm pszName", dwFlags));
+        // The property name passed here is "Algorithm Name" (NCRYPT_ALGORITHM_PROPERTY), and the
+        // native call must accept it exactly as written. An empty name makes the CngAlgorithm
+        // constructor throw.
+        return new CngAlgorithm(GetUnicodeStringProperty(hKey, "Algorithm Name", dwFlags));
     }
 
     /// <inheritdoc cref="GetCngAlgorithm(Torderel.CalvaNor.Cryptography.Native.NCryptApi.SafeCngKeyHandle)" />
@@ -402,12 +445,13 @@ internal class NCrypt
 
     /// <summary>
     ///     See https://learn.microsoft.com/de-de/windows/win32/seccng/key-storage-property-identifiers
-    ///     pszName = NCRYPT_NAME_PROPERTY = 0x00000009 null-terminated Unicode
+    ///     Name = NCRYPT_NAME_PROPERTY = 0x00000009 null-terminated Unicode
+    ///     Gets the key name.
     /// </summary>
     public static string GetKeyName(NCryptApi.SafeCngKeyHandle hKey)
     {
         const GetPropertyFlags dwFlags = GetPropertyFlags.NCRYPT_SILENT_FLAG;
-        return GetUnicodeStringProperty(hKey, "pszName", dwFlags);
+        return GetUnicodeStringProperty(hKey, "Name", dwFlags);
     }
 
     /// <inheritdoc cref="GetKeyName(Torderel.CalvaNor.Cryptography.Native.NCryptApi.SafeCngKeyHandle)" />
@@ -423,6 +467,8 @@ internal class NCrypt
         const GetPropertyFlags dwFlags = GetPropertyFlags.NCRYPT_SILENT_FLAG;
         // The certificate blob is copied into managed bytes before the native buffer is disposed,
         // and then parsed.
+        // A key without this property fails in the size query and throws
+        // CalvaNorCryptographicException before any decoding starts.
         return X509CertificateLoader
           .LoadCertificate(GetBLOBProperty(hKey, "SmartCardKeyCertificate", dwFlags));
     }

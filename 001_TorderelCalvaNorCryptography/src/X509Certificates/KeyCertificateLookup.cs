@@ -66,7 +66,7 @@ internal class KeyCertificateLookup : IDisposable
     /// <param name="containerOrKeyName">the name of the container or key containing the key of the X509Certificate2.</param>
     /// <param name="keySpec">Optional. The key specification parameter that indicates whether the key exchange or digital signature key is returned.
     /// If not specified, both key specifications are allowed.</param>
-    public X509Certificate2? Find(string providerName, ProviderType providerType, string containerOrKeyName, KeyNumber? keySpec)
+    public X509Certificate2? Find(string providerName, ProviderType providerType, string containerOrKeyName, KeyNumber? keySpec = null)
     {
         // Local time is used because NotBefore and NotAfter are compared in local time in the
         // ordering below.

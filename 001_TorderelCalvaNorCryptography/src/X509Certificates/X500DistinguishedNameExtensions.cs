@@ -16,6 +16,7 @@ public static class X500DistinguishedNameExtensions
     /// <remarks>
     /// Useful for splitting a whole DistinguishedName into its elements, e.g. OID,
     /// TORDEREL serial number, organisational unit, ...
+    /// Blank lines are dropped, so an empty subject yields an empty list.
     /// </remarks>
     internal static List<X500DistinguishedName> Split(this X500DistinguishedName dn)
     {
@@ -41,6 +42,7 @@ public static class X500DistinguishedNameExtensions
     /// [0] => (OU=Test1)
     /// [1] => (C=Germany)
     /// [2] => (O=TORDEREL)
+    /// Wraps each single-RDN piece from Split, in the order that decoding produced them.
     /// </summary>
     public static List<X500RelativeDistinguishedName> GetRelativeDistinguishedNames(this X500DistinguishedName dn)
     {

@@ -6,6 +6,9 @@ namespace Torderel.CalvaNor.Cryptography.X509Certificates;
 
 /// <summary>
 /// Class representing a relative distinguished name.
+/// One relative distinguished name held as a one-element X500DistinguishedName. Every constructor
+/// and CopyFrom checks that there is exactly one element and parses it into AttributeName and
+/// AttributeValue.
 /// </summary>
 public class X500RelativeDistinguishedName
 {
@@ -56,6 +59,8 @@ public class X500RelativeDistinguishedName
         }
 
         // OU = Test1
+        // The split is limited to two parts, so a value that itself contains '=' stays whole. For
+        // example, "CN=a=b" gives name "CN" and value "a=b".
         var line = lines[0].Split(new char[] { '=' }, 2);
 
         if (line.Length != 2)
@@ -174,6 +179,12 @@ public class X500RelativeDistinguishedName
     /// <returns>
     /// The name of a <see cref="X500RelativeDistinguishedName"/> object in a specific string representation.
     /// </returns>
+    /// <exception cref="ArgumentException">
+    /// <paramref name="flags"/> contains an invalid enumeration value.
+    /// </exception>
+    /// <exception cref="CryptographicException">
+    /// An error occurred while decoding.
+    /// </exception>
     public string Decode(X500DistinguishedNameFlags flags)
     {
         return _data.Decode(flags);

@@ -70,6 +70,9 @@ public static class X509Certificate2Extensions
 
     /// <summary>
     /// Returns the <see cref="CryptographicKey"/> instance associated with this <see cref="X509Certificate2"/> instance.
+    /// Describes the certificate's private key: provider, algorithm, implementation and length. The
+    /// key is acquired silently, so a key that needs user interaction fails here instead of
+    /// prompting.
     /// </summary>
     /// <param name="certificate">The <see cref="X509Certificate2"/> instance for which the <see cref="CryptographicKey"/> instance should be returned.</param>
     /// <param name="storeLocation">The <see cref="StoreLocation"/> containing <see cref="X509Certificate2"/>.</param>
@@ -184,6 +187,8 @@ public static class X509Certificate2Extensions
     /// <summary>
     /// Verifies the PIN code on the smart card that holds the private key.
     /// If verification fails, the call blocks until the smart card is removed from the reader.
+    /// The key is always opened silently. Only the PIN check itself follows the caller's
+    /// silentMode.
     /// </summary>
     /// <param name="certificate">The <see cref="X509Certificate2"/> instance for which the smart card pin must be verified.</param>
     /// <param name="silentMode">A value indicating whether hardware users must be warned about key use.</param>

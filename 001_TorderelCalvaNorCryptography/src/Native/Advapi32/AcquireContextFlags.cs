@@ -4,6 +4,7 @@ namespace Torderel.CalvaNor.Cryptography.Native.Advapi32;
 
 /// <summary>
 /// Flags for Advapi32.AcquireCryptoServiceProviderContext
+/// Bits combine. CRYPT_VERIFYCONTEXT takes up the top four bits.
 /// </summary>
 [Flags]
         internal enum AcquireContextFlags : uint

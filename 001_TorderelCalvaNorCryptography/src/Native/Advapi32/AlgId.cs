@@ -42,6 +42,8 @@ internal enum AlgId
     CALG_SHA_512 = ((int)AlgClass.HASH | (int)AlgType.ANY | (int)AlgSidHash.SHA_512),
 
     CALG_ECDSA = ((int)AlgClass.SIGNATURE | (int)AlgType.DSS | (int)AlgSidDss.ECDSA),
+    CALG_ECDH = 0xAA05, /* ALG_CLASS_KEY_EXCHANGE | ALG_TYPE_DH | ALG_SID_ECDH */
+    CALG_ECDH_EPHEM = 0xAE06, /* ALG_CLASS_KEY_EXCHANGE | ALG_TYPE_ECDH | ALG_SID_ECDH_EPHEM */
 
     /// <summary>
     /// This evaluates to 0x6000, with no type bits and no sub-id.

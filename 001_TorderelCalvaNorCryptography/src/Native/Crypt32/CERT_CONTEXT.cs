@@ -6,6 +6,8 @@ namespace Torderel.CalvaNor.Cryptography.Native.Crypt32;
 /// Basic certificate object.
 /// Note: the real definition can be found in mincrypt.h, crypto-internal\windows\crypt\include\mincrypt.h
 /// We need to define it here to work with the CertSetCertificateContextProperty and related APIs
+/// Field order mirrors the native CERT_CONTEXT, so do not reorder. CertEncoded returns a managed
+/// copy.
 /// </summary>
 [StructLayout(LayoutKind.Sequential)]
 internal struct CERT_CONTEXT

@@ -7,6 +7,9 @@ namespace Torderel.CalvaNor.Cryptography.Native.Crypt32;
     /// <summary>
     /// Holds either a CSP provider handle or a CNG key handle. The unused one stays as its invalid
     /// Zero value.
+    /// Wrapper class for an object that simplifies managing and disposing of key handles.
+    /// Information for a certificate store: in *Certificate.DeleteCertificateFromCryptoProviderKeyStore* and
+    /// *Certificate.DeleteCertificateFromCngKeyStore*.
     /// </summary>
     internal class CryptoServiceProviderOrCngKeyHandle : IDisposable
     {
@@ -36,6 +39,8 @@ namespace Torderel.CalvaNor.Cryptography.Native.Crypt32;
         /// <summary>
         /// Closed or invalid handles are skipped, so the unused Zero handle and handles closed
         /// elsewhere are left alone.
+        /// A handle passed to a constructor is owned by this object from then on and cannot be used
+        /// after disposal.
         /// </summary>
         private void Close()
         {

@@ -24,6 +24,7 @@ internal class SafeCngEnumState : SafeCngBufferHandle
 
     /// <summary>
     /// Returns a new instance on each access. A shared one could not be reused after it is closed.
+    /// Each access yields a fresh zero state that starts a new enumeration.
     /// </summary>
     public static SafeCngEnumState Zero => new();
 }

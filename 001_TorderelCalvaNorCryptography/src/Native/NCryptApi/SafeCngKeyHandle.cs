@@ -23,6 +23,7 @@ internal class SafeCngKeyHandle : SafeCngObjectHandle
 
     /// <summary>
     /// Returns a new instance on each access, never a shared one.
+    /// A fresh invalid placeholder on each access; closing it frees nothing.
     /// </summary>
     public static SafeCngKeyHandle Zero => new();
 }

@@ -26,6 +26,8 @@ internal class SafeCngObjectHandle : SafeHandle
 
     public override bool IsInvalid => handle == IntPtr.Zero;
 
+    /// <summary>resource cleanup will always succeed, even in  exceptional circumstances</summary>
+    /// <exception cref="System.Runtime.InteropServices.ExternalException">If the function encounters an error exceptional to application operation.</exception>
     protected override bool ReleaseHandle()
     {
         var status = NCryptDll.NCryptFreeObject(handle);
