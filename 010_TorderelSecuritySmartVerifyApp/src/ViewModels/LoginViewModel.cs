@@ -17,7 +17,6 @@ using Torderel.Security.SmartVerify.Shared.Services.UserSettingsServiceDtos;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Hosting;
-using Services;
 
 /// <summary>
 ///     ViewModel class for "ILoginViewModel".
