@@ -286,6 +286,10 @@ namespace Torderel.Security.SmartVerify.App.ViewModels
                 oldPassword?.Dispose();
             }
 
+            // The commands were just rebuilt active; a kept empty password skips the setter, so
+            // their state is set here.
+            UpdateCommandsIsActiveState();
+
             // Reset after the setter, which sets isPasswordChanged to true.
             encryptedPassword = string.Empty;
             isPasswordChanged = false;
