@@ -44,7 +44,7 @@ namespace Torderel.CalvaNor.AuthToken.Services
                 this.fileName = UserInfo.GetTorderelConfigurationDir(TorderelComponentId.CalvaNorCompactClient, true);
                 // If the directory lookup throws or returns empty, fileName stays empty and
                 // LoadAsync skips the file.
-                if (!this.fileName.IsNullOrEmpty())
+                if (!string.IsNullOrEmpty(this.fileName))
                 {
                     this.fileName += @"\usersettings.AuthToken.json";
                 }
@@ -88,7 +88,7 @@ namespace Torderel.CalvaNor.AuthToken.Services
         public async Task LoadAsync()
         {
             this.logger.LogInformation("LoadAsync");
-            if (!this.fileName.IsNullOrEmpty())
+            if (!string.IsNullOrEmpty(this.fileName))
             {
                 // Moved only when it exists. File.Copy throws if the target already exists, and
                 // then the legacy file is kept and the error logged.
