@@ -13,7 +13,7 @@ namespace Torderel.Security.SmartVerify.SmartCard.Contract
         /// Used when at most one certificate is involved. A null certificate becomes an empty
         /// collection, so Certificates is never null through this constructor.
         /// </summary>
-        public AuthenticateResponse(ErrorStateEnum errorStateEnum, bool isAuthenticated, Exception exception, X509Certificate2 certificate)
+        public AuthenticateResponse(ErrorStateEnum errorStateEnum, bool isAuthenticated, Exception exception = null, X509Certificate2 certificate = null)
         {
             ErrorState = errorStateEnum;
             IsAuthenticated = isAuthenticated;

@@ -15,7 +15,7 @@ namespace Torderel.Security.SmartVerify.SmartCard.Contract
         /// The SecureString is stored as given. ToString reads it, so it must not be disposed while
         /// this response is still logged.
         /// </summary>
-        public DecryptPasswordResponse(ErrorStateEnum errorStateEnum, SecureString password, Exception exception)
+        public DecryptPasswordResponse(ErrorStateEnum errorStateEnum, SecureString password, Exception exception = null)
         {
             ErrorState = errorStateEnum;
             Password = password;

@@ -14,7 +14,7 @@ namespace Torderel.Security.SmartVerify.SmartCard.Contract
         /// through EncryptedPasswordCms.
         /// </summary>
         public EncryptPasswordResponse(ErrorStateEnum errorStateEnum, byte[] encryptedPasswordCms,
-            Exception exception)
+            Exception exception = null)
         {
             ErrorState = errorStateEnum;
             EncryptedPasswordCms = encryptedPasswordCms;

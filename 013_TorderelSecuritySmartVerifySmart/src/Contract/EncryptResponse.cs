@@ -11,7 +11,7 @@ namespace Torderel.Security.SmartVerify.SmartCard.Contract
         /// <summary>
         /// The encrypted response is kept as a string, in whatever text form the service produced.
         /// </summary>
-        public EncryptResponse(ErrorStateEnum errorStateEnum, string encryptedResponse, Exception exception)
+        public EncryptResponse(ErrorStateEnum errorStateEnum, string encryptedResponse, Exception exception = null)
         {
             ErrorState = errorStateEnum;
             Response = encryptedResponse;

@@ -13,7 +13,7 @@ namespace Torderel.Security.SmartVerify.SmartCard.Contract
         /// The signed response is kept as a string, and Verify takes this whole object back as its
         /// input.
         /// </summary>
-        public SignResponse(ErrorStateEnum errorStateEnum, string signedResponse, Exception exception)
+        public SignResponse(ErrorStateEnum errorStateEnum, string signedResponse, Exception exception = null)
         {
             ErrorState = errorStateEnum;
             Response = signedResponse;

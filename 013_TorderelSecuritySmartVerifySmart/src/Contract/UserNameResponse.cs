@@ -13,7 +13,7 @@ namespace Torderel.Security.SmartVerify.SmartCard.Contract
         /// All three values are stored exactly as given. On error paths userName may be null, and
         /// exception is null on success.
         /// </summary>
-        public UserNameResponse(ErrorStateEnum errorState, string userName, Exception exception)
+        public UserNameResponse(ErrorStateEnum errorState, string userName, Exception exception = null)
         {
             ErrorState = errorState;
             UserName = userName;

@@ -9,7 +9,7 @@ namespace Torderel.Security.SmartVerify.SmartCard.Contract
     /// </summary>
     public class VerifyResponse
     {
-        public VerifyResponse(ErrorStateEnum errorStateEnum, bool isVerified, Exception exception)
+        public VerifyResponse(ErrorStateEnum errorStateEnum, bool isVerified, Exception exception = null)
         {
             ErrorState = errorStateEnum;
             IsVerified = isVerified;
