@@ -581,8 +581,7 @@ public class AuthenticationTokenService : IAuthenticationTokenService, IDisposab
             var tokenHandler = new JwtSecurityTokenHandler();
             var validationParameters = new Microsoft.IdentityModel.Tokens.TokenValidationParameters
             {
-                ValidIssuer = Torderel.CalvaNor.Info.TorderelStaging.GetStageSpecificUri(_options.Value.Authority)
-                    .ToString(),
+                ValidIssuer = _lastDiscoveryResponse.Issuer,
                 ValidAudience = ClientId,
                 IssuerSigningKeys = _lastDiscoveryResponse.KeySet.Keys
                     .Select(TryCreateSigningKey)

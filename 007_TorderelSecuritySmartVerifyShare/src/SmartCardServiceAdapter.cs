@@ -150,7 +150,7 @@ public class SmartCardServiceAdapter : ISmartCardServiceAdapter, IDisposable
 
                 var getUserNameResponse = await Task.Run(() => smartCardService.GetUserName()).ConfigureAwait(true);
 
-                if (getUserNameResponse.ErrorState == UserNameResponse.ErrorStateEnum.NoError)
+                if (getUserNameResponse.ErrorState == UserNameResponse.ErrorStateEnum.Successful)
                 {
                     logger.LogInformation("Received certificate username successfully.");
 
@@ -226,7 +226,7 @@ public class SmartCardServiceAdapter : ISmartCardServiceAdapter, IDisposable
         {
             var response = await Task.Run(() => smartCardService.Encrypt(text, pubCert)).ConfigureAwait(true);
 
-            if (response.ErrorState == EncryptResponse.ErrorStateEnum.NoError)
+            if (response.ErrorState == EncryptResponse.ErrorStateEnum.Successful)
             {
                 encryptedText = response.Response;
                 logger.LogInformation("Text encrypted successful.");
@@ -265,7 +265,7 @@ public class SmartCardServiceAdapter : ISmartCardServiceAdapter, IDisposable
 
             var signResponse = await Task.Run(() => smartCardService.Sign(serializedJson)).ConfigureAwait(true);
 
-            if (signResponse.ErrorState == SignResponse.ErrorStateEnum.NoError)
+            if (signResponse.ErrorState == SignResponse.ErrorStateEnum.Successful)
             {
                 signedText = signResponse.Response;
                 logger.LogInformation("Text signed successful.");
@@ -306,7 +306,7 @@ public class SmartCardServiceAdapter : ISmartCardServiceAdapter, IDisposable
             // This method has no try/catch, unlike the others, so an exception from the card
             // service reaches the caller.
             var result = await Task.Run(() => smartCardService.EncryptPassword(plainPassword)).ConfigureAwait(true);
-            if (result.ErrorState == EncryptPasswordResponse.ErrorStateEnum.NoError)
+            if (result.ErrorState == EncryptPasswordResponse.ErrorStateEnum.Successful)
             {
                 encryptedPassword = Convert.ToBase64String(result.EncryptedPasswordCms);
                 logger.LogInformation("Password encrypted successfully.");
@@ -346,7 +346,7 @@ public class SmartCardServiceAdapter : ISmartCardServiceAdapter, IDisposable
                 var encryptedPassword = Convert.FromBase64String(base64EncodedEncryptedPassword);
                 var response = await Task.Run(() => smartCardService.DecryptPassword(encryptedPassword)).ConfigureAwait(true);
 
-                if (response.ErrorState == DecryptPasswordResponse.ErrorStateEnum.NoError)
+                if (response.ErrorState == DecryptPasswordResponse.ErrorStateEnum.Successful)
                 {
                     plainPassword = response.Password;
                     logger.LogInformation("Password decrypted successful.");
@@ -482,9 +482,9 @@ public class SmartCardServiceAdapter : ISmartCardServiceAdapter, IDisposable
         logger.LogInformation("SmartCardState changed to: {0}", state);
         switch (state)
         {
-            case SmartCardState.Absent:
-            case SmartCardState.Invalid:
-            case SmartCardState.Unknown:
+            case SmartCardState.Removed:
+            case SmartCardState.StateUnknown:
+            case SmartCardState.Terminated:
                 // Any card change signs the user out first, so a session never outlives the card
                 // that was unlocked. The event for IsAuthenticated fires before the one for
                 // IsSmartCardInserted.
@@ -492,8 +492,8 @@ public class SmartCardServiceAdapter : ISmartCardServiceAdapter, IDisposable
                 IsSmartCardInserted = false;
                 break;
 
-            case SmartCardState.NewlyPresent:
-            case SmartCardState.Present:
+            case SmartCardState.Inserted:
+            case SmartCardState.Changed:
                 // Even a card that is newly present or still present drops the current session;
                 // the PIN has to be entered again for the card now in the reader.
                 DeAuthenticate();
@@ -516,8 +516,8 @@ public class SmartCardServiceAdapter : ISmartCardServiceAdapter, IDisposable
         logger.LogInformation("KeyboardMode changed to: {0}", keyboardMode);
         switch (keyboardMode)
         {
-            case KeyboardMode.NoKeyPad:
-            case KeyboardMode.Unknown:
+            case KeyboardMode.InternalPin:
+            case KeyboardMode.StateUnknown:
                 // A change of reader mode also ends the session, because the PIN was entered under
                 // the previous mode. IsAuthenticatedChanged is raised before
                 // IsKeyPadReaderChanged.
@@ -525,7 +525,7 @@ public class SmartCardServiceAdapter : ISmartCardServiceAdapter, IDisposable
                 IsKeyPadReader = false;
                 break;
 
-            case KeyboardMode.KeyPad:
+            case KeyboardMode.ExternalPin:
                 DeAuthenticate();
                 IsKeyPadReader = true;
                 break;

@@ -7,7 +7,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Threading;
 using Torderel.Security.SmartVerify.Shared.Contract;
-using Torderel.Security.SmartVerify.Shared.Contract.Converter;
 using Torderel.Security.SmartVerify.Shared.Contract.Entities;
 using Torderel.Security.SmartVerify.Shared.Services.TmsRestApiServiceDtos;
 using Microsoft.Extensions.Logging;
