@@ -25,6 +25,7 @@ public static class TmsServerApp
             trusted.Select(path => X509Certificate2.CreateFromPem(File.ReadAllText(path))).ToList(),
             settings["Audience"] ?? "datapower",
             settings.GetValue("TokenLifetimeSeconds", 3600)));
+        builder.Services.AddSingleton(new TransactionStore(Path.Combine(AppContext.BaseDirectory, settings["TransactionsFile"] ?? "transactions.json")));
 
         var app = builder.Build();
 
@@ -75,6 +76,8 @@ public static class TmsServerApp
             issuer.Revoke(form["token"].ToString());
             return Results.Ok();
         });
+
+        TransactionStore.MapEndpoints(app);
 
         return app;
     }
