@@ -31,9 +31,6 @@ public class AuthenticateResult
 
     public string SmartCardExceptionMessage { get; } = string.Empty;
 
-    /// <summary>
-    /// The adapter sets the first names, the login view reads the second name of each pair.
-    /// </summary>
     public enum ErrorStateEnum
     {
         Successful,
@@ -44,15 +41,6 @@ public class AuthenticateResult
         VerificationError,
         AuthenticateFailure,
         UserNameFailure,
-        Exception,
-
-        Success = Successful,
-        MissingCertificate = NoAuthenticationCertificate,
-        NotUniqueCertificate = MultipleAuthenticationCertificates,
-        MissingContainerKey = WrongKeyContainerName,
-        AutorizationError = VerificationError,
-        AuthenticateError = AuthenticateFailure,
-        MissingUserName = UserNameFailure,
-        InvalidPinError = Exception
+        Exception
     }
 }

@@ -250,7 +250,7 @@ public class LoginViewModel : BindableBase, ILoginViewModel
                 .ConfigureAwait(true);
 
             // If certificate selection is necessary.
-            if ((authenticateResult.ErrorState == AuthenticateResult.ErrorStateEnum.NotUniqueCertificate)
+            if ((authenticateResult.ErrorState == AuthenticateResult.ErrorStateEnum.MultipleAuthenticationCertificates)
                 && (authenticateResult.Certificates != null) && (authenticateResult.Certificates.Count > 1))
             {
                 // Invoke the certificate selection dialog.
@@ -377,19 +377,19 @@ public class LoginViewModel : BindableBase, ILoginViewModel
         {
             switch (authenticateResult.ErrorState)
             {
-                case AuthenticateResult.ErrorStateEnum.Success:
+                case AuthenticateResult.ErrorStateEnum.Successful:
                     errorMessage = null;
                     break;
 
-                case AuthenticateResult.ErrorStateEnum.MissingCertificate:
+                case AuthenticateResult.ErrorStateEnum.NoAuthenticationCertificate:
                     errorMessage = "Es konnte kein passendes Zertifikat im Zertifikatsspeicher gefunden werden.";
                     break;
 
-                case AuthenticateResult.ErrorStateEnum.NotUniqueCertificate:
+                case AuthenticateResult.ErrorStateEnum.MultipleAuthenticationCertificates:
                     errorMessage = "Mehr als ein Zertifikat im Zertifikatsspeicher gefunden.";
                     break;
 
-                case AuthenticateResult.ErrorStateEnum.MissingContainerKey:
+                case AuthenticateResult.ErrorStateEnum.WrongKeyContainerName:
                     errorMessage = "Der Containerschlüssel ist nicht ermittelbar.";
                     break;
 
@@ -397,19 +397,19 @@ public class LoginViewModel : BindableBase, ILoginViewModel
                     errorMessage = "Fehler beim Signieren.";
                     break;
 
-                case AuthenticateResult.ErrorStateEnum.AutorizationError:
+                case AuthenticateResult.ErrorStateEnum.VerificationError:
                     errorMessage = "Fehler beim Verifizieren.";
                     break;
 
-                case AuthenticateResult.ErrorStateEnum.AuthenticateError:
+                case AuthenticateResult.ErrorStateEnum.AuthenticateFailure:
                     errorMessage = "Fehler beim Authentifizieren.";
                     break;
 
-                case AuthenticateResult.ErrorStateEnum.MissingUserName:
+                case AuthenticateResult.ErrorStateEnum.UserNameFailure:
                     errorMessage = "Nutzername des Zertifikats konnte nicht ermittelt werden.";
                     break;
 
-                case AuthenticateResult.ErrorStateEnum.InvalidPinError:
+                case AuthenticateResult.ErrorStateEnum.Exception:
                     // The text comes from the smart card layer and may be null or empty; in that
                     // case nothing is logged.
                     errorMessage = authenticateResult.SmartCardExceptionMessage;

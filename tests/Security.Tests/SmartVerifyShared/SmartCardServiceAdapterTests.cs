@@ -17,7 +17,7 @@ public class SmartCardServiceAdapterTests
         ISmartCardServiceAdapter adapter = new SmartCardServiceAdapter(NullLogger<SmartCardServiceAdapter>.Instance, card, timeout);
 
         var success = await adapter.AuthenticateAsync("1234".ToSecureString());
-        Assert.Equal(AuthenticateResult.ErrorStateEnum.Success, success.ErrorState);
+        Assert.Equal(AuthenticateResult.ErrorStateEnum.Successful, success.ErrorState);
         Assert.True(adapter.IsAuthenticated);
         Assert.Equal((card.Certificate.SerialNumber, "Erika Mustermann", 1), (adapter.SerialNumber, adapter.UserName, timeout.Starts));
 
@@ -27,15 +27,15 @@ public class SmartCardServiceAdapterTests
         var certificates = new X509Certificate2Collection { card.Certificate, new SoftwareCard().Certificate };
         card.NextAuthenticateResponse = new AuthenticateResponse(AuthenticateResponse.ErrorStateEnum.MultipleAuthenticationCertificates, null, certificates);
         var notUnique = await adapter.AuthenticateAsync("1234".ToSecureString());
-        Assert.Equal((AuthenticateResult.ErrorStateEnum.NotUniqueCertificate, 2), (notUnique.ErrorState, notUnique.Certificates!.Count));
+        Assert.Equal((AuthenticateResult.ErrorStateEnum.MultipleAuthenticationCertificates, 2), (notUnique.ErrorState, notUnique.Certificates!.Count));
 
         card.NextAuthenticateResponse = new AuthenticateResponse(AuthenticateResponse.ErrorStateEnum.Exception, false, new InvalidOperationException("PIN falsch"), null);
         var invalidPin = await adapter.AuthenticateAsync("0000".ToSecureString());
-        Assert.Equal((AuthenticateResult.ErrorStateEnum.InvalidPinError, "PIN falsch"), (invalidPin.ErrorState, invalidPin.SmartCardExceptionMessage));
+        Assert.Equal((AuthenticateResult.ErrorStateEnum.Exception, "PIN falsch"), (invalidPin.ErrorState, invalidPin.SmartCardExceptionMessage));
 
         card.NextAuthenticateResponse = null;
         card.UserNameState = UserNameResponse.ErrorStateEnum.NoAuthenticationCertificate;
-        Assert.Equal(AuthenticateResult.ErrorStateEnum.MissingUserName, (await adapter.AuthenticateAsync("1234".ToSecureString())).ErrorState);
+        Assert.Equal(AuthenticateResult.ErrorStateEnum.UserNameFailure, (await adapter.AuthenticateAsync("1234".ToSecureString())).ErrorState);
         Assert.False(adapter.IsAuthenticated);
     }
 
