@@ -48,6 +48,7 @@ namespace Torderel.CalvaNor.Cryptography
     }
 
     /// <summary>
+    /// trim Message result
     /// Trimmed because system error texts usually end in a line break.
     /// </summary>
     /// <remarks>

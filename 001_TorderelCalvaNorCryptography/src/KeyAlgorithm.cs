@@ -4,6 +4,7 @@ namespace Torderel.CalvaNor.Cryptography;
 
 /// <summary>
 /// Different kinds of key algorithms. Currently only RSA is supported in TorderelCalvanorCryptography
+/// The supported key algorithms
 /// </summary>
 public enum KeyAlgorithm
 {

@@ -8,11 +8,13 @@ namespace Torderel.CalvaNor.Cryptography
   {
     /// <summary>
     /// public key modulo
+    /// Gets the modulus.
     /// </summary>
     public byte[] Modulus { get; set; }
 
     /// <summary>
     /// public key exponent
+    /// Gets the exponent.
     /// </summary>
     public byte[] Exponent { get; set; }
   }

@@ -16,7 +16,8 @@ public static class X500DistinguishedNameExtensions
     /// <remarks>
     /// Useful for splitting a whole DistinguishedName into its elements, e.g. OID,
     /// TORDEREL serial number, organisational unit, ...
-    /// Blank lines are dropped, so an empty subject yields an empty list.
+    /// Breaks a distinguished name into one single-RDN name per line of its newline-separated
+    /// decoding. Blank lines are dropped, so an empty subject yields an empty list.
     /// </remarks>
     internal static List<X500DistinguishedName> Split(this X500DistinguishedName dn)
     {
