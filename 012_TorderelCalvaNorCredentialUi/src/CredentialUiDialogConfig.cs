@@ -20,9 +20,9 @@ namespace Torderel.CalvaNor.CredentialUi
         string ActionCaption,
         string ActionDetails,
         string ActionButtonCaption,
-        string CancelButtonCaption,
-        IEnumerable<InputFieldConfig> InputField,
-        IEnumerable<LinkConfig> Link,
+        string? CancelButtonCaption = null,
+        IEnumerable<InputFieldConfig>? InputField = null,
+        IEnumerable<LinkConfig>? Link = null,
         bool Closable = true);
 
     /// <summary>

@@ -16,6 +16,7 @@ using Torderel.CalvaNor.Ui.Styles.Common;
 using Microsoft.Extensions.Logging;
 
 using ApplicationInfo = Torderel.CalvaNor.CredentialUi.Contract.ApplicationInfo;
+using Localization = Torderel.CalvaNor.Info.Localization;
 
 namespace Torderel.CalvaNor.CredentialUi;
 

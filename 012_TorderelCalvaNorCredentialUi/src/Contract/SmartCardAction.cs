@@ -24,5 +24,7 @@ namespace Torderel.CalvaNor.CredentialUi.Contract
         UnblockSystemPin,
         ActionRejectedBecauseOfOtherSession,
         ActionCompletedByOtherSession,
+        BringToFront,
+        User_SC_Cancel,
     }
 }

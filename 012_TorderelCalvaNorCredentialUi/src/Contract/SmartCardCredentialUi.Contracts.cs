@@ -8,10 +8,10 @@ namespace Torderel.CalvaNor.CredentialUi.Contract;
 public interface ISmartCardCredentialUi
 {
     /// <summary>
-    /// Nullable result fields stay null when the user gives no such input; RemainingAttempts is
-    /// null when unknown.
+    /// Nullable result fields stay null when the user gives no such input; Codepage is null when
+    /// unknown.
     /// </summary>
-    Task<(SmartCardAction? Action, SecureString? Pin, SecureString? Puk, string LocalizedMessage, uint? RemainingAttempts)> Begin(
+    Task<(SmartCardAction? Action, SecureString? CurrentPin, SecureString? NewPin, string Locale, uint? Codepage)> Begin(
         SmartCardAction action,
         SmartCardActionArgs? args = null,
         bool waitForUserAction = true);
@@ -19,7 +19,7 @@ public interface ISmartCardCredentialUi
     /// <summary>
     /// Shows the error to the user for another attempt within the same dialog session.
     /// </summary>
-    Task<(SmartCardAction? Action, SecureString? Pin, SecureString? Puk, string LocalizedMessage, uint? RemainingAttempts)> Retry(
+    Task<(SmartCardAction? Action, SecureString? CurrentPin, SecureString? NewPin, string Locale, uint? Codepage)> Retry(
         SmartCardError error,
         bool waitForUserAction = true);
 

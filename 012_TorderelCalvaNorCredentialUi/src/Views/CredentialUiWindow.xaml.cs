@@ -166,6 +166,9 @@ public partial class CredentialUiWindow
             // disable pasting in password fields
             CommandManager.AddPreviewCanExecuteHandler(sender as UserControl, OnPreviewCanExecute);
             CommandManager.AddPreviewExecutedHandler(sender as UserControl, OnPreviewExecuted);
+            // The box cannot be bound; its content goes to the field's view model on every change.
+            var passwordBox = (PasswordBox)((UserControl)sender).Template.FindName("LabeledPasswordBox", (UserControl)sender);
+            passwordBox.PasswordChanged += (_, _) => ((InputFieldConfigViewModel)passwordBox.DataContext).Password = passwordBox.SecurePassword;
         }
     }
 
