@@ -1,5 +1,6 @@
 using System.Reflection;
 using System.Security;
+using System.Security.Cryptography;
 using System.Text;
 
 using Torderel.CalvaNor.CredentialUi.Contract;
@@ -64,8 +65,8 @@ public class SmartCardCredentialUiRpcServer : ISmartCardCredentialUiRpcServer
         return new
         {
             ExitAction = exitAction?.ToString(),
-            Pins = pins?.ToProtectedBytes(encoding: encoding),
-            Puk = puk?.ToProtectedBytes(encoding: encoding),
+            Pins = pins?.ToProtectedBytes(DataProtectionScope.CurrentUser, encoding: encoding),
+            Puk = puk?.ToProtectedBytes(DataProtectionScope.CurrentUser, encoding: encoding),
             TransactionText = transactionText,
             ResultCodePage = _inputCodePage,
         };
@@ -82,8 +83,8 @@ public class SmartCardCredentialUiRpcServer : ISmartCardCredentialUiRpcServer
         return new
         {
             ExitAction = exitAction?.ToString(),
-            Pins = pins?.ToProtectedBytes(encoding: encoding),
-            Puk = puk?.ToProtectedBytes(encoding: encoding),
+            Pins = pins?.ToProtectedBytes(DataProtectionScope.CurrentUser, encoding: encoding),
+            Puk = puk?.ToProtectedBytes(DataProtectionScope.CurrentUser, encoding: encoding),
             TransactionText = transactionText,
             ResultCodePage = _inputCodePage,
         };

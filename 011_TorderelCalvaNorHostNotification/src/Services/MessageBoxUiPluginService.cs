@@ -65,14 +65,14 @@ public class MessageBoxUiPluginService : BackgroundService
 		var endpointName = WellKnownIpcNameFactory.MessageBoxUi.CreateLocalServiceEndpointName(true);
 
 		// The stopping token is passed to the server so host shutdown ends the listen loop; 2048
-		// and HostUsersAllRead are handed through unchanged to the factory.
+		// and AcrossSessions are handed through unchanged to the factory.
 		var server = _factory.Get<IMessageBoxUiRpcServer>(
 			_services,
 			_logger,
 			endpointName,
 			stoppingToken,
 			2048,
-			InterProcessAccess.HostUsersAllRead
+			InterProcessAccess.AcrossSessions
 		);
 
 		// ExecuteAsync completes only when the listen task completes, so the background service
