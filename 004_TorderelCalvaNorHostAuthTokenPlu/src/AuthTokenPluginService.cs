@@ -25,7 +25,7 @@ public class AuthTokenPluginService : BackgroundService
   private readonly INamedPipeCommNetService _namedPipeCommNetService;
   private readonly NamedPipeServer _namedPipeServer;
   private const int NamedPipeBufferSize = 1024;
-  private const InterProcessAccess NamedPipeAccess = InterProcessAccess.CurrentUserOnly;
+  private const InterProcessAccess NamedPipeAccess = InterProcessAccess.ThisSession;
 
   // Constructors
   public AuthTokenPluginService(IServiceProvider services,
@@ -93,8 +93,8 @@ public class AuthTokenPluginService : BackgroundService
           // accepts both forms.
           var silentMode = e.Message.StartsWith("GetAuthenticationTokenSilent") ? SilentMode.Silent : SilentMode.Default;
 
-          var cryptographicKeyStore = new CryptographicKeyStore(ProviderType.ProvRsaFull, CryptographicContext.VerifyContext);
-          const TorderelKeyType torderelKeyType = TorderelKeyType.MandantCertificate;
+          var cryptographicKeyStore = new CryptographicKeyStore(ProviderType.CspRsaFull, CryptographicContext.User);
+          const TorderelKeyType torderelKeyType = TorderelKeyType.Machine;
           const KeyNumber keyNumber = KeyNumber.Signature;
           // Exactly one signature key marked as a mandant certificate must exist. Zero or several
           // are both refused rather than picking one.
