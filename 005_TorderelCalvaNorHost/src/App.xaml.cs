@@ -43,59 +43,7 @@ public partial class App : SingleInstanceLoggingApp
     {
         // Registrations run when the host is built, after the configuration file has been loaded,
         // so the flags read here come from it.
-        HostBuilder.ConfigureServices(
-            (context, services) => {
-                // The pipe server factory is registered for every configuration because more than
-                // one plugin may build servers from it.
-                services.AddTransient<INamedPipeJsonRpcServerFactory, NamedPipeJsonRpcServerFactory>();
-
-                // Each plugin block is registered only when its configuration flag is set, so a
-                // disabled plugin leaves none of its services in the container and nothing can
-                // resolve them.
-                if (IsServiceEnabled(context.Configuration, SmartCardCredentialUiPluginService.Name))
-                {
-                    services.AddTransient<ISmartCardCredentialUi, SmartCardCredentialUi>();
-                    services.AddTransient<ISmartCardCredentialUiRpcServer, SmartCardCredentialUiRpcServer>();
-                    // The session manager is a singleton so every transient UI and RPC server
-                    // instance shares one set of sessions.
-                    services.AddSingleton<ISmartCardCredentialUiSessionManager, SmartCardCredentialUiSessionManager>();
-                    services.AddHostedService<SmartCardCredentialUiPluginService>();
-                }
-
-                if (IsServiceEnabled(context.Configuration, MessageBoxUiPluginService.Name))
-                {
-                    services.AddTransient<IMessageBoxUi, MessageBoxUi>();
-                    services.AddTransient<IMessageBoxUiRpcServer, MessageBoxUiRpcServer>();
-                    services.AddHostedService<MessageBoxUiPluginService>();
-                }
-
-                if (IsServiceEnabled(context.Configuration, AuthTokenPluginService.Name))
-                {
-                    services.AddSingleton<IHttpClientService, HttpClientService>();
-                    services.AddSingleton<ITmsRestApiService, TmsRestApiService>();
-                    services.AddSingleton<IAppSettingsAuthTokenService, AppSettingsAuthTokenService>();
-                    services.AddSingleton<IUserSettingsAuthTokenService, UserSettingsAuthTokenService>();
-                    // Options bind from the section named after the class, so renaming
-                    // AuthenticationTokenServiceOptions also renames the configuration section it
-                    // reads.
-                    services.AddOptions<AuthenticationTokenServiceOptions>()
-                        .Bind(context.Configuration.GetSection(nameof(AuthenticationTokenServiceOptions)));
-                    services.AddSingleton<IAuthenticationTokenService, AuthenticationTokenService>();
-                    services.AddTransient<INamedPipeCommNetService, NamedPipeCommNetService>();
-                    services.AddHostedService<AuthTokenPluginService>();
-                }
-            }
-        );
-    }
-
-    private static bool IsServiceEnabled(IConfiguration configuration, string serviceName)
-    {
-        var hostedPluginService =
-            configuration.GetSection($"HostedPlugins:{serviceName}").Get<ServiceConfig>();
-
-        // A missing section binds to null and a section without Enabled binds to false, so a
-        // plugin starts only when HostedPlugins:<Name>:Enabled is set to true.
-        return hostedPluginService != null && hostedPluginService.Enabled;
+        HostBuilder.ConfigureServices(HostServices.Configure);
     }
 
     private void OnDispatcherUnhandledException(object sender,
