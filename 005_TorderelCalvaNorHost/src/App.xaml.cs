@@ -1,25 +1,7 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
-using Torderel.CalvaNor.CredentialUi;
-using Torderel.CalvaNor.CredentialUi.Contract;
-using Torderel.CalvaNor.Host.AuthTokenPlugin.Services;
-using Torderel.CalvaNor.Host.CredentialUiPlugin.Contract;
-using Torderel.CalvaNor.Host.CredentialUiPlugin.Services;
-using Torderel.CalvaNor.Host.NotificationUiPlugin.Contract;
-using Torderel.CalvaNor.Host.NotificationUiPlugin.Services;
 using Torderel.CalvaNor.Ipc.Commons;
-using Torderel.CalvaNor.JsonRpc;
-using Torderel.CalvaNor.JsonRpc.Contract;
 using Torderel.CalvaNor.Ui.Commons.Applications;
-using Torderel.CalvaNor.AuthToken.Contract;
-using Torderel.CalvaNor.AuthToken.Services;
-using Torderel.CalvaNor.NamedPipe;
-using Torderel.CalvaNor.NamedPipe.Contracts;
-using Torderel.CalvaNor.NotificationUi;
-using Torderel.CalvaNor.NotificationUi.Contract;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
 namespace Torderel.CalvaNor.Host;
