@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Threading;
 using Torderel.CalvaNor.NotificationUi.Contract;
+using MessageBoxResult = Torderel.CalvaNor.NotificationUi.Contract.MessageBoxResult;
 using Microsoft.Extensions.Logging;
 
 namespace Torderel.CalvaNor.NotificationUi;

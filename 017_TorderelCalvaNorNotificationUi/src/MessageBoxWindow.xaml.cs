@@ -9,6 +9,7 @@ using System.Windows.Interop;
 using System.Windows.Media.Imaging;
 using Torderel.CalvaNor.Foundation;
 using Torderel.CalvaNor.NotificationUi.Contract;
+using MessageBoxResult = Torderel.CalvaNor.NotificationUi.Contract.MessageBoxResult;
 using Microsoft.Extensions.Logging;
 
 namespace Torderel.CalvaNor.NotificationUi;

@@ -1,5 +1,4 @@
 using System;
-using System.Windows;
 
 namespace Torderel.CalvaNor.NotificationUi.Contract;
 
@@ -80,3 +79,15 @@ public enum MessageBoxIcon
 /// <param name="Text">Der angezeigte Text.</param>
 /// <param name="ActionUri">Die beim Klick geöffnete https-Adresse.</param>
 public record LinkConfig(string Text, string ActionUri);
+
+/// <summary>
+/// Der gewählte Button einer MessageBox, mit den Werten von System.Windows.MessageBoxResult.
+/// </summary>
+public enum MessageBoxResult
+{
+	None = 0,
+	OK = 1,
+	Cancel = 2,
+	Yes = 6,
+	No = 7
+}
