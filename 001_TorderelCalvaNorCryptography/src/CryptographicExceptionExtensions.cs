@@ -79,14 +79,6 @@ public static class CryptographicExceptionExtensions
     }
   }
 
-  ///	The object cannot be found.
-  public static bool ObjectNotFound(this CryptographicException e)
-  {
-    // Used as the soft-fail code while enumerating: a missing implementation flag or
-    // certificate is not treated as an error.
-    return (e.HResult == unchecked((int)0x80090011));
-  }
-
   ///	The provider does not exist.
   public static bool ProviderDoesNotExist(this CryptographicException e)
   {

@@ -24,7 +24,6 @@ public class ErrorCodeAndFlagTests
         Assert.True(Error(0x8010002E).SmartcardNotPresent());
         Assert.True(Error(0x80090011).ObjectOrPropertyNotFound());
         Assert.True(Error(0x80092004).ObjectOrPropertyNotFound());
-        Assert.False(Error(0x80092004).ObjectNotFound());
         Assert.True(Error(0x8009000D).KeyDoesNotExist());
         Assert.True(Error(0x8009000A).KeyHasBadType());
         Assert.False(Error(0x80090016).KeyDoesNotExist());
