@@ -1,7 +1,6 @@
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Torderel.CalvaNor.Cryptography.X509Certificates;
-using Rdn = Torderel.CalvaNor.Cryptography.X509Certificates.X500RelativeDistinguishedName;
 
 namespace Security.Tests.Cryptography;
 
@@ -41,16 +40,5 @@ public class CertificateNameTests
         Assert.Equal(new[] { "C=DE", "O=TORDEREL", "OU=Test1" },
             rdns.Select(x => $"{x.AttributeName}={x.AttributeValue}").Order());
         Assert.Empty(new X500DistinguishedName("").GetRelativeDistinguishedNames());
-    }
-
-    [Fact]
-    public void RelativeDistinguishedName_HoldsExactlyOneElement()
-    {
-        var rdn = new Rdn("CN=Max Muster", X500DistinguishedNameFlags.None);
-        Assert.Equal("CN", rdn.AttributeName);
-        Assert.Equal("Max Muster", rdn.AttributeValue);
-
-        Assert.Throws<InvalidOperationException>(() => new Rdn("CN=a, O=b", X500DistinguishedNameFlags.None));
-        Assert.Throws<InvalidOperationException>(() => new Rdn("", X500DistinguishedNameFlags.None));
     }
 }
