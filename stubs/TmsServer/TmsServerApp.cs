@@ -1,6 +1,5 @@
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
-using Microsoft.IdentityModel.Tokens;
 
 namespace TmsServer;
 
@@ -37,9 +36,7 @@ public static class TmsServerApp
                 ["issuer"] = issuer,
                 ["jwks_uri"] = issuer + ".well-known/jwks",
                 ["token_endpoint"] = issuer + "connect/token",
-                ["revocation_endpoint"] = issuer + "connect/revocation",
-                ["grant_types_supported"] = new[] { JwtBearerGrantType, "refresh_token" },
-                ["id_token_signing_alg_values_supported"] = new[] { SecurityAlgorithms.RsaSha256 }
+                ["revocation_endpoint"] = issuer + "connect/revocation"
             });
         });
 

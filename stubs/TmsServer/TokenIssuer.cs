@@ -42,8 +42,7 @@ public class TokenIssuer
             {
                 ValidateIssuer = false,
                 ValidAudience = _audience,
-                IssuerSigningKeys = _trustedClientCertificates.Select(certificate => new X509SecurityKey(certificate)),
-                ClockSkew = TimeSpan.FromMinutes(5)
+                IssuerSigningKeys = _trustedClientCertificates.Select(certificate => new X509SecurityKey(certificate))
             };
             var principal = new JwtSecurityTokenHandler().ValidateToken(assertion, parameters, out _);
             var subject = principal.FindFirst(ClaimTypes.NameIdentifier)?.Value ?? principal.FindFirst("sub")?.Value ?? string.Empty;
