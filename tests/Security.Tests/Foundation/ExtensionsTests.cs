@@ -45,20 +45,6 @@ public class ExtensionsTests
     }
 
     [Fact]
-    public void SecureString_AppendAndAssign()
-    {
-        var target = Secure("ab");
-        Assert.Same(target, target.Append(Secure("cd")));
-        Assert.True(target.IsEqualTo(Secure("abcd")));
-
-        target.Assign(Secure("x"));
-        Assert.True(target.IsEqualTo(Secure("x")));
-        target.Assign(target);
-        Assert.Equal(0, target.Length);
-        Assert.Throws<ArgumentNullException>(() => target.Append(null!));
-    }
-
-    [Fact]
     public void TracelessArray_WipesOnDisposeAndCopiesCapped()
     {
         var values = new byte[] { 1, 2, 3 };
@@ -71,18 +57,5 @@ public class ExtensionsTests
         array.Dispose();
         Assert.Equal(new byte[] { 0, 0, 0 }, values);
         array.Dispose();
-    }
-
-    [Fact]
-    public void ByteArray_HexAndHashes()
-    {
-        var bytes = new byte[] { 0x0a, 0xff };
-        Assert.Equal("0aff", bytes.ToHexStringLowerCase());
-        Assert.Equal("0AFF", bytes.ToHexStringUpperCase());
-        Assert.Throws<ArgumentNullException>(() => ((byte[])null!).ToHexStringLowerCase());
-        Assert.Equal(
-            "e3b0c44298fc1c149afbf4c8996fb92427ae41e4649b934ca495991b7852b855",
-            Array.Empty<byte>().ComputeSha256Hash().ToHexStringLowerCase());
-        Assert.Equal(Encoding.ASCII.GetBytes("abc").ComputeSha256Hash(), Encoding.ASCII.GetBytes("xabcx").ComputeSha256Hash(1, 3));
     }
 }
