@@ -9,7 +9,7 @@ public static class TorderelStaging
     /// one; it maps configured base addresses to the stage's own, e.g.
     /// { "https://login.torderel.example/": "https://login-test.torderel.example/" }.
     /// </summary>
-    public const string StageFileName = "TorderelStaging.json";
+    private const string StageFileName = "TorderelStaging.json";
 
     /// <summary>
     /// Returns the address for the current stage: the configured address with the first matching

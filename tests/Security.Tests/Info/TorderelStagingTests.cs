@@ -7,7 +7,7 @@ public class TorderelStagingTests
     [Fact]
     public void GetStageSpecificUri_MapsByStageFile_AndThrowsFileNotFoundWithoutOne()
     {
-        var stageFile = Path.Combine(AppContext.BaseDirectory, TorderelStaging.StageFileName);
+        var stageFile = Path.Combine(AppContext.BaseDirectory, "TorderelStaging.json");
         File.Delete(stageFile);
         Assert.Throws<FileNotFoundException>(() => TorderelStaging.GetStageSpecificUri("https://login.example.test/"));
 
