@@ -9,6 +9,7 @@ using Torderel.CalvaNor.Cryptography;
 
 namespace Security.Tests.AuthToken;
 
+[Collection("StageFile")]
 public class AuthenticationTokenServiceTests
 {
     [Fact]

@@ -2,6 +2,8 @@ using Torderel.CalvaNor.Info;
 
 namespace Security.Tests.Info;
 
+/// <summary>Shares a collection with the tests that resolve addresses through the stage file, so they never run while it exists.</summary>
+[Collection("StageFile")]
 public class TorderelStagingTests
 {
     [Fact]

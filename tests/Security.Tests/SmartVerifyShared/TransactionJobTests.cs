@@ -15,6 +15,7 @@ namespace Security.Tests.SmartVerifyShared;
 /// <summary>
 /// The transaction job against the TMS stand-in on a free loopback port: token, list, answer, list.
 /// </summary>
+[Collection("StageFile")]
 public class TransactionJobTests
 {
     [Fact]
