@@ -26,7 +26,7 @@ public class HttpClientServiceTests
 
         // Other: the proxy at host and port gets the request for the server's address.
         httpClientService.SetProxy(ProxyMode.Other, false, "127.0.0.1", port, string.Empty, new());
-        Assert.Equal("GET http://tms.example.test/api HTTP/1.1", await RequestLineAsync(httpClientService, listener, "http://tms.example.test/api"));
+        Assert.Equal("GET http://127.0.0.1:9/api HTTP/1.1", await RequestLineAsync(httpClientService, listener, "http://127.0.0.1:9/api"));
         listener.Stop();
     }
 
