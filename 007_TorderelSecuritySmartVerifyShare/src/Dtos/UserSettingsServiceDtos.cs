@@ -21,8 +21,6 @@ public class UserSettingsServiceOptions
 /// </summary>
 public class UserSettings
 {
-    public int Version { get; set; } = 1;
-
     public ProxySettings ProxySettings { get; set; } = new();
 
     [JsonPropertyName("logging")]
