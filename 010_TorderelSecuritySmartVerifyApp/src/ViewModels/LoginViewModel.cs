@@ -268,8 +268,8 @@ public class LoginViewModel : BindableBase, ILoginViewModel
                 if ((certificateCollection != null) && (certificateCollection.Count == 1))
                 {
                     // Authenticates again with the same PIN and the chosen certificate. If the
-                    // dialog is cancelled, the first result stands and NotUniqueCertificate is
-                    // shown.
+                    // dialog is cancelled, the first result stands and
+                    // MultipleAuthenticationCertificates is shown.
                     authenticateResult = await this.smartCardServiceAdapter.AuthenticateAsync(
                         this.Pin,
                         certificateCollection[0]).ConfigureAwait(true);
