@@ -1,3 +1,5 @@
+// Stand-in for the TMS server (not the real server), transactions side: the pending transactions of
+// the data file and the validation of the answers posted to them.
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Security.Cryptography.Pkcs;
