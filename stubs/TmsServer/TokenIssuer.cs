@@ -1,3 +1,5 @@
+// Stand-in for the TMS server (not the real server), token side: the signing key, the issued tokens
+// and the check of client assertions.
 using System.Collections.Concurrent;
 using System.IdentityModel.Tokens.Jwt;
 using System.Security.Claims;
