@@ -48,7 +48,6 @@ namespace Torderel.CalvaNor.Cryptography
     }
 
     /// <summary>
-    /// trim Message result
     /// Trimmed because system error texts usually end in a line break.
     /// </summary>
     /// <remarks>

@@ -16,19 +16,13 @@ public static class CngProviderExtensions
   #region Methods
 
   /// <summary>
-  /// Reads a value from the provider's registry entry under the CurrentControlSet cryptography
-  /// providers key.
   /// Reads a provider's value under the machine-wide Cryptography\Providers key. A null result
   /// means the key path itself is missing, because a missing value returns the default; a value of
   /// the wrong registry type throws instead of falling back.
   /// </summary>
   private static T GetRegistrySetting<T>(this CngProvider cngProvider, string name, T defaultValue)
   {
-    // Registry.GetValue returns the default when the key exists but the value does not, and
-    // null when the key itself is missing.
     object result = Registry.GetValue($@"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Control\Cryptography\Providers\{cngProvider.Provider}", name, defaultValue);
-    // A null here means the provider has no registry key at all, which is reported as a
-    // missing registry key.
     if (result == null)
     {
       throw new CalvaNorCryptographicException(Define.REGDB_E_KEYMISSING);
@@ -45,7 +39,6 @@ public static class CngProviderExtensions
   }
 
   /// <summary>
-  /// Only the smart card key storage provider has this setting; every other provider gets 0.
   /// Only the smart card key storage provider gets a timeout; every other provider returns 0, and
   /// callers must treat 0 as no timeout.
   /// </summary>
@@ -58,7 +51,6 @@ public static class CngProviderExtensions
 
     // The default is 1500 ms when the value is absent; a value stored as another type than a
     // 32-bit int throws.
-    // When the value is absent, 1500 ms is used.
     return cngProvider.GetRegistrySetting("TransactionTimeoutMilliseconds", 1500);
   }
 
@@ -87,8 +79,6 @@ public static class CngProviderExtensions
       ProviderImplementation providerImplementationFlags;
       try
       {
-        // Some providers do not report implementation flags; "object not found" is read as
-        // Unknown, and any other failure ends the whole query.
         providerImplementationFlags = NCrypt.GetImplementationFlags(providerHandle);
       }
       catch (CryptographicException x)
@@ -125,7 +115,6 @@ public static class CngProviderExtensions
           {
             // Keys are opened silently as well, so a smart card never prompts for a PIN while only
             // metadata is read.
-            // Keys are opened silently as well, so listing them never asks for a PIN.
             NCryptApi.OpenKeyFlags openKeyFlags = NCrypt.GetOpenKeyFlags(SilentMode.On, cryptographicContext);
             using (NCryptApi.SafeCngKeyHandle keyHandle = NCrypt.OpenCngKeyHandle(providerHandle, keyName.Name, keyName.KeyNumber, openKeyFlags))
             {

@@ -4,8 +4,7 @@ namespace Torderel.CalvaNor.Cryptography
 {
     /// <summary>
     ///     Represents an abstraction of a crypto service provider.
-    /// Describes a cryptographic service provider by its name and type
-    /// <para>Part of the Certificate-/KeyStore-Trilogy [Generator, Store, Key]</para>
+    ///     <para>Part of the Certificate-/KeyStore-Trilogy [Generator, Store, Key]</para>
     /// </summary>
     public sealed class CryptoServiceProvider
     {
@@ -33,13 +32,12 @@ namespace Torderel.CalvaNor.Cryptography
 
         /// <summary>
         ///     Gets the name of the crypto service provider.
-        /// The name of the cryptographic service provider [used with the native api]
+        ///     The name of the cryptographic service provider [used with the native api]
         /// </summary>
         public string? Provider { get; internal set; }
 
         /// <summary>
         ///     Gets the type of the crypto service provider.
-        /// The type of the cryptographic service provider
         /// </summary>
         public ProviderType ProviderType { get; internal set; }
 
@@ -50,8 +48,8 @@ namespace Torderel.CalvaNor.Cryptography
         ///     Referring to this csp will fail, if the user has registered a new CalvaNor (since 6.9), because CalvaNor registers
         ///     as Smartcard Minidriver now. Please use CryptoServiceProvider.MicrosoftBaseSmartCardCryptoProvider or
         ///     CngProvider.MicrosoftSmartCardKeyStorageProvider instead.
-        /// Kept for callers that still name this CSP; using it gives a compile-time warning, not an
-        /// error.
+        ///     Kept for callers that still name this CSP; using it gives a compile-time warning, not an
+        ///     error.
         /// </remarks>
         [Obsolete(
             "Referring to the Crypto Service Provider 'TORDEREL CSP' will fail with an installed CalvaNor 6.9 or newer. " +

@@ -18,7 +18,6 @@ namespace Torderel.CalvaNor.Cryptography
   public static class CryptoServiceProviderExtensions
   {
     /// <summary>
-    /// reads a setting of the given provider from the registry.
     /// Reads a per-provider value under the machine-wide CryptoAPI provider defaults key;
     /// defaultValue is returned when the key exists but the value does not.
     /// </summary>
@@ -27,9 +26,6 @@ namespace Torderel.CalvaNor.Cryptography
     /// <exception cref="CryptographicException"/> source of exceptions
     private static T GetRegistrySetting<T>(this CryptoServiceProvider csp, string name, T defaultValue)
     {
-      // Registry.GetValue returns null when the provider key itself is missing, and returns
-      // defaultValue when only the named value is missing, so the null check below covers a
-      // missing provider key.
       var value = Microsoft.Win32.Registry.GetValue(
         $"HKEY_LOCAL_MACHINE\\SOFTWARE\\Microsoft\\Cryptography\\Defaults\\Provider\\{csp.Provider}",
         name,
@@ -68,15 +64,11 @@ namespace Torderel.CalvaNor.Cryptography
     /// </remarks>
     internal static int GetTransactionTimeoutMilliseconds(this CryptoServiceProvider csp)
     {
-      // Only the base smart card provider gets a timeout. Every other provider returns 0, so
-      // callers that add a margin to this value wait only that margin.
       if (csp.Provider != CryptoServiceProvider.MicrosoftBaseSmartCardCryptoProvider.Provider)
       {
         return 0;
       }
 
-      // If the value is absent the result is 1500 ms. A caller adding 50 then sleeps for
-      // 1550 ms.
       return GetRegistrySetting<int>(csp, "TransactionTimeoutMilliseconds", 1500);
     }
 
@@ -99,7 +91,6 @@ namespace Torderel.CalvaNor.Cryptography
       }
       catch (CryptographicException ex) when (ex.KeyContainerCouldNotOpened())
       {
-        // be silent: this is just a provider without being connected
         // this means, the system does ok, but this provecontext need further process and is no problem
       }
     }
@@ -121,8 +112,6 @@ namespace Torderel.CalvaNor.Cryptography
       KeyNumber keySpec)
     {
       // Fails early with the provider's own error before a named container is opened.
-      // This probe runs first so that provider-level failures surface before the key query.
-      // A provider that is merely not connected passes without an error.
       IsAcquireable(csp, cryptographicContext);
 
       return _QueryCryptographicKey(csp, cryptographicContext, containerName, keySpec);
@@ -186,7 +175,6 @@ namespace Torderel.CalvaNor.Cryptography
       }
       catch (CryptographicException ex) when (ex.ObjectOrPropertyNotFound() || ex.KeyHasBadType())
       {
-        // the certificate member is null if not found within a user key
         // signpad backward compatibility
       }
 
@@ -209,7 +197,6 @@ namespace Torderel.CalvaNor.Cryptography
     }
 
     /// <summary>
-    /// Queries all cryptographic key of all container names with its legacy key specifications.
     /// Lists every key in one named container; an unopenable container gives an empty collection,
     /// not an exception.
     /// Please notice, that querying all containers without access rights for the keys of a specific
@@ -220,7 +207,6 @@ namespace Torderel.CalvaNor.Cryptography
     /// <param name="csp">the instance to be queried for all cryptographic keys of all container names</param>
     /// <param name="cryptographicContext">user or machine key to be queried</param>
     /// <param name="containerName">the container name in where to look for the keys</param>
-    /// <exception cref="CryptographicException">source of exceptions</exception>
     public static CryptographicKeyCollection QueryCryptographicKeys(this CryptoServiceProvider csp, CryptographicContext cryptographicContext, string containerName)
     {
       IsAcquireable(csp, cryptographicContext);
@@ -230,7 +216,6 @@ namespace Torderel.CalvaNor.Cryptography
 
     private static CryptographicKeyCollection _QueryCryptographicKeys(this CryptoServiceProvider csp, CryptographicContext cryptographicContext, string containerName)
     {
-      // This collection is returned empty when the container cannot be acquired.
       var cryptographicKeys = new CryptographicKeyCollection();
       var acquireContextFlags = Crypt.GetAcquireContextFlags(SilentMode.On, cryptographicContext);
       
@@ -253,7 +238,7 @@ namespace Torderel.CalvaNor.Cryptography
             }
             catch (CryptographicException ex) when (ex.KeyDoesNotExist() || ex.KeyHasBadType())
             {
-              // Key doesn't exist, these are a valid states for a container of a service provider
+              // Key doesn't exist, these are a valid states for a container of a service provider.
               // Missing keys and keys of a bad type are skipped; any other error leaves the
               // container without keys (see the catch below).
               // siegel and stuff... 
@@ -319,8 +304,6 @@ namespace Torderel.CalvaNor.Cryptography
       // and enumerate container names.
       acquireContextFlags |= AcquireContextFlags.CRYPT_VERIFYCONTEXT;
 
-      // Container names are read once through a verify context. Each container is then
-      // opened separately below.
       List<string> names;
 
       using (var hProvider = Crypt.AcquireContext(null, csp.Provider, csp.ProviderType, acquireContextFlags))

@@ -15,13 +15,11 @@ public class CryptographicKey
 
   /// <summary>
   /// Gets cryptographic context the key is within
-  /// The crypto store context that holds the key
   /// </summary>
   public CryptographicContext Context { get; internal set; }
 
   /// <summary>
   /// Gets the key name (e.g. e;dddddddd;dd) or CryptAPI container name (e.g. cc225b5d-3f24-4e50-b233-4b2062a0b04d)
-  /// The name of the smartcards key container
   /// </summary>
   public string ContainerOrKeyName { get; internal set; }
 
@@ -33,31 +31,26 @@ public class CryptographicKey
 
   /// <summary>
   /// Gets the key algorithm
-  /// The algorithm of the key
   /// </summary>
   public KeyAlgorithm KeyAlgorithm { get; internal set; }
 
   /// <summary>
   /// Gets the key length
-  /// The key size
   /// </summary>
   public uint KeyLength { get; internal set; }
 
   /// <summary>
   /// Gets the cryptographic service provider information
-  /// The details of the cryptographic service provider
   /// </summary>
   public ProviderInfo Provider { get; }
 
   /// <summary>
   /// Gets the X509Certificate2 related to this key
-  /// Its X509Certificate2 attributes
   /// </summary>
   public X509Certificate2Info Certificate { get; private set; }
 
   /// <summary>
   /// Gets the RSA public key
-  /// Its RSA public key
   /// </summary>
   public virtual PublicRSAParameters RSAPublicKey { get; protected set; }
 
@@ -109,15 +102,12 @@ public class CryptographicKey
     // is never null on keys made here.
     var cryptographicKey = new CryptographicKey(context, containerOrKeyName, legacyKeySpec, keyAlgorithm,
       keyLength, new ProviderInfo(providerName, providerType, implementationFlags), new X509Certificate2Info(certificate));
-    // Wraps the key in its most specific subtype; only RSA has a subtype so far.
     return keyAlgorithm == KeyAlgorithm.Rsa ? new RSACryptographicKey(cryptographicKey) : cryptographicKey;
   }
 
 
   /// <summary>
   /// Returns an <see cref="RSA"/> algorithm for this key
-  /// Only key subtypes that override this can produce an RSA instance; the base class always
-  /// throws.
   /// </summary>
   public virtual RSA GetRSA(SilentMode silentMode)
   {
@@ -127,7 +117,6 @@ public class CryptographicKey
 
   /// <summary>
   /// Changes the provider of this key to the given CNG provider
-  /// Change the provider where the key is stored to a CryptoNG provider
   /// </summary>
   public void ChangeProvider(CngProvider provider)
   {
@@ -139,7 +128,6 @@ public class CryptographicKey
 
   /// <summary>
   /// Changes the provider of this key to the given CSP provider
-  /// Change the provider where the key is stored
   /// </summary>
   public void ChangeProvider(CryptoServiceProvider provider)
   {

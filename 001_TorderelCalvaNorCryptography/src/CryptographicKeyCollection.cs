@@ -5,7 +5,6 @@ namespace Torderel.CalvaNor.Cryptography;
 
 /// <summary>
 /// Represents a collection of cryptographic keys
-/// A collection of cryptographic keys that can be filtered by their attributes
 /// </summary>
 public class CryptographicKeyCollection : IReadOnlyList<CryptographicKey>
 {
@@ -20,13 +19,11 @@ public class CryptographicKeyCollection : IReadOnlyList<CryptographicKey>
   {
     // Despite the name, this keeps only keys whose provider has both the Hardware and Removable
     // flags, since HasFlag requires every bit given.
-    // Only keys whose provider has both the Hardware and Removable flags take part.
     var softwareKeyCollection = FindByProviderAttribute(ProviderImplementation.Hardware | ProviderImplementation.Removable);
 
     var result = new CryptographicKeyCollection();
     // Each requested flag adds its own matches, so a key that fits two requested types is added
     // twice, and results stay grouped by type in enum order.
-    // Goes through every enum value and keeps those contained in the requested flags.
     foreach (TorderelKeyType enumTorderelKeyType in Enum.GetValues(typeof(TorderelKeyType)))
     {
       if (torderelKeyType.HasFlag(enumTorderelKeyType))
@@ -47,17 +44,12 @@ public class CryptographicKeyCollection : IReadOnlyList<CryptographicKey>
               // Without it, any name with the s; or e; prefix for the certificate's user id
               // counts, except the suffixes reserved for Elster (;23, ;21) and Payment (;24). The
               // && binds tighter than ||, so each exclusion applies only to its own prefix.
-              // With history, any container starting with the user's prefix counts,
-              // except the Elster (;23, ;21) and payment (;24) suffixes. StartsWith can
-              // also match a longer user ID that begins with the same digits.
+              // StartsWith can also match a longer user ID that begins with the same digits.
               fittingKeys.AddRange(softwareKeyCollection.Where(x => (x.ContainerOrKeyName.StartsWith(@$"s;{x.Certificate.TorderelUserId}") && !x.ContainerOrKeyName.EndsWith(@";23") && !x.ContainerOrKeyName.EndsWith(@";24")) || x.ContainerOrKeyName.StartsWith(@$"e;{x.Certificate.TorderelUserId}") && !x.ContainerOrKeyName.EndsWith(@";21")).ToList());
             }
             // Issuers are added one after another, so the output is ordered by issuer, and a key
             // whose issuer name matches more than one search string is added more than once.
             // validOnly false keeps expired certificates.
-            // A key is added once for each issuer filter it matches; issuer names are
-            // matched as substrings, so a key can be added more than once when one issuer
-            // name contains another.
             result.AddRange(fittingKeys.FindByCertificateAttribute(X509FindType.FindByIssuerName, "CA TORDEREL STD", false));
             result.AddRange(fittingKeys.FindByCertificateAttribute(X509FindType.FindByIssuerName, "CA TORDEREL BT", false));
             result.AddRange(fittingKeys.FindByCertificateAttribute(X509FindType.FindByIssuerName, "CA TORDEREL INT", false));
@@ -76,7 +68,6 @@ public class CryptographicKeyCollection : IReadOnlyList<CryptographicKey>
 
           case TorderelKeyType.Machine:
             // Machine keys use the m; prefix with no suffix, and only the DV issuer is accepted.
-            // Machine keys use the m; prefix and must come from the DV issuer.
             // Calvanor:m;150 Machinen-Jahreszertifikat
             fittingKeys.AddRange(softwareKeyCollection.Where(x => x.ContainerOrKeyName == $@"m;{x.Certificate.TorderelUserId}").ToList());
             result.AddRange(fittingKeys.FindByCertificateAttribute(X509FindType.FindByIssuerName, "CA TORDEREL DV", false));
@@ -120,7 +111,6 @@ public class CryptographicKeyCollection : IReadOnlyList<CryptographicKey>
 
   /// <summary>
   /// Constructor
-  /// Copies the items, so later changes to the source do not affect this collection.
   /// </summary>
   public CryptographicKeyCollection(IEnumerable<CryptographicKey> collection)
   {
@@ -143,13 +133,11 @@ public class CryptographicKeyCollection : IReadOnlyList<CryptographicKey>
 
   /// <summary>
   /// Gets the count of the items in the collection
-  /// Gets the number of elements in the collection.
   /// </summary>
   public int Count => Keys.Count;
 
   /// <summary>
   /// Adds new item to the collection
-  /// Adds a key to the collection.
   /// </summary>
   public void Add(CryptographicKey key)
   {
@@ -158,7 +146,6 @@ public class CryptographicKeyCollection : IReadOnlyList<CryptographicKey>
 
   /// <summary>
   /// Adds new items to the collection
-  /// Adds a list of keys to the collection.
   /// </summary>
   public void AddRange(CryptographicKeyCollection keys)
   {
@@ -176,7 +163,6 @@ public class CryptographicKeyCollection : IReadOnlyList<CryptographicKey>
 
   /// <summary>
   /// Removes the items from the collection
-  /// Clears the collection.
   /// </summary>
   public void Clear()
   {
@@ -185,7 +171,6 @@ public class CryptographicKeyCollection : IReadOnlyList<CryptographicKey>
 
   /// <summary>
   /// Gets the enumerator
-  /// Returns an enumerator that iterates through the collection.
   /// </summary>
   public IEnumerator<CryptographicKey> GetEnumerator()
   {
@@ -199,7 +184,6 @@ public class CryptographicKeyCollection : IReadOnlyList<CryptographicKey>
 
   /// <summary>
   /// Gets the item at the specified index
-  /// Gets the element at the specified index.
   /// </summary>
   public CryptographicKey this[int index] => Keys[index];
 
@@ -209,7 +193,6 @@ public class CryptographicKeyCollection : IReadOnlyList<CryptographicKey>
 
   /// <summary>
   /// Finds all keys providing the given key number
-  /// Provides a subset of the CryptographicKeyCollection with an attribute filter applied
   /// </summary>
   public CryptographicKeyCollection FindByKeyAttribute(KeyNumber legacyKeySpec)
   {
@@ -219,7 +202,6 @@ public class CryptographicKeyCollection : IReadOnlyList<CryptographicKey>
 
   /// <summary>
   /// Returns a collection which excludes all keys providing the given key number
-  /// Provides a subset of the CryptographicKeyCollection with an attribute filter applied
   /// </summary>
   public CryptographicKeyCollection ExcludeByKeyAttribute(KeyNumber legacyKeySpec)
   {
@@ -231,7 +213,6 @@ public class CryptographicKeyCollection : IReadOnlyList<CryptographicKey>
 
   /// <summary>
   /// Finds all keys within the given context
-  /// Provides a subset of the CryptographicKeyCollection with an attribute filter applied
   /// </summary>
   public CryptographicKeyCollection FindByKeyAttribute(CryptographicContext context)
   {
@@ -240,7 +221,6 @@ public class CryptographicKeyCollection : IReadOnlyList<CryptographicKey>
 
   /// <summary>
   /// Finds the key matching the key name (container name for CSPs)
-  /// Provides a subset of the CryptographicKeyCollection with an attribute filter applied
   /// </summary>
   public CryptographicKeyCollection FindByKeyAttribute(string containerOrKeyName)
   {
@@ -249,7 +229,6 @@ public class CryptographicKeyCollection : IReadOnlyList<CryptographicKey>
 
   /// <summary>
   /// Returns a collection which excludes all keys within the given context
-  /// Provides a subset of the CryptographicKeyCollection with an attribute filter applied
   /// </summary>
   public CryptographicKeyCollection ExcludeByKeyAttribute(CryptographicContext context)
   {
@@ -261,7 +240,6 @@ public class CryptographicKeyCollection : IReadOnlyList<CryptographicKey>
 
   /// <summary>
   /// Finds all keys using the given key algorithm
-  /// Provides a subset of the CryptographicKeyCollection with an attribute filter applied
   /// </summary>
   public CryptographicKeyCollection FindByKeyAttribute(KeyAlgorithm keyAlgorithm)
   {
@@ -270,7 +248,6 @@ public class CryptographicKeyCollection : IReadOnlyList<CryptographicKey>
 
   /// <summary>
   /// Returns a collection which excludes all keys using the given key algorithm
-  /// Provides a subset of the CryptographicKeyCollection with an attribute filter applied
   /// </summary>
   public CryptographicKeyCollection ExcludeByKeyAttribute(KeyAlgorithm keyAlgorithm)
   {
@@ -282,7 +259,6 @@ public class CryptographicKeyCollection : IReadOnlyList<CryptographicKey>
 
   /// <summary>
   /// Finds all keys using the given key length
-  /// Provides a subset of the CryptographicKeyCollection with an attribute filter applied
   /// </summary>
   public CryptographicKeyCollection FindByKeyAttribute(uint keyLength)
   {
@@ -291,7 +267,6 @@ public class CryptographicKeyCollection : IReadOnlyList<CryptographicKey>
 
   /// <summary>
   /// Returns a collection which excludes all keys using the given key length
-  /// Provides a subset of the CryptographicKeyCollection with an attribute filter applied
   /// </summary>
   public CryptographicKeyCollection ExcludeByKeyAttribute(uint keyLength)
   {
@@ -304,8 +279,6 @@ public class CryptographicKeyCollection : IReadOnlyList<CryptographicKey>
   /// <summary>
   /// A null search value acts as a wildcard and matches anything; a null stored value matches only
   /// a wildcard.
-  /// A null search value means "no constraint" and matches anything; a null own value only
-  /// matches a null search value.
   /// </summary>
   private bool _ArrayMatchesWith<T>(T[] myValue, T[] searchedValue)
   {
@@ -330,8 +303,6 @@ public class CryptographicKeyCollection : IReadOnlyList<CryptographicKey>
   /// </summary>
   private bool _KeyMatchesWith(CryptographicKey key, PublicRSAParameters publicRsaParameters)
   {
-    // A null search argument throws for every item, so the filter methods throw when they are
-    // called with null.
     if (publicRsaParameters == null)
     {
       throw new ArgumentNullException(nameof(publicRsaParameters));
@@ -343,8 +314,6 @@ public class CryptographicKeyCollection : IReadOnlyList<CryptographicKey>
     }
 
     PublicRSAParameters keyRsaParameters;
-    // Reading the public key may touch the provider or card; any failure counts as no match
-    // and is not passed on.
     try
     {
       // Reading the public key may open the key and fail, for example for an unsupported legacy
@@ -374,7 +343,6 @@ public class CryptographicKeyCollection : IReadOnlyList<CryptographicKey>
 
   /// <summary>
   /// Finds all keys matching the given RSA public key
-  /// Provides a subset of the CryptographicKeyCollection with an attribute filter applied
   /// </summary>
   public CryptographicKeyCollection FindByKeyAttribute(PublicRSAParameters publicRsaParameters)
   {
@@ -386,7 +354,6 @@ public class CryptographicKeyCollection : IReadOnlyList<CryptographicKey>
 
   /// <summary>
   /// Returns a collection which excludes all keys matching the given RSA public key
-  /// Provides a subset of the CryptographicKeyCollection with an attribute filter applied
   /// </summary>
   public CryptographicKeyCollection ExcludeByKeyAttribute(PublicRSAParameters publicRsaParameters)
   {
@@ -398,7 +365,6 @@ public class CryptographicKeyCollection : IReadOnlyList<CryptographicKey>
 
   /// <summary>
   /// Finds all keys matching the given provider type
-  /// Provides a subset of the CryptographicKeyCollection with an attribute filter applied
   /// </summary>
   public CryptographicKeyCollection FindByProviderAttribute(ProviderType providerType)
   {
@@ -407,7 +373,6 @@ public class CryptographicKeyCollection : IReadOnlyList<CryptographicKey>
 
   /// <summary>
   /// Returns a collection which excludes all keys matching the given provider type
-  /// Provides a subset of the CryptographicKeyCollection with an attribute filter applied
   /// </summary>
   public CryptographicKeyCollection ExcludeByProviderAttribute(ProviderType providerType)
   {
@@ -419,7 +384,6 @@ public class CryptographicKeyCollection : IReadOnlyList<CryptographicKey>
 
   /// <summary>
   /// Finds all keys matching the given CNG provider
-  /// Provides a subset of the CryptographicKeyCollection with an attribute filter applied
   /// </summary>
   public CryptographicKeyCollection FindByProviderAttribute(CngProvider provider)
   {
@@ -431,7 +395,6 @@ public class CryptographicKeyCollection : IReadOnlyList<CryptographicKey>
 
   /// <summary>
   /// Returns a collection which excludes all keys matching the given CNG provider
-  /// Provides a subset of the CryptographicKeyCollection with an attribute filter applied
   /// </summary>
   public CryptographicKeyCollection ExcludeByProviderAttribute(CngProvider provider)
   {
@@ -443,7 +406,6 @@ public class CryptographicKeyCollection : IReadOnlyList<CryptographicKey>
 
   /// <summary>
   /// Finds all keys matching the given CSP provider
-  /// Provides a subset of the CryptographicKeyCollection with an attribute filter applied
   /// </summary>
   public CryptographicKeyCollection FindByProviderAttribute(CryptoServiceProvider provider)
   {
@@ -455,7 +417,6 @@ public class CryptographicKeyCollection : IReadOnlyList<CryptographicKey>
 
   /// <summary>
   /// Returns a collection which excludes all keys matching the given CSP provider
-  /// Provides a subset of the CryptographicKeyCollection with an attribute filter applied
   /// </summary>
   public CryptographicKeyCollection ExcludeByProviderAttribute(CryptoServiceProvider provider)
   {
@@ -467,7 +428,6 @@ public class CryptographicKeyCollection : IReadOnlyList<CryptographicKey>
 
   /// <summary>
   /// Finds all keys using the provider with the given implementation flags
-  /// Provides a subset of the CryptographicKeyCollection with an attribute filter applied
   /// </summary>
   public CryptographicKeyCollection FindByProviderAttribute(ProviderImplementation implementationFlags)
   {
@@ -478,7 +438,6 @@ public class CryptographicKeyCollection : IReadOnlyList<CryptographicKey>
 
   /// <summary>
   /// Returns a collection which excludes all keys using the provider with the given implementation flags
-  /// Provides a subset of the CryptographicKeyCollection with an attribute filter applied
   /// </summary>
   public CryptographicKeyCollection ExcludeByProviderAttribute(ProviderImplementation implementationFlags)
   {
@@ -490,7 +449,6 @@ public class CryptographicKeyCollection : IReadOnlyList<CryptographicKey>
 
   /// <summary>
   /// Finds certificates from the keys matching the given criteria
-  /// Provides a subset of the CryptographicKeyCollection with an attribute filter applied
   /// </summary>
   public CryptographicKeyCollection FindByCertificateAttribute(X509FindType findType, object findValue, bool validOnly)
   {
@@ -499,7 +457,6 @@ public class CryptographicKeyCollection : IReadOnlyList<CryptographicKey>
 
   /// <summary>
   /// Finds certificates from the keys that don't match the given criteria
-  /// Provides a subset of the CryptographicKeyCollection with an attribute filter applied
   /// </summary>
   public CryptographicKeyCollection ExcludeByCertificateAttribute(X509FindType findType, object findValue, bool validOnly)
   {

@@ -12,14 +12,14 @@ namespace Torderel.CalvaNor.Cryptography
     /// <summary>
     ///     A class that allows accessing the keystore of the local machine. The type of provider that is queried
     ///     can be specified as well as the maximum security context.
-    /// Generalized Crypto Key store interface to get access to available keys
-    /// <para>Part of the Certificate-/KeyStore-Trilogy [Generator, Store, Key]</para>
+    ///     Generalized Crypto Key store interface to get access to available keys 
+    ///     <para>Part of the Certificate-/KeyStore-Trilogy [Generator, Store, Key]</para>
     /// </summary>
     public class CryptographicKeyStore
     {
         /// <summary>
         ///     Gets a list of installed and available CSPs of the specified type.
-        /// Provide a list of regular CryptoServiceProviders available on the local system
+        ///     Provide a list of regular CryptoServiceProviders available on the local system
         /// </summary>
         /// <param name="keyProviderType"> The provider type to query. </param>
         /// <returns> The queried <see cref="CryptoServiceProvider" />s. </returns>
@@ -39,7 +39,6 @@ namespace Torderel.CalvaNor.Cryptography
 
         /// <summary>
         ///     Gets a list of installed and available CSPs.
-        /// Provide a list of regular CryptoServiceProviders available on the local system
         /// </summary>
         /// <returns> The queried CSPs. </returns>
         /// <exception cref="CryptographicException"> Querying the installed CSPs has failed. </exception>
@@ -51,7 +50,7 @@ namespace Torderel.CalvaNor.Cryptography
 
         /// <summary>
         ///     Gets a list of installed and available CNGs.
-        /// Provide a list of CryptoNG Providers available on the local system
+        ///     Provide a list of CryptoNG Providers available on the local system
         /// </summary>
         /// <returns> The queried CNGs. </returns>
         /// <exception cref="CryptographicException"> Querying the installed CNGs has failed. </exception>
@@ -89,8 +88,6 @@ namespace Torderel.CalvaNor.Cryptography
 
         /// <summary>
         ///     Gets a list of keys in the current keystore.
-        /// Queries the providers again on every get, so each read can be slow and may return a
-        /// different set of keys.
         /// </summary>
         /// <exception cref="CryptographicException"> Querying the keys has failed. </exception>
         public CryptographicKeyCollection Keys
@@ -113,8 +110,6 @@ namespace Torderel.CalvaNor.Cryptography
                                 // Only CryptographicException from a single provider is swallowed,
                                 // so one failing provider does not hide keys from the others. Any
                                 // other exception type propagates to the caller.
-                                // Failures of single providers are ignored, so the result can be partial
-                                // without any sign of it.
                                 keys.AddRange(provider.QueryCryptographicKeys(Context, Params));
                             }
                             catch (System.Security.Cryptography.CryptographicException)
@@ -142,7 +137,6 @@ namespace Torderel.CalvaNor.Cryptography
                             // Exceptions are ignored and we continue looking at the other CSPs, as e.g.
                             // Access Denied is a common condition arising from AV software,
                             // product interference, and others.
-                            // ignore errors for a single provider, because we don't want to break the entire crypto key query chain
                         }
 
                 // The collection may be empty when no provider passes the filters or every
@@ -161,7 +155,7 @@ namespace Torderel.CalvaNor.Cryptography
         /// </summary>
         /// <param name="cryptographicContext"> The maximum security context of the keystore. </param>
         /// <remarks>
-        /// Provide access to all keys that can be found within the providers available on the local system
+        ///     Provide access to all keys that can be found within the providers available on the local system
         /// </remarks>
         public CryptographicKeyStore(CryptographicContext cryptographicContext) => Context = cryptographicContext;
 
@@ -171,7 +165,7 @@ namespace Torderel.CalvaNor.Cryptography
         /// <param name="keyProviderType"> The type of provider that is queried. </param>
         /// <param name="cryptographicContext"> The maximum security context of the keystore. </param>
         /// <remarks>
-        /// Provides access to a list of keys that exist within the key store
+        ///     Provides access to a list of keys that exist within the key store
         /// </remarks>
         public CryptographicKeyStore(ProviderType keyProviderType, CryptographicContext cryptographicContext) : this(
             new CryptographicKeyStoreParams(keyProviderType), cryptographicContext)

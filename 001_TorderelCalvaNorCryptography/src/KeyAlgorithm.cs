@@ -4,7 +4,6 @@ namespace Torderel.CalvaNor.Cryptography;
 
 /// <summary>
 /// Different kinds of key algorithms. Currently only RSA is supported in TorderelCalvanorCryptography
-/// The supported key algorithms
 /// </summary>
 public enum KeyAlgorithm
 {

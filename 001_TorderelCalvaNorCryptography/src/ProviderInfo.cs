@@ -12,8 +12,6 @@ namespace Torderel.CalvaNor.Cryptography
     /// <summary>
     /// Values are stored as given; implementationFlags may be Unknown when a provider does not
     /// report them.
-    /// The constructor is internal, so instances only come from the library. The properties
-    /// stay settable internally.
     /// </summary>
     internal ProviderInfo(
       String name,
@@ -29,25 +27,21 @@ namespace Torderel.CalvaNor.Cryptography
 
     /// <summary>
     /// Name like provided by Windows CryptoApi or Crypto-NextGenation (Crypt vs NCrypt).
-    /// Gets the name of the provider.
     /// </summary>
     public String Name { get; internal set; }
 
     /// <summary>
     /// Type like provided by Windows CryptoApi or Crypto-NextGenation (Crypt vs NCrypt).
-    /// Gets the type of the provider.
     /// </summary>
     public ProviderType Type { get; internal set; }
 
     /// <summary>
     /// Implementation type (hardware, software or smartcard)
-    /// Gets the implementation of the provider.
     /// </summary>
     public ProviderImplementation Implementation { get; internal set; }
 
     /// <summary>
     /// convenience comparison 
-    /// Provider equality
     /// </summary>
     /// <param name="provider">Crypto-NextGenation (Crypt vs NCrypt)</param>
     public Boolean Is(CngProvider provider)
@@ -61,7 +55,6 @@ namespace Torderel.CalvaNor.Cryptography
 
     /// <summary>
     /// convenience comparison 
-    /// Provider equality
     /// </summary>
     /// <param name="provider">Windows CryptoApi</param>
     public Boolean Is(CryptoServiceProvider provider)

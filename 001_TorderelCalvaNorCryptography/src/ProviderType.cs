@@ -8,7 +8,7 @@ namespace Torderel.CalvaNor.Cryptography;
 /// <remarks>
 /// Note that this enumeration is the decimal representation of the corresponding hexadecimal
 /// values used by the Crypto API.
-/// The flags to determine the cryptographic provider type. The provider
+/// The provider
 /// type needs to be determined based on the certificate the provider was
 /// created. For this the extension "1.3.6.1.4.1.311.10.1" of the
 /// <see cref="System.Security.Cryptography.X509Certificates.X509Certificate2"/> object must be addressed in order to
@@ -17,8 +17,8 @@ namespace Torderel.CalvaNor.Cryptography;
 /// operation on retrieving the encoded cert provider information
 /// is "CERT_STORE_PROV_MSG".
 /// These values are compared with stored provider type codes, so they must not be renumbered.
-/// They are not contiguous: 0x07 to 0x0b and 0x13 have no member, so a cast can produce an
-/// unnamed value. CNG = 0 is not a CryptoAPI code.
+/// They are not contiguous: 7 to 11 and 19 have no member, so a cast can produce an
+/// unnamed value. Cng = 0 is not a CryptoAPI code.
 /// </remarks>
 public enum ProviderType : uint
 {
@@ -37,7 +37,6 @@ public enum ProviderType : uint
     CNG = 0,
 
     /// <summary>
-    /// RSA full cyptographic provider (RSA signature and encryption)
     /// This CSP supports encryption and decryption using the RSA public-key algorithm, digital signatures,
     /// hashing, key generation, and a secure source of random values.
     /// </summary>

@@ -8,13 +8,11 @@ namespace Torderel.CalvaNor.Cryptography
   {
     /// <summary>
     /// public key modulo
-    /// Gets the modulus.
     /// </summary>
     public byte[] Modulus { get; set; }
 
     /// <summary>
     /// public key exponent
-    /// Gets the exponent.
     /// </summary>
     public byte[] Exponent { get; set; }
   }

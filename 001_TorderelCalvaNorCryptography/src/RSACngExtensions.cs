@@ -17,7 +17,6 @@ namespace Torderel.CalvaNor.Cryptography
     /// <summary>
     /// Passed as property options so the key property is set without UI.
     /// </summary>
-    // NCRYPT_SILENT_FLAG
     private const CngPropertyOptions NCryptSilentFlag = (CngPropertyOptions)0x40;
 
     /// <summary>
@@ -41,8 +40,6 @@ namespace Torderel.CalvaNor.Cryptography
       CryptographicContext cryptographicContext;
       try
       {
-        // Detecting user or machine scope can throw on some runtimes. In that case it
-        // falls back to User.
         cryptographicContext = Torderel.CalvaNor.Cryptography.Native.NCrypt.IsMachineKey(rsa.Key.Handle) ?
         CryptographicContext.Machine : CryptographicContext.User;
       }
@@ -76,8 +73,6 @@ namespace Torderel.CalvaNor.Cryptography
       X509Certificate2 certificate;
 
       {
-        // The key spec is not exposed by CngKey, so it is found by matching the key name in
-        // the provider's key enumeration.
         var openStorageProviderFlags = Torderel.CalvaNor.Cryptography.Native.NCrypt.GetOpenStorageProviderFlags(SilentMode.On, cryptographicContext);
 
         using (var hProvider = Torderel.CalvaNor.Cryptography.Native.NCrypt.OpenProvider(rsa.Key.Provider.Provider, openStorageProviderFlags))
@@ -87,8 +82,6 @@ namespace Torderel.CalvaNor.Cryptography
           // one entry.
           // if has to be unqiue, see OperationalProcedure of CalvaNor Security Provider
           var keyNames = keys.FindAll(item => item.Name == rsa.Key.KeyName);
-          // A name that matches several keys would make the key spec ambiguous, so this
-          // throws instead of picking one.
           if (keyNames.Count > 1)
           {
             throw new InvalidOperationException("rsa key name is not unique");
@@ -113,7 +106,6 @@ namespace Torderel.CalvaNor.Cryptography
         // lookup is done here.
         if (ex.ObjectOrPropertyNotFound())
         {
-          // the certificate member is null if not found within a user key
           certificate = null;
         }
         else
@@ -122,7 +114,6 @@ namespace Torderel.CalvaNor.Cryptography
         }
       }
 
-      // The as-cast yields null if Create returns a different key type.
       return CryptographicKey.Create(cryptographicContext,
         rsa.Key.Provider.Provider, ProviderType.Cng, rsa.Key.KeyName, keyNumber,
         KeyAlgorithm.Rsa, implementation, keyLength, certificate) as RSACryptographicKey;
@@ -142,8 +133,6 @@ namespace Torderel.CalvaNor.Cryptography
     public static void VerifySmartcardPin(this RSACng rsa, SilentMode silentMode)
     {
       ArgumentNullException.ThrowIfNull(rsa, nameof(rsa));
-      // The key is reopened with the requested silent mode so the PIN is checked on a fresh
-      // handle. An empty PIN property tests whether the card is already unlocked.
       using (var tmpRsaForPinVerify = GetCryptographicKey(rsa).GetRSA(silentMode))
       {
   #pragma warning disable CA1859
@@ -178,8 +167,6 @@ namespace Torderel.CalvaNor.Cryptography
       ArgumentNullException.ThrowIfNull(rsa, nameof(rsa));
 
       // The PIN is copied to unmanaged Unicode memory and pinned bytes, both zeroed on dispose.
-      // The PIN is copied into zeroing unmanaged memory and pinned bytes. Both are disposed
-      // in reverse order, wiping the PIN copies after SetProperty.
       using (var handlePin = SafeZeroSecureStringHandle.AllocGlobalUnicode(pin))
       using (var bytesPin = handlePin.GetZeroPinnedByteArray())
       using (var tmpRsaForPinVerify = GetCryptographicKey(rsa).GetRSA(silentMode))
@@ -209,8 +196,6 @@ namespace Torderel.CalvaNor.Cryptography
       // the case to reset the pin is always false interpretable, therefore we have to throw the SCARD_E_INVALID_PARAMETER explictly 
       try
       {
-        // The reset value is sent as a PIN. A card that accepts it would be unexpected, so
-        // that case is turned into SCARD_E_INVALID_PARAMETER.
         rsa.VerifySmartcardPin(TorderelResetPinCachePin.SecureString, SilentMode.On);
 
         // If the reset PIN is accepted, the call is treated as an error with

@@ -31,14 +31,11 @@ namespace Torderel.CalvaNor.Cryptography
       // do not set CRYPT_VERIFYCONTEXT flag for private keys
       var acquireContextFlags = Torderel.CalvaNor.Cryptography.Native.Crypt.GetAcquireContextFlags(SilentMode.On, cryptographicContext);
 
-      // The real container is acquired without a verify context, because the key and
-      // certificate queries need private key access.
       using (var hProvider = Torderel.CalvaNor.Cryptography.Native.Crypt.AcquireContext(
         rsa.CspKeyContainerInfo.KeyContainerName, rsa.CspKeyContainerInfo.ProviderName,
         (ProviderType)rsa.CspKeyContainerInfo.ProviderType, acquireContextFlags))
       {
         ProviderImplementation implementation;
-        // COSS API reports not signal for unknown HardwareStationController devices
         try
         {
           implementation = Torderel.CalvaNor.Cryptography.Native.Crypt.GetImplementionFlags(hProvider);
@@ -56,8 +53,6 @@ namespace Torderel.CalvaNor.Cryptography
           }
         }
 
-        // The user key handle is disposed before returning. Only the values read from it
-        // reach the result.
         using (var hKey = Torderel.CalvaNor.Cryptography.Native.Crypt.GetUserKey(hProvider, rsa.CspKeyContainerInfo.KeyNumber))
         {
           var keyLength = Torderel.CalvaNor.Cryptography.Native.Crypt.GetUserKeyLength(hKey);
@@ -69,7 +64,6 @@ namespace Torderel.CalvaNor.Cryptography
           }
           catch (CryptographicException ex) when (ex.ObjectOrPropertyNotFound() || ex.KeyHasBadType())
           {
-            // the certificate member is null if not found within a user key
             // signpad backward compatibility
             certificate = null;
           }
@@ -101,8 +95,6 @@ namespace Torderel.CalvaNor.Cryptography
         throw new InvalidOperationException($"rsa keys without key container name (e.g. non-persistent or ephemeral keys) are not supported by {nameof(VerifyKeyPassword)}");
       }
 
-      // An empty password tests whether the card is already unlocked. A locked card makes
-      // the constructor throw a wrong-PIN error.
       var cspParameters = new CspParameters(rsa.CspKeyContainerInfo.ProviderType, rsa.CspKeyContainerInfo.ProviderName, rsa.CspKeyContainerInfo.KeyContainerName)
       {
         Flags = CspProviderFlags.UseExistingKey,
@@ -117,7 +109,6 @@ namespace Torderel.CalvaNor.Cryptography
 
       // Opening the key is the check; a wrong PIN throws from the constructor.
       // here we get a systemexception with "PIN is incorrect" because not acquireable
-      // The provider is built only to trigger the acquire, and it is disposed at once.
       using (new RSACryptoServiceProvider(cspParameters)) { }
     }
 
@@ -171,8 +162,6 @@ namespace Torderel.CalvaNor.Cryptography
         if (ex.SmartcardPinIsWrong())
         {
           // Only the base smart card provider has a timeout; others yield 0, so the wait is 50 ms.
-          // The wait uses the registry timeout only for the base smart card provider. Every
-          // other provider waits just 50 ms.
           int transactionTimeoutMilliseconds = new CryptoServiceProvider(rsa.CspKeyContainerInfo.ProviderName, (ProviderType)rsa.CspKeyContainerInfo.ProviderType).GetTransactionTimeoutMilliseconds();
           System.Threading.Thread.Sleep(transactionTimeoutMilliseconds + 50);
         }

@@ -50,15 +50,12 @@ namespace Torderel.CalvaNor.Cryptography
       // Opened silently so reading the public key never prompts for a PIN.
       using (RSA rsa = GetRSA(SilentMode.On))
       {
-        // public key is always accessible
         return rsa.ExportPublicRSAParameters();
       }
     }
 
     /// <summary>
     /// Each call opens a new RSA object that the caller must dispose.
-    /// The key opens through CNG or CryptoAPI according to the provider type, and the caller
-    /// disposes the returned RSA.
     /// </summary>
     public override RSA GetRSA(SilentMode silentMode)
     {

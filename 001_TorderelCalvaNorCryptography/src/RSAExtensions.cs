@@ -9,8 +9,6 @@ namespace Torderel.CalvaNor.Cryptography
   {
     /// <summary>
     /// Exports only the public part, so this works with keys whose private part cannot be exported.
-    /// ExportParameters(false) never includes private fields, so this works even for keys held
-    /// on a card.
     /// </summary>
     public static PublicRSAParameters ExportPublicRSAParameters(this RSA rsa)
     {
@@ -30,8 +28,6 @@ namespace Torderel.CalvaNor.Cryptography
     /// </summary>
     public static RSACryptographicKey GetCryptographicKey(this RSA rsa)
     {
-      // The dispatch depends on the runtime type. Any RSA other than these two throws
-      // NotImplementedException.
       if (rsa is RSACryptoServiceProvider rsaCsp)
       {
         return rsaCsp.GetCryptographicKey();
@@ -59,8 +55,6 @@ namespace Torderel.CalvaNor.Cryptography
     /// <exception cref="CryptographicException">source of exceptions</exception>
     public static void VerifySmartcardPin(this RSA rsa, SilentMode silentMode)
     {
-      // The CryptoAPI path checks the PIN through the key password, while the CNG path
-      // checks it through the SmartCardPin property.
       if (rsa is RSACryptoServiceProvider rsaCsp)
       {
         rsaCsp.VerifyKeyPassword(silentMode);

@@ -19,9 +19,6 @@ namespace Torderel.CalvaNor.Cryptography
     /// </summary>
     private const string ResetPinCachePin = "torderel_magical_pin_cache_reset_pin";
 
-    /// <summary>
-    /// as string for the magical pin_cache_reset_pin
-    /// </summary>
     public static string String
     {
       get
@@ -54,16 +51,11 @@ namespace Torderel.CalvaNor.Cryptography
       }
     }
 
-    /// <summary>
-    /// as secure string for the magical pin_cache_reset_pin
-    /// </summary>
     public static SecureString SecureString
     {
       get
       {
         // A new instance is built on each read, so callers own and should dispose it.
-        // A new SecureString is built on each access, so each caller owns and disposes its
-        // own copy.
         var secureString = new SecureString();
         foreach(var ch in ResetPinCachePin)
         {

@@ -22,7 +22,6 @@ public class X509Certificate2Info
     }
 
     /// <summary>
-    /// The X.509 certificate.
     /// Kept private so callers only reach the certificate through the null-tolerant members below.
     /// </summary>
     private X509Certificate2? X509Certificate2 { get; }
@@ -46,15 +45,9 @@ public class X509Certificate2Info
     public X500DistinguishedName? SubjectName => X509Certificate2?.SubjectName;
 
     /// <inheritdoc cref="X509Certificate2.SerialNumber"/>
-    /// <remarks>
-    /// An X509 certificate serial number value represented as an hexadecimal string
-    /// </remarks>
     public string? SerialNumber => X509Certificate2?.SerialNumber;
 
     /// <inheritdoc cref="X509Certificate2.Thumbprint"/>
-    /// <remarks>
-    /// An X509 certificate thumbprint value represented as an hexadecimal string
-    /// </remarks>
     public string? Thumbprint => X509Certificate2?.Thumbprint;
 
     /// <inheritdoc cref="X509Certificate2.NotBefore"/>
@@ -79,7 +72,6 @@ public class X509Certificate2Info
     /// <summary>
     /// Returns true, if the certificate exists and the result of X509Certificate2Collection.Find for the specified parameters contains only one single
     /// certificate. Otherwise, false will be returned.
-    /// Checks a defined attribute in current X509 certificate
     /// </summary>
     /// <param name="findType"><see cref="X509FindType"/>.</param>
     /// <param name="findValue">The findValue depends on <see cref="X509FindType"/>.</param>
@@ -88,7 +80,6 @@ public class X509Certificate2Info
     {
         // A wrapper with no certificate never has an attribute, so this answers false instead of
         // building an empty collection.
-        // A key without a certificate never matches any attribute.
         if (!HasCertificate)
         {
             return false;

@@ -39,16 +39,14 @@ namespace Torderel.CalvaNor.Cryptography.Native
         }
 
         /// <summary>
-        /// Gets the size of a raw prov param
         /// Calling CryptGetProvParam with a null buffer only reports the required byte count. Any
         /// failure, including an unsupported parameter, throws here.
+        /// The value is read again in a second call, so a size that grows in between makes that
+        /// second call fail.
         /// </summary>
         private static uint GetRawProvParamSize(SafeCspProviderHandle hProvider, ProvParam dwProvParam, GetProvParamFlags dwFlags)
         {
             uint pdwDataLen = 0;
-            // With no buffer, the native call only reports the required size in bytes. The value is
-            // read again in a second call, so a size that grows in between makes that second call
-            // fail.
             if (!Advapi32Dll.CryptGetProvParam(hProvider, dwProvParam, SafeHGlobalMemoryHandle.Zero, ref pdwDataLen, dwFlags))
             {
                 throw new CalvaNorCryptographicException(Marshal.GetLastWin32Error());
@@ -67,34 +65,29 @@ namespace Torderel.CalvaNor.Cryptography.Native
         }
 
         /// <summary>
-        /// Gets a raw prov param
         /// pdwDataLen is the buffer size on input. After the call, Size is set to the length
         /// actually written, which may be smaller, so later reads see only the valid bytes.
+        /// The handle is returned to the caller, who owns and disposes it. If the native call
+        /// fails, the exception leaves this allocation to the handle's finalizer.
         /// </summary>
         private static SafeHGlobalMemoryHandle GetRawProvParam(SafeCspProviderHandle hProvider, ProvParam dwProvParam, GetProvParamFlags dwFlags, uint pdwDataLen)
         {
-            // The handle is returned to the caller, who owns and disposes it. If the native call
-            // fails, the exception leaves this allocation to the handle's finalizer.
             SafeHGlobalMemoryHandle safeHandle = SafeHGlobalMemoryHandle.AllocHGlobal(pdwDataLen);
             if (!Advapi32Dll.CryptGetProvParam(hProvider, dwProvParam, safeHandle, ref pdwDataLen, dwFlags))
             {
                 throw new CalvaNorCryptographicException(Marshal.GetLastWin32Error());
             }
 
-            // The native call may write fewer bytes than were allocated, so Size is trimmed to the
-            // real length before the reads that depend on it.
             safeHandle.Size = pdwDataLen;
             return safeHandle;
         }
 
         /// <summary>
-        /// Gets a DWORD prov param
         /// A DWORD parameter always occupies 4 bytes, so the size query round trip is skipped.
+        /// A parameter longer than 4 bytes makes the native call fail and throws.
         /// </summary>
         private static uint GetDWORDProvParam(SafeCspProviderHandle hProvider, ProvParam dwProvParam, GetProvParamFlags dwFlags)
         {
-            // DWORD params have a fixed size of 4 bytes, so the size probe is skipped. A parameter
-            // longer than 4 bytes makes the native call fail and throws.
             // DWORD
             using (SafeHGlobalMemoryHandle result = GetRawProvParam(hProvider, dwProvParam, dwFlags, 4))
             {
@@ -121,7 +114,6 @@ namespace Torderel.CalvaNor.Cryptography.Native
         }
 
         /// <summary>
-        /// Gets the size of raw key param
         /// Calling CryptGetKeyParam with a null buffer only reports the required byte count. Any
         /// failure throws here.
         /// </summary>
@@ -160,12 +152,11 @@ namespace Torderel.CalvaNor.Cryptography.Native
         }
 
         /// <summary>
-        /// Gets a DWORD key param
         /// A DWORD parameter always occupies 4 bytes, so the size query round trip is skipped.
+        /// It is used for KP_ALGID and KP_KEYLEN.
         /// </summary>
         private static uint GetDWORDKeyParam(SafeCspUserKeyHandle hKey, KeyParam dwKeyParam, GetKeyParamFlags dwFlags)
         {
-            // Same fixed 4-byte read as for provider params. It is used for KP_ALGID and KP_KEYLEN.
             // DWORD
             using (SafeHGlobalMemoryHandle result = GetRawKeyParam(hKey, dwKeyParam, dwFlags, 4))
             {
@@ -237,8 +228,8 @@ namespace Torderel.CalvaNor.Cryptography.Native
                     list.Add(new CryptoServiceProvider(safeProviderNameHandle.ReadStringUni(), pdwType));
                 }
 
-                // The index advances only after a successful read, so a failure never skips a provider
-                // silently; it throws instead.
+                // The index advances only after a successful read, so a failure never skips a
+                // provider silently; it throws instead.
                 index++;
             }
 
@@ -252,8 +243,8 @@ namespace Torderel.CalvaNor.Cryptography.Native
         public static AcquireContextFlags GetAcquireContextFlags(SilentMode silentMode, CryptographicContext cryptographicContext)
         {
             AcquireContextFlags flags = AcquireContextFlags.None;
-            // CRYPT_SILENT forbids any provider UI, so operations that need user input fail instead of
-            // prompting.
+            // CRYPT_SILENT forbids any provider UI, so operations that need user input fail
+            // instead of prompting.
             if (SilentMode.On == silentMode)
             {
                 flags |= AcquireContextFlags.CRYPT_SILENT;
@@ -459,8 +450,6 @@ namespace Torderel.CalvaNor.Cryptography.Native
         /// </summary>
         public static X509Certificate2 GetUserKeyCertificate(SafeCspUserKeyHandle hKey)
         {
-            // KP_CERTIFICATE holds DER-encoded certificate bytes. A key without an embedded
-            // certificate makes the size probe throw before loading.
             return X509CertificateLoader.LoadCertificate(GetBLOBKeyParam(hKey, KeyParam.KP_CERTIFICATE, GetKeyParamFlags.None));
         }
     }

@@ -3,11 +3,8 @@ namespace Torderel.CalvaNor.Cryptography.Native;
 /// <summary>
 /// This enum mixes Win32 error codes, NCrypt flags and HRESULTs. HRESULTs with the high bit set are
 /// written as unchecked negative ints so they fit uint, for example -2146893811 equals 0x8009000D.
-/// Raw status and flag values that get compared with native results. The unsigned base type lets
-/// HRESULTs at or above 0x80000000 be plain literals, but comparing them with a signed int status
-/// needs an unchecked cast.
-/// SCARD_ codes come from the smart card subsystem, while NTE_ codes come from the key storage
-/// layer.
+/// Comparing them with a signed int status needs an unchecked cast. SCARD_ codes come from the
+/// smart card subsystem, while NTE_ codes come from the key storage layer.
 /// </summary>
 internal enum Define : uint
 {

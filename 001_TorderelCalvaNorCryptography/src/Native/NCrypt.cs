@@ -11,18 +11,14 @@ namespace Torderel.CalvaNor.Cryptography.Native;
 /// <summary>
 /// Static wrappers over NCrypt calls. Any status other than ERROR_SUCCESS is thrown as
 /// CalvaNorCryptographicException carrying the raw status code.
-/// Every status other than ERROR_SUCCESS becomes a
-/// CalvaNorCryptographicException carrying the raw status code, so callers never receive a partly
-/// filled result.
+/// Callers never receive a partly filled result.
 /// </summary>
 internal class NCrypt
 {
     /// <summary>
     /// This is the first half of a two-call pattern. A zero buffer with length 0 makes
     /// NCryptGetProperty only write the needed byte count into propertySize.
-    /// First half of the two-call property pattern: with no output buffer, NCryptGetProperty only
-    /// reports how many bytes the value needs. A missing property already fails here, before
-    /// anything is allocated.
+    /// A missing property already fails here, before anything is allocated.
     /// </summary>
     private static uint GetRawPropertySize(SafeCngObjectHandle hObject, string propertyName, GetPropertyFlags dwFlags)
     {
@@ -101,7 +97,7 @@ internal class NCrypt
     }
 
     /// <summary>
-    ///  Determines the flags for opening a CNG key storage provider (KSP) implementation
+    /// Determines the flags for opening a CNG key storage provider (KSP) implementation.
     /// The context adds no flag here. It is only validated, so any value other than User or Machine
     /// throws ArgumentException.
     /// </summary>
@@ -116,8 +112,6 @@ internal class NCrypt
             openStorageProviderFlags |= OpenStorageProviderFlags.NCRYPT_SILENT_FLAG;
         }
 
-        // Only User and Machine pass. Any other value, including an undefined cast, throws
-        // ArgumentException. The returned flags depend on silentMode alone.
         if (cryptographicContext != CryptographicContext.User &&
             cryptographicContext != CryptographicContext.Machine)
         {
@@ -136,7 +130,6 @@ internal class NCrypt
     {
         var providerNames = new List<CngProvider>();
 
-        // The silent flag keeps the enumeration from showing any provider UI.
         var status = NCryptDll
        .NCryptEnumStorageProviders(
           out var pdwProviderCount,
@@ -154,8 +147,6 @@ internal class NCrypt
 
             // The count returned by the native call decides how many entries are read from the
             // list.
-            // Entries are turned into CngProvider objects inside the using block, while the native
-            // list is still allocated.
             var marshaledProviderNames = ppTextProviderNameList.GetProviderList(pdwProviderCount);
 
             foreach (var marshaledProviderName in marshaledProviderNames)
@@ -168,12 +159,12 @@ internal class NCrypt
     }
 
     /// <summary>
-    /// Open a handle to a CNG key storage provider (KSP) implementation
+    /// Open a handle to a CNG key storage provider (KSP) implementation.
+    /// The caller owns the returned handle; disposing it calls NCryptFreeObject.
     /// </summary>
     public static SafeCngProviderHandle OpenProvider(string name,
                                                      OpenStorageProviderFlags openStorageProviderFlags)
     {
-        // The caller owns the returned handle; disposing it calls NCryptFreeObject.
         var status = NCryptDll.NCryptOpenStorageProvider(out var hProvider, name,
                                                          openStorageProviderFlags);
         if (status != SECURITY_STATUS.ERROR_SUCCESS)
@@ -185,7 +176,6 @@ internal class NCrypt
     }
 
     /// <summary>
-    /// Retrieves the implementation type flags.
     ///     See https://learn.microsoft.com/en-us/windows/win32/seccng/key-storage-property-identifiers
     ///     Impl Type = 0x0000000b
     /// </summary>
@@ -202,10 +192,12 @@ internal class NCrypt
     }
 
     /// <inheritdoc cref="GetImplementationFlags(Torderel.CalvaNor.Cryptography.Native.NCryptApi.SafeCngProviderHandle)" />
+    /// <remarks>
+    /// The wrapper is created with ownsHandle false, so it never frees the handle. hProvider
+    /// stays the owner and must remain open until the call returns. The other overloads for
+    /// platform handles follow the same rule.
+    /// </remarks>
     public static ProviderImplementation GetImplementationFlags(SafeNCryptProviderHandle hProvider) =>
-        // The wrapper is created with ownsHandle false, so it never frees the handle. hProvider
-        // stays the owner and must remain open until the call returns. The other overloads for
-        // platform handles follow the same rule.
         GetImplementationFlags(new SafeCngProviderHandle(hProvider.DangerousGetHandle(), false));
 
     /// <summary>
@@ -223,8 +215,6 @@ internal class NCrypt
             openKeyFlags |= OpenKeyFlags.NCRYPT_SILENT_FLAG;
         }
 
-        // User adds no flag, Machine adds NCRYPT_MACHINE_KEY_FLAG, and any other value throws
-        // ArgumentException.
         switch (cryptographicContext)
         {
             case CryptographicContext.User:
@@ -256,10 +246,7 @@ internal class NCrypt
         var status = SECURITY_STATUS.ERROR_SUCCESS;
         SafeCngKeyNameHandle? nCryptKeyName;
 
-        // A zero state makes NCryptEnumKeys start at the first key, and each call advances it.
         var enumState = SafeCngEnumState.Zero;
-        // The silent flag is always set. Machine keys are listed only for Machine; every other
-        // value lists user keys.
         var enumFlags = EnumCngKeysFlags.Silent;
 
         // Without the machine key flag the user's store is enumerated.
@@ -272,7 +259,6 @@ internal class NCrypt
         {
             // An empty store returns NTE_NO_MORE_ITEMS on the first call, and an empty list is
             // returned.
-            // while there are keys to be accessed
             while (SECURITY_STATUS.NTE_NO_MORE_ITEMS !=
                    (status = NCryptDll.NCryptEnumKeys(safeCngProviderHandle, null, out nCryptKeyName,
                                                       ref enumState, enumFlags)))
@@ -298,8 +284,7 @@ internal class NCrypt
         finally
         {
             // The enumeration state is freed even if an exception ends the loop early.
-            // Frees the enumeration state even when a call throws. A state that was never set
-            // stays zero, and SafeHandle skips release for an invalid handle.
+            // A state that was never set stays zero, and SafeHandle skips release for an invalid handle.
             enumState.Close();
         }
 
@@ -346,8 +331,6 @@ internal class NCrypt
                                                           KeyNumber legacyKeySpec,
                                                           OpenKeyFlags openKeyFlags)
     {
-        // Same call as OpenCngKeyHandle, but it returns the platform SafeNCryptKeyHandle. The
-        // caller owns the handle and disposes it.
         var status = NCryptDll.NCryptOpenKey(safeCngProviderHandle, out SafeNCryptKeyHandle safeKeyHandle, keyName,
                                              legacyKeySpec, openKeyFlags);
 
@@ -362,7 +345,7 @@ internal class NCrypt
     /// <summary>
     ///     See https://learn.microsoft.com/de-de/windows/win32/seccng/key-storage-property-identifiers
     ///     Key Type = 0x00000010: algorithm
-    /// Determines the key type.
+    ///     Determines the key type.
     /// </summary>
     /// <param name="hKey">key handle</param>
     public static CngKeyType GetKeyType(NCryptApi.SafeCngKeyHandle hKey)
@@ -373,14 +356,12 @@ internal class NCrypt
     }
 
     /// <inheritdoc cref="GetKeyType(Torderel.CalvaNor.Cryptography.Native.NCryptApi.SafeCngKeyHandle)" />
-    /// <param name="hKey">key handle</param>
     public static CngKeyType GetKeyType(SafeNCryptKeyHandle hKey) => GetKeyType(new SafeCngKeyHandle(hKey.DangerousGetHandle(), false));
 
 
     /// <summary>
     ///     See https://learn.microsoft.com/de-de/windows/win32/seccng/key-storage-property-identifiers
     ///     Length = 0x00000016 number of bits: DWORD
-    /// Gets the key length.
     /// </summary>
     public static uint GetKeyLength(SafeCngKeyHandle hKey)
     {
@@ -394,7 +375,6 @@ internal class NCrypt
     /// <summary>
     ///     See https://learn.microsoft.com/de-de/windows/win32/seccng/key-storage-property-identifiers
     ///     Key Usage = 0x00000018: algorithm
-    /// Gets the key usages.
     /// </summary>
     public static CngKeyUsages GetKeyUsage(SafeCngKeyHandle hKey)
     {
@@ -407,12 +387,12 @@ internal class NCrypt
 
     /// <summary>
     /// Reads the Key Type property and tests only the NCRYPT_MACHINE_KEY_FLAG bit.
+    /// Machine scope comes from the key's own "Key Type" property, not from the flags the key
+    /// was opened with.
     /// </summary>
     public static bool IsMachineKey(SafeCngKeyHandle hKey)
     {
         var cngKeyType = GetKeyType(hKey);
-        // Machine scope comes from the key's own "Key Type" property, not from the flags the key
-        // was opened with.
         return cngKeyType.HasFlag(CngKeyType.NCRYPT_MACHINE_KEY_FLAG);
     }
 
@@ -422,15 +402,15 @@ internal class NCrypt
     /// <summary>
     ///     See https://learn.microsoft.com/en-us/windows/win32/seccng/key-storage-property-identifiers
     ///     Algorithm Name = 0x0000000b: unicode string
-    /// Gets the key CNG algorithm.
+    ///     Gets the key CNG algorithm.
     /// </summary>
     /// <param name="hKey">key handle</param>
     public static CngAlgorithm GetCngAlgorithm(SafeCngKeyHandle hKey)
     {
         const GetPropertyFlags dwFlags = GetPropertyFlags.NCRYPT_SILENT_FLAG;
-        // The property name passed here is "Algorithm Name" (NCRYPT_ALGORITHM_PROPERTY), and the native call must accept it
-        // exactly as written.
-        // An empty name makes the CngAlgorithm constructor throw.
+        // The property name passed here is "Algorithm Name" (NCRYPT_ALGORITHM_PROPERTY), and the
+        // native call must accept it exactly as written. An empty name makes the CngAlgorithm
+        // constructor throw.
         return new CngAlgorithm(GetUnicodeStringProperty(hKey, "Algorithm Name", dwFlags));
     }
 
@@ -438,11 +418,9 @@ internal class NCrypt
     public static CngAlgorithm GetCngAlgorithm(SafeNCryptKeyHandle hKey) => GetCngAlgorithm(new SafeCngKeyHandle(hKey.DangerousGetHandle(), false));
 
     /// <summary>
-    /// Gets the key algorithm.
     /// Maps a missing algorithm property to KeyAlgorithm.Unknown. Every other cryptographic error
     /// is rethrown unchanged.
     /// </summary>
-    /// <param name="hKey">key handle</param>
     public static KeyAlgorithm GetKeyAlgorithm(SafeCngKeyHandle hKey)
     {
         try
@@ -468,7 +446,7 @@ internal class NCrypt
     /// <summary>
     ///     See https://learn.microsoft.com/de-de/windows/win32/seccng/key-storage-property-identifiers
     ///     Name = NCRYPT_NAME_PROPERTY = 0x00000009 null-terminated Unicode
-    /// Gets the key name.
+    ///     Gets the key name.
     /// </summary>
     public static string GetKeyName(NCryptApi.SafeCngKeyHandle hKey)
     {

@@ -16,8 +16,7 @@ public static class X500DistinguishedNameExtensions
     /// <remarks>
     /// Useful for splitting a whole DistinguishedName into its elements, e.g. OID,
     /// TORDEREL serial number, organisational unit, ...
-    /// Breaks a distinguished name into one single-RDN name per line of its newline-separated
-    /// decoding. Blank lines are dropped, so an empty subject yields an empty list.
+    /// Blank lines are dropped, so an empty subject yields an empty list.
     /// </remarks>
     internal static List<X500DistinguishedName> Split(this X500DistinguishedName dn)
     {

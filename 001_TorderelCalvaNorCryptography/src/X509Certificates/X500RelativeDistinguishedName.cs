@@ -39,8 +39,6 @@ public class X500RelativeDistinguishedName
         var m = _data.Split();
 
         // Throws when the data holds zero or several elements, so an empty name is rejected too.
-        // Rejects data that decodes to zero or to several RDNs, so the parsed name and value
-        // always describe the whole object.
         if (m.Count != 1)
         {
             throw new InvalidOperationException("invalid relative distinguished name: '" + _data.Name + "'");

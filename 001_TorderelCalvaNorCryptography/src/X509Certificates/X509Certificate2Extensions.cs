@@ -56,8 +56,6 @@ public static class X509Certificate2Extensions
             throw new ArgumentException("certificate has no handle (empty, reset or disposed)", nameof(certificate));
         }
 
-        // Reads the key provider property of the certificate. It throws if the certificate has no
-        // such property, for example when no private key is associated with it.
         var providerInfo = Cert.GetKeyProviderInfo(certificate.Handle);
 
         // Throws when the provider info has no container name, so the return value is never null
@@ -105,8 +103,6 @@ public static class X509Certificate2Extensions
         {
             // CNG and CSP keys need different native calls, so the provider type reported in the
             // certificate picks the branch.
-            // A provider type of 0 marks a CNG key storage provider. Any other value is a
-            // CryptoAPI CSP, which is queried through its user key.
             if ((ProviderType)providerInfo.dwProvType == ProviderType.Cng)
             {
                 OpenStorageProviderFlags openStorageProviderFlags = NCrypt.GetOpenStorageProviderFlags(SilentMode.On, cryptographicContext);
@@ -114,8 +110,6 @@ public static class X509Certificate2Extensions
                 using (SafeCngProviderHandle safeCngProviderHandle = NCrypt.OpenProvider(providerInfo.pwszProvName, openStorageProviderFlags))
                 {
                     keyAlgorithm = NCrypt.GetKeyAlgorithm(privateKey.CngKeyHandle);
-                    // For CNG the key name is re-read from the opened key, replacing the container
-                    // name taken from the property.
                     keyName = NCrypt.GetKeyName(privateKey.CngKeyHandle);
 
                     try
@@ -125,8 +119,6 @@ public static class X509Certificate2Extensions
                     catch (CryptographicException ex)
                     {
                         // Only a missing property gives Unknown; any other error propagates.
-                        // Only an object-not-found failure is tolerated, and it is reported as
-                        // Unknown. Every other error still escapes.
                         if (!ex.ObjectOrPropertyNotFound())
                         {
                             throw;

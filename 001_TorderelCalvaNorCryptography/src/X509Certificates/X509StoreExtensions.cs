@@ -11,8 +11,7 @@ public static class X509StoreExtensions
     /// Certificates whose key cannot be read throw CryptographicException and are skipped, so the
     /// result may hold fewer keys than the store has certificates. Other exceptions still
     /// propagate.
-    /// Collects key descriptions for every certificate in the store. Certificates whose key cannot
-    /// be read with a CryptographicException are skipped, so the result can be empty.
+    /// Collects key descriptions for every certificate in the store; the result can be empty.
     /// </summary>
     public static CryptographicKeyCollection GetCryptographicKeys(this X509Store store)
     {

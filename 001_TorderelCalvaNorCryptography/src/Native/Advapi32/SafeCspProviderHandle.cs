@@ -17,8 +17,6 @@ namespace Torderel.CalvaNor.Cryptography.Native.Advapi32;
         /// <summary>
         /// The release flags are kept and passed to CryptReleaseContext when the handle is
         /// released.
-        /// The release flags are fixed here and passed to CryptReleaseContext when the handle is freed.
-        /// A zero handle is never released.
         /// </summary>
         public SafeCspProviderHandle(IntPtr hProvider, bool ownsHandle, ReleaseContextFlags releaseContextFlags = ReleaseContextFlags.None)
             : base(hProvider, ownsHandle)

@@ -6,8 +6,7 @@ using Microsoft.Win32.SafeHandles;
 namespace Torderel.CalvaNor.Cryptography.Native.Advapi32;
     /// <summary>
     /// Safe Handle for CSP User Key Handles.
-    /// Owns a CryptoAPI key, which is destroyed with CryptDestroyKey on release. A zero handle is
-    /// invalid and is skipped.
+    /// Owns a CryptoAPI key, which is destroyed with CryptDestroyKey on release.
     /// </summary>
     internal class SafeCspUserKeyHandle : SafeHandle
     {

@@ -13,10 +13,6 @@ namespace Torderel.CalvaNor.Cryptography.Native.Crypt32;
     /// </summary>
     internal class CryptoServiceProviderOrCngKeyHandle : IDisposable
     {
-        /// <summary>
-        /// Each constructor sets exactly one handle. The other keeps its invalid Zero placeholder,
-        /// which Close skips.
-        /// </summary>
         public SafeCspProviderHandle CryptoServiceProviderHandle { get; } = SafeCspProviderHandle.Zero;
 
         public SafeCngKeyHandle CngKeyHandle { get; } = SafeCngKeyHandle.Zero;
@@ -43,8 +39,8 @@ namespace Torderel.CalvaNor.Cryptography.Native.Crypt32;
         /// <summary>
         /// Closed or invalid handles are skipped, so the unused Zero handle and handles closed
         /// elsewhere are left alone.
-        /// Closes whichever handle is still open. A handle passed to a constructor is owned by this
-        /// object from then on and cannot be used after disposal.
+        /// A handle passed to a constructor is owned by this object from then on and cannot be used
+        /// after disposal.
         /// </summary>
         private void Close()
         {

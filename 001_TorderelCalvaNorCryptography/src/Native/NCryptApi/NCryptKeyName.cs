@@ -6,16 +6,12 @@ namespace Torderel.CalvaNor.Cryptography.Native.NCryptApi;
 /// <summary>
 /// Field order, types and the Unicode charset must match the native structure, because instances
 /// are filled by Marshal.PtrToStructure. Reordering or retyping fields breaks reading.
-/// Mirrors the native NCryptKeyName layout. Field order and types must not change, or
-/// PtrToStructure reads the wrong offsets. The LPWStr fields are marshalled into new managed
-/// strings.
+/// The LPWStr fields are marshalled into new managed strings.
 /// </summary>
 [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
 internal struct NCryptKeyName
 {
-    /// The name of the key.
     private string pszName;          // Name of the KSP key.
-    /// The name of the algorithm that the key is associated with.
     private string pszAlgId;          // Algorithm name of the key.
     /// A value that corresponds to the legacy key spec for the key as described in KeyNumber.
     ///
@@ -28,7 +24,6 @@ internal struct NCryptKeyName
     ///
     /// See https://learn.microsoft.com/en-us/windows/win32/api/ncrypt/ns-ncrypt-ncrypt_key_name#members for a full description.
     private uint  dwLegacyKeySpec;    // Legacy flag for the key.
-    /// The key name flags.
     private uint  dwFlags;            // Key name flags.
 
     /// <summary>

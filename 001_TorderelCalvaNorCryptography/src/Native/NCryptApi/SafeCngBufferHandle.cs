@@ -6,8 +6,6 @@ namespace Torderel.CalvaNor.Cryptography.Native.NCryptApi;
 /// <summary>
 /// Base for memory that NCrypt allocates and that must be released with NCryptFreeBuffer, as
 /// opposed to objects released with NCryptFreeObject.
-/// Owns memory that NCrypt allocated for the caller, such as enumeration results, and returns it
-/// with NCryptFreeBuffer. A zero handle is invalid, so it is never released.
 /// </summary>
 internal class SafeCngBufferHandle : SafeHandle
 {

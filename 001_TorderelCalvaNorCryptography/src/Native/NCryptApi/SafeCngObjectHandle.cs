@@ -6,8 +6,6 @@ namespace Torderel.CalvaNor.Cryptography.Native.NCryptApi;
 /// <summary>
 /// Base for provider and key handles, released with NCryptFreeObject. Release reports success only
 /// on ERROR_SUCCESS.
-/// A zero handle is invalid and
-/// never released, and wrappers built with ownsHandle false never free.
 /// </summary>
 internal class SafeCngObjectHandle : SafeHandle
 {

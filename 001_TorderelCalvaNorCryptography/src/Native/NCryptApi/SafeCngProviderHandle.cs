@@ -22,7 +22,6 @@ internal class SafeCngProviderHandle : SafeCngObjectHandle
 
     /// <summary>
     /// Returns a new instance on each access.
-    /// A fresh invalid placeholder on each access; disposing it frees nothing.
     /// </summary>
     public static SafeCngProviderHandle Zero => new();
 }

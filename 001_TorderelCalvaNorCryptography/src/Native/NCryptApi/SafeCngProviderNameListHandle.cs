@@ -35,8 +35,7 @@ namespace Torderel.CalvaNor.Cryptography.Native.NCryptApi;
             /// Walks a contiguous native array of pdwCount entries, stepping by the marshaled
             /// struct size. For example, with 3 entries of 8 bytes it reads at offsets 0, 8 and 16.
             /// A count of 0 returns an empty list.
-            /// Walks a contiguous native array, stepping by the marshalled struct size. pdwCount must come
-            /// from the same enumeration call, and zero gives an empty list.
+            /// pdwCount must come from the same enumeration call.
             /// </summary>
             public List<CngProviderName> GetProviderList(uint pdwCount)
             {
