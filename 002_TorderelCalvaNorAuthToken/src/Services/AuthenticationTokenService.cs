@@ -25,8 +25,8 @@ namespace Torderel.CalvaNor.AuthToken.Services
     /// <summary>
     /// Gets access tokens from the TMS token service: OpenID discovery on the authority, a
     /// jwt-bearer grant whose assertion is signed with the certificate set by SetCertificate, the
-    /// refresh-token grant and revocation. Failures are returned as TmsApiError names in place of a
-    /// token.
+    /// refresh-token grant and revocation. The failures that TmsRestApiService tells apart are
+    /// returned as TmsApiError names in place of a token, any other failure as an empty string.
     /// </summary>
     public class AuthenticationTokenService : IAuthenticationTokenService, IDisposable
     {
@@ -67,11 +67,11 @@ namespace Torderel.CalvaNor.AuthToken.Services
         /// grant. Silent signs the assertion with the key opened without any dialog.
         /// </summary>
         /// <param name="silentMode">TORDEREL authentication service silent mode.</param>
-        /// <returns>Access token, or the TmsApiError name of the failure.</returns>
+        /// <returns>Access token, the TmsApiError name of a known failure, or an empty string.</returns>
         public async Task<string> GetAccessTokenAsync(SilentMode silentMode)
         {
             _logger.LogInformation("{0}, SilentMode: {1}", nameof(GetAccessTokenAsync), silentMode);
-            var result = TmsApiError.NotSuccessful.ToString();
+            var result = string.Empty;
             try
             {
                 await SetProxyAsync().ConfigureAwait(true);
@@ -82,7 +82,12 @@ namespace Torderel.CalvaNor.AuthToken.Services
                 else if (_certificate != null && await UpdateEndpointsAsync().ConfigureAwait(true))
                 {
                     var error = await RequestTokensAsync(silentMode).ConfigureAwait(true);
-                    result = error == TmsApiError.Successful ? _accessToken : error.ToString();
+                    result = error switch
+                    {
+                        TmsApiError.Successful => _accessToken,
+                        TmsApiError.NotSuccessful or TmsApiError.Deserialize => string.Empty,
+                        _ => error.ToString()
+                    };
                 }
             }
             catch (Exception ex)

@@ -23,12 +23,7 @@ public class AuthenticationTokenServiceTests
         await server.StartAsync();
         try
         {
-            var httpClientService = new HttpClientService(NullLogger<HttpClientService>.Instance);
-            var tokenService = new AuthenticationTokenService(NullLogger<AuthenticationTokenService>.Instance, httpClientService,
-                new AppSettingsAuthTokenService(NullLogger<AppSettingsAuthTokenService>.Instance, Options.Create(new LoggingOptions())),
-                new UserSettingsAuthTokenService(NullLogger<UserSettingsAuthTokenService>.Instance),
-                Options.Create(new AuthenticationTokenServiceOptions { Authority = server.Urls.Single() }));
-            var tmsRestApiService = new TmsRestApiService(NullLogger<TmsRestApiService>.Instance, tokenService, httpClientService);
+            var (tokenService, tmsRestApiService) = CreateServices(server.Urls.Single());
             var issuer = server.Services.GetRequiredService<TmsServer.TokenIssuer>();
 
             tokenService.SetCertificate(trusted);
@@ -46,6 +41,30 @@ public class AuthenticationTokenServiceTests
         {
             File.Delete(pemFile);
         }
+    }
+
+    [Fact]
+    public async Task UpdateToken_GivesAnEmptyString_WhenTheAuthorityCannotBeReached()
+    {
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        using var certificate = CreateCertificate("CN=trusted");
+        var (tokenService, tmsRestApiService) = CreateServices("http://127.0.0.1:" + port);
+
+        tokenService.SetCertificate(certificate);
+        Assert.Equal(string.Empty, await tmsRestApiService.UpdateTokenAsync(SilentMode.Default));
+    }
+
+    private static (AuthenticationTokenService, TmsRestApiService) CreateServices(string authority)
+    {
+        var httpClientService = new HttpClientService(NullLogger<HttpClientService>.Instance);
+        var tokenService = new AuthenticationTokenService(NullLogger<AuthenticationTokenService>.Instance, httpClientService,
+            new AppSettingsAuthTokenService(NullLogger<AppSettingsAuthTokenService>.Instance, Options.Create(new LoggingOptions())),
+            new UserSettingsAuthTokenService(NullLogger<UserSettingsAuthTokenService>.Instance),
+            Options.Create(new AuthenticationTokenServiceOptions { Authority = authority }));
+        return (tokenService, new TmsRestApiService(NullLogger<TmsRestApiService>.Instance, tokenService, httpClientService));
     }
 
     private static X509Certificate2 CreateCertificate(string subject)
