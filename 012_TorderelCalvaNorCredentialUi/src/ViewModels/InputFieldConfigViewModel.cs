@@ -103,9 +103,10 @@ namespace Torderel.CalvaNor.CredentialUi.ViewModels
             set
             {
                 _error[0] = value;
-                // The error is reported on Password or on Text, matching the kind of field, so the
-                // bound control shows it.
+                // The error is reported on Password or on Text, matching the kind of field, and as
+                // Error for the text under the password box.
                 OnErrorsChanged(IsPassword ? nameof(Password) : nameof(Text));
+                OnPropertyChanged();
             }
         }
 

@@ -169,6 +169,18 @@ public partial class CredentialUiWindow
             // The box cannot be bound; its content goes to the field's view model on every change.
             var passwordBox = (PasswordBox)((UserControl)sender).Template.FindName("LabeledPasswordBox", (UserControl)sender);
             passwordBox.PasswordChanged += (_, _) => ((InputFieldConfigViewModel)passwordBox.DataContext).Password = passwordBox.SecurePassword;
+            // Retry empties the field's Password, from any thread; the box is emptied with it.
+            var field = (InputFieldConfigViewModel)passwordBox.DataContext;
+            field.PropertyChanged += (_, args) =>
+            {
+                if (args.PropertyName == nameof(field.Password) && field.Password?.Length == 0)
+                {
+                    passwordBox.Dispatcher.Invoke(() =>
+                    {
+                        if (passwordBox.SecurePassword.Length > 0) passwordBox.Clear();
+                    });
+                }
+            };
         }
     }
 
