@@ -98,6 +98,7 @@ namespace Torderel.Security.SmartVerify.App
                     .Build();
 
                     ServiceProvider = host.Services;
+                    ServiceProvider.GetRequiredService<ILoginViewModel>().LoginMode = LoginMode.UserSettingsAccessRightsFailure;
 
                     ServiceProvider.GetRequiredService<ILogger<App>>().LogError("Error (Exception) - {ExMessage} - Zugriffsrechte UserSettings.json prüfen.", e.Message);
                 }

@@ -71,9 +71,7 @@ public class CertificateApi : IDisposable
                     if (keyContainerName.StartsWith("s;"))
                     {
                         var keyContainerElements = keyContainerName.Split(';');
-                        // A 20-character id overflows long, so TryParse fails for any 20-digit
-                        // value above long.MaxValue.
-                        if (keyContainerElements[1].Length == 20 && long.TryParse(keyContainerElements[1], out long _))
+                        if (keyContainerElements[1].Length == 20 && keyContainerElements[1].All(char.IsAsciiDigit))
                         {
                             if (string.IsNullOrEmpty(userId) || keyContainerElements[1] == userId)
                             {
@@ -88,7 +86,7 @@ public class CertificateApi : IDisposable
                     if (keyContainerName.StartsWith("e;"))
                     {
                         var keyContainerElements = keyContainerName.Split(';');
-                        if (keyContainerElements[1].Length == 20 && long.TryParse(keyContainerElements[1], out long _))
+                        if (keyContainerElements[1].Length == 20 && keyContainerElements[1].All(char.IsAsciiDigit))
                         {
                             if (string.IsNullOrEmpty(userId) || keyContainerElements[1] == userId)
                             {

@@ -92,7 +92,8 @@ public class TransactionStore
 
     /// <summary>
     /// GET  api/transactions: the pending transactions, each with its hash.
-    /// POST api/transactions/{id}/validate: a client response, see <see cref="Validate"/>.
+    /// POST api/transactions/{id}/validate: a client response, see <see cref="Validate"/>; each
+    /// recorded answer is logged.
     /// Both need an access token the stand-in issued.
     /// </summary>
     public static void MapEndpoints(WebApplication app)
@@ -100,7 +101,7 @@ public class TransactionStore
         app.MapGet("/api/transactions", (HttpRequest request, TokenIssuer issuer, TransactionStore store) =>
             Subject(request, issuer) == null ? Results.Unauthorized() : Results.Json(store.Pending()));
 
-        app.MapPost("/api/transactions/{id}/validate", async (string id, HttpRequest request, TokenIssuer issuer, TransactionStore store) =>
+        app.MapPost("/api/transactions/{id}/validate", async (string id, HttpRequest request, TokenIssuer issuer, TransactionStore store, ILogger<TransactionStore> logger) =>
         {
             var subject = Subject(request, issuer);
             if (subject == null)
@@ -108,6 +109,10 @@ public class TransactionStore
                 return Results.Unauthorized();
             }
             var error = store.Validate(id, await JsonNode.ParseAsync(request.Body), subject);
+            if (error == null)
+            {
+                logger.LogInformation("Transaction {Id} answered: {Answer}", id, store.Answers[id]);
+            }
             return error == null ? Results.Ok() : Results.Json(new { error }, statusCode: StatusCodes.Status400BadRequest);
         });
     }

@@ -73,9 +73,9 @@ public class LoggingSettings
 public class LogLevelSettings
 {
     /// <summary>
-    /// The default log level by name ("Information", "Warning"); unset, the app settings' level applies.
+    /// The default log level by name ("Information", "Warning"); it starts as the level the app ships with.
     /// </summary>
-    public string? Default { get; set; }
+    public string? Default { get; set; } = "Information";
 }
 
 /// <summary>
