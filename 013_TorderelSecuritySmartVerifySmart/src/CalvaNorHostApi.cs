@@ -260,6 +260,10 @@ public class CalvaNorHostApi : ICalvaNorHostApi, IDisposable
         catch (Exception ex)
         {
             _logger.LogError("Error (Exception) - {ExMessage} - on enable tracking", ex.Message);
+            KeyboardModeChanged?.Invoke(this, KeyboardMode.StateUnknown);
+            SmartCardStateChanged?.Invoke(this, SmartCardState.Terminated);
+
+            return false;
         }
 
         KeyboardModeChanged?.Invoke(this, KeyboardMode.StateUnknown);

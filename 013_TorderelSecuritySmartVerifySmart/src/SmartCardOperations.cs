@@ -114,8 +114,8 @@ internal class SmartCardOperations : IDisposable
     {
         var signedCms = new SignedCms();
         signedCms.Decode(signatureResult);
-        // verifySignatureOnly true checks the signature but not the signer's certificate chain.
-        signedCms.CheckSignature(true);
+        // verifySignatureOnly false checks the signature and also the signer's certificate chain.
+        signedCms.CheckSignature(false);
     }
 
     /// <summary>

@@ -87,7 +87,8 @@ namespace Torderel.Security.SmartVerify.SmartCard
                 // Keeps only digits and dots so that a prefix or suffix around the number does not
                 // stop Version from parsing it. For example "V6.9.1" becomes "6.9.1".
                 var versionString = new string(calvanorRegistryValue.Where(x => x == '.' || char.IsDigit(x)).ToArray());
-                Version version = new Version(versionString);
+                // A single number without a dot is a major version, "7" reads as 7.0.
+                Version version = new Version(versionString.Contains('.') ? versionString : versionString + ".0");
                 Version desiredVersion = new Version("6.8");
                 _logger.LogInformation("{Name}: CalvaNor V.{Value}", nameof(CheckIfCalvanorAvailableAndVersionCorrect),version);
                 // The comparison is strict, so exactly 6.8 counts as unavailable and 6.8.1 or 6.9
@@ -218,10 +219,12 @@ namespace Torderel.Security.SmartVerify.SmartCard
 
                     X509Certificate2 authCert;
                     X509Certificate2 cryptCert;
+                    // Read once: a card event may clear the field while this call runs.
+                    var cachedAuthCert = _actualAuthCert2Use;
 
-                    if (_actualAuthCert2Use != null)
+                    if (cachedAuthCert != null)
                     {
-                        authCert = _actualAuthCert2Use;
+                        authCert = cachedAuthCert;
                     }
                     else
                     {
@@ -367,7 +370,7 @@ namespace Torderel.Security.SmartVerify.SmartCard
                     {
                         // A certificate that was looked up only for this call is released here.
                         // The one cached by Authenticate stays alive for later calls.
-                        if (_actualAuthCert2Use == null)
+                        if (cachedAuthCert == null)
                         {
                             authCert?.Dispose();
                         }
@@ -459,12 +462,14 @@ namespace Torderel.Security.SmartVerify.SmartCard
                 using var passwordToEncrypt = text.ToUnprotectedBytes(Encoding.UTF8);
                     
                 X509Certificate2 authCert2Use;
+                // Read once: a card event may clear the field while this call runs.
+                var cachedAuthCert = _actualAuthCert2Use;
                 
                 // Here the authentication certificate is only resolved and checked. The encryption
                 // itself uses the certificate passed in by the caller.
-                if (_actualAuthCert2Use != null)
+                if (cachedAuthCert != null)
                 {
-                    authCert2Use = _actualAuthCert2Use;
+                    authCert2Use = cachedAuthCert;
                 }
                 else
                 {
@@ -541,7 +546,7 @@ namespace Torderel.Security.SmartVerify.SmartCard
                 }
                 finally
                 {
-                    if (_actualAuthCert2Use == null)
+                    if (cachedAuthCert == null)
                     {
                         authCert2Use?.Dispose();
                     }
@@ -577,8 +582,10 @@ namespace Torderel.Security.SmartVerify.SmartCard
                 _logger.LogInformation("{0}", dataToSign == null
                     ? "Sign: Parameter dataToSign == null."
                     : "Sign: Parameter dataToSign != null.");
+                // Read once: a card event may clear the field while this call runs.
+                var cachedAuthCert = _actualAuthCert2Use;
                 
-                if (_actualAuthCert2Use == null)
+                if (cachedAuthCert == null)
                 {
                     try
                     {
@@ -638,7 +645,7 @@ namespace Torderel.Security.SmartVerify.SmartCard
                 }
                 else
                 {
-                    authCert2Use = _actualAuthCert2Use;
+                    authCert2Use = cachedAuthCert;
                 }
                 
                 try
@@ -666,7 +673,7 @@ namespace Torderel.Security.SmartVerify.SmartCard
                 }
                 finally
                 {
-                    if (_actualAuthCert2Use == null)
+                    if (cachedAuthCert == null)
                     {
                         authCert2Use?.Dispose();
                     }

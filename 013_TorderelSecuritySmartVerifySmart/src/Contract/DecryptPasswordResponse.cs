@@ -12,8 +12,7 @@ namespace Torderel.Security.SmartVerify.SmartCard.Contract
     public class DecryptPasswordResponse
     {
         /// <summary>
-        /// The SecureString is stored as given. ToString reads it, so it must not be disposed while
-        /// this response is still logged.
+        /// The SecureString is stored as given. ToString does not read it.
         /// </summary>
         public DecryptPasswordResponse(ErrorStateEnum errorStateEnum, SecureString password, Exception exception = null)
         {
@@ -34,12 +33,8 @@ namespace Torderel.Security.SmartVerify.SmartCard.Contract
             // Append ErrorState and its string representation
             stringBuilder.Append("\tErrorState = " + ErrorState.ToString() + "\n");
 
-            // Append the password only as a hash
-            using TracelessArray<byte> passwordBytes = Password.ToUnprotectedBytes(Encoding.UTF8);
-            // The plaintext bytes live only in passwordBytes, which the using declaration disposes
-            // when ToString returns. Only their SHA-512 digest reaches the output.
-            string password = passwordBytes.Values.ComputeSha512Hash().ToHexStringUpperCase();
-            stringBuilder.Append("\tPassword as Sha512 Hash = " + password + "\n");
+            // The password never reaches the output, not even as a hash
+            stringBuilder.Append("\tPassword = ***\n");
 
             // Append Exception and its string representation
             if (Exception != null)

@@ -33,7 +33,7 @@ namespace Torderel.Security.SmartVerify.SmartCard.Contract
             stringBuilder.Append("\tErrorState = " + ErrorState.ToString() + "\n");
 
             // Append the user name only as a hash
-            string username = UserName.ToBytes(Encoding.UTF8).ComputeSha512Hash().ToHexStringUpperCase();
+            string username = UserName?.ToBytes(Encoding.UTF8).ComputeSha512Hash().ToHexStringUpperCase();
             // The name is logged only as an uppercase hex SHA-512 digest of its UTF-8 bytes. Log
             // lines for the same user can still be matched without the name itself showing.
             stringBuilder.Append("\tUserName as Sha512 Hash = " + username + "\n");

@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -53,14 +55,55 @@ public class SmartCardOperationsTests
     }
 
     [Fact]
-    public void SignCms_VerifiesAndATamperedSignatureFails()
+    public async Task SignCms_VerifiesForATrustedIssuerAndATamperedOrSelfMadeSignatureFails()
     {
-        using var authCert = Certificate("CN=Max Muster, O=TORDEREL eG, C=DE", X509KeyUsageFlags.DigitalSignature);
+        using var caKey = RSA.Create(2048);
+        var caRequest = new CertificateRequest("CN=Test CA, O=TORDEREL eG, C=DE", caKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        caRequest.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
+        caRequest.CertificateExtensions.Add(new X509SubjectKeyIdentifierExtension(caRequest.PublicKey, false));
+        using var ca = caRequest.CreateSelfSigned(DateTimeOffset.Now.AddDays(-2), DateTimeOffset.Now.AddDays(2));
+        // The chain check asks for the issuer's revocation list; a listener on 127.0.0.1 serves an empty one.
+        var portFinder = new TcpListener(IPAddress.Loopback, 0);
+        portFinder.Start();
+        var crlUri = $"http://127.0.0.1:{((IPEndPoint)portFinder.LocalEndpoint).Port}/ca.crl";
+        portFinder.Stop();
+        var crl = new CertificateRevocationListBuilder().Build(ca, 1, DateTimeOffset.Now.AddDays(1), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        using var crlServer = new HttpListener();
+        crlServer.Prefixes.Add(crlUri[..^"ca.crl".Length]);
+        crlServer.Start();
+        _ = Task.Run(async () =>
+        {
+            while (crlServer.IsListening)
+            {
+                var context = await crlServer.GetContextAsync();
+                await context.Response.OutputStream.WriteAsync(crl);
+                context.Response.Close();
+            }
+        });
+        using var userKey = RSA.Create(2048);
+        var userRequest = new CertificateRequest("CN=Max Muster, O=TORDEREL eG, C=DE", userKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        userRequest.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.DigitalSignature, true));
+        userRequest.CertificateExtensions.Add(CertificateRevocationListBuilder.BuildCrlDistributionPointExtension([crlUri]));
+        using var issued = userRequest.Create(ca, DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1), [1, 2, 3, 4]);
+        using var authCert = issued.CopyWithPrivateKey(userKey);
+        using var selfMade = Certificate("CN=Max Muster, O=TORDEREL eG, C=DE", X509KeyUsageFlags.DigitalSignature);
         using var operations = Operations();
+        var content = Encoding.UTF8.GetBytes("{\"EncryptedResponse\":\"x\"}");
 
-        var signed = operations.SignCms(Encoding.UTF8.GetBytes("{\"EncryptedResponse\":\"x\"}"), authCert);
-        operations.VerifyCms(signed);
+        var signed = operations.SignCms(content, authCert);
+        using var root = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+        root.Open(OpenFlags.ReadWrite);
+        root.Add(ca);
+        try
+        {
+            await Task.Run(() => operations.VerifyCms(signed));
+        }
+        finally
+        {
+            root.Remove(ca);
+        }
 
+        Assert.ThrowsAny<CryptographicException>(() => operations.VerifyCms(operations.SignCms(content, selfMade)));
         signed[^1] ^= 0x01;
         Assert.ThrowsAny<CryptographicException>(() => operations.VerifyCms(signed));
     }
