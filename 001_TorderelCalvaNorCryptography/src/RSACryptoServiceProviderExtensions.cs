@@ -97,7 +97,7 @@ namespace Torderel.CalvaNor.Cryptography
 
       var cspParameters = new CspParameters(rsa.CspKeyContainerInfo.ProviderType, rsa.CspKeyContainerInfo.ProviderName, rsa.CspKeyContainerInfo.KeyContainerName)
       {
-        Flags = CspProviderFlags.UseExistingKey,
+        Flags = CspProviderFlags.UseExistingKey | (rsa.CspKeyContainerInfo.MachineKeyStore ? CspProviderFlags.UseMachineKeyStore : CspProviderFlags.NoFlags),
         KeyNumber = (int)rsa.CspKeyContainerInfo.KeyNumber,
         KeyPassword = new SecureString()
       };
@@ -132,7 +132,7 @@ namespace Torderel.CalvaNor.Cryptography
 
       var cspParameters = new CspParameters(rsa.CspKeyContainerInfo.ProviderType, rsa.CspKeyContainerInfo.ProviderName, rsa.CspKeyContainerInfo.KeyContainerName)
       {
-        Flags = CspProviderFlags.UseExistingKey,
+        Flags = CspProviderFlags.UseExistingKey | (rsa.CspKeyContainerInfo.MachineKeyStore ? CspProviderFlags.UseMachineKeyStore : CspProviderFlags.NoFlags),
         KeyNumber = (int)rsa.CspKeyContainerInfo.KeyNumber,
         KeyPassword = pin
       };

@@ -285,9 +285,12 @@ namespace Torderel.CalvaNor.Cryptography.Native
             CryptoServiceProviderOrCngKeyHandle result;
 
             IntPtr pvParameters = IntPtr.Zero;
-            // With CRYPT_ACQUIRE_WINDOW_HANDLE_FLAG, pvParameters carries the parent window for
-            // any provider UI. A zero window is rejected here before reaching native code. Without
-            // the flag, hWnd is ignored for the native call but is still stored in the result.
+            // With CRYPT_ACQUIRE_WINDOW_HANDLE_FLAG, pvParameters carries the address of the parent
+            // window for any provider UI. A zero window is rejected here before reaching native
+            // code. Without the flag, hWnd is ignored for the native call but is still stored in
+            // the result.
+            using var hWndAddress = SafeHGlobalMemoryHandle.AllocHGlobal((uint) IntPtr.Size);
+            Marshal.WriteIntPtr(hWndAddress.DangerousGetHandle(), hWnd);
             if (dwFlags.HasFlag(AcquirePrivateKeyFlags.CRYPT_ACQUIRE_WINDOW_HANDLE_FLAG))
             {
                 if (hWnd == IntPtr.Zero)
@@ -295,7 +298,7 @@ namespace Torderel.CalvaNor.Cryptography.Native
                     throw new ArgumentException("if CRYPT_ACQUIRE_WINDOW_HANDLE_FLAG is set hWND must not be zero");
                 }
 
-                pvParameters = hWnd;
+                pvParameters = hWndAddress.DangerousGetHandle();
             }
 
             if (!Crypt32Dll.CryptAcquireCertificatePrivateKey(pCertContext, dwFlags, pvParameters, out IntPtr phCryptProvOrNCryptKey, out uint pdwKeySpec, out bool pfCallerFreeProvOrNCryptKey))

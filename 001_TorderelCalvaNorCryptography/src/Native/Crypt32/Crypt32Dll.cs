@@ -50,15 +50,15 @@ internal static class Crypt32Dll
 
     /// <summary>
     /// There are three overloads for the same native export, one per handle kind, so each safe
-    /// handle marshals to its own native pointer. The info pointer is an out pointer rather than a
-    /// caller buffer.
+    /// handle marshals to its own native pointer. The info pointer is a caller buffer of pcbInfo
+    /// bytes; with zero, only the needed size is written to pcbInfo.
     /// </summary>
     [DllImport(DllName, SetLastError = true, BestFitMapping = false, ThrowOnUnmappableChar = true)]
     public static extern bool CryptExportPublicKeyInfo(
         SafeNCryptKeyHandle hNCryptKey,
         KeyNumber dwKeySpec,
         uint dwCertEncodingType,
-        out nint pInfo,
+        nint pInfo,
         ref uint pcbInfo);
 
     [DllImport(DllName, SetLastError = true, BestFitMapping = false, ThrowOnUnmappableChar = true)]
@@ -66,7 +66,7 @@ internal static class Crypt32Dll
         SafeCngKeyHandle hNCryptKey,
         KeyNumber dwKeySpec,
         uint dwCertEncodingType,
-        out nint pInfo,
+        nint pInfo,
         ref uint pcbInfo);
 
     [DllImport(DllName, SetLastError = true, BestFitMapping = false, ThrowOnUnmappableChar = true)]
@@ -74,6 +74,6 @@ internal static class Crypt32Dll
         SafeCspProviderHandle hCryptoServiceProv,
         KeyNumber dwKeySpec,
         uint dwCertEncodingType,
-        out nint pInfo,
+        nint pInfo,
         ref uint pcbInfo);
 }
