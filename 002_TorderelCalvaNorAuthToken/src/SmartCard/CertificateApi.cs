@@ -174,10 +174,8 @@ namespace Torderel.CalvaNor.AuthToken.SmartCard
                         {
                             // certificate is DigitalSignature format, get user id from key container
                             string[] parts = keyContainerName.Split(';');
-                            // Twenty digits can exceed long.MaxValue, and then TryParse fails and
-                            // the certificate is rejected. Example: 99999999999999999999 fails. A
-                            // container name with no second part throws here and is caught below.
-                            if (parts[1].Length == 20 && long.TryParse(parts[1], out var dsKCnumId))
+                            // A container name with no second part throws here and is caught below.
+                            if (parts[1].Length == 20 && parts[1].All(char.IsAsciiDigit))
                             {
                                 // user id is same, allow certificate
                                 if (string.IsNullOrEmpty(userId) || parts[1] == userId)
@@ -194,7 +192,7 @@ namespace Torderel.CalvaNor.AuthToken.SmartCard
                         {
                             // certificate is Encryption format, get user id from key container
                             string[] parts = keyContainerName.Split(';');
-                            if (parts[1].Length == 20 && long.TryParse(parts[1], out var encKCnumId))
+                            if (parts[1].Length == 20 && parts[1].All(char.IsAsciiDigit))
                             {
                                 if (string.IsNullOrEmpty(userId) || parts[1] == userId)
                                 {

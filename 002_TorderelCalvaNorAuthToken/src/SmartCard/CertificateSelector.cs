@@ -157,7 +157,7 @@ namespace Torderel.CalvaNor.AuthToken.SmartCard
                     var attrs = sbj.Name.Split(',');
                     foreach (var attr in attrs)
                     {
-                        if (attr.ToLower().Contains("serialnumber"))
+                        if (attr.ToLowerInvariant().Contains("serialnumber"))
                         {
                             var pos = attr.IndexOf("=", StringComparison.Ordinal);
                             userId = attr.Substring(pos + 1);
