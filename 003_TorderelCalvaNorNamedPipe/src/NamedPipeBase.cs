@@ -1,5 +1,5 @@
 using System;
-using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.IO.Pipes;
 using System.Threading;
 using System.Threading.Tasks;
@@ -10,7 +10,8 @@ namespace Torderel.CalvaNor.NamedPipe;
 
 /// <summary>
 /// Shared state for client and server: one pipe and one string wrapper per client id, kept in two
-/// dictionaries that must hold the same keys.
+/// dictionaries that must hold the same keys. They are concurrent dictionaries, because each read
+/// loop removes its own entries on a pool thread while others read or Dispose clears them.
 /// </summary>
 public abstract class NamedPipeBase<T> : IPcConnection where T : PipeStream
 {
@@ -19,15 +20,15 @@ public abstract class NamedPipeBase<T> : IPcConnection where T : PipeStream
     /// <summary>
     /// Keyed by client id; the client always uses id 0, the server counts up from 0.
     /// </summary>
-    protected Dictionary<int, T> Pipe;
-    protected Dictionary<int, StreamString> Stream;
+    protected ConcurrentDictionary<int, T> Pipe;
+    protected ConcurrentDictionary<int, StreamString> Stream;
 
     protected NamedPipeBase(ILogger logger, string pipeName)
     {
         Logger = logger;
         Name = pipeName;
-        Pipe = new Dictionary<int, T>();
-        Stream = new Dictionary<int, StreamString>();
+        Pipe = new ConcurrentDictionary<int, T>();
+        Stream = new ConcurrentDictionary<int, StreamString>();
     }
 
     /// <inheritdoc />
@@ -42,18 +43,24 @@ public abstract class NamedPipeBase<T> : IPcConnection where T : PipeStream
         Logger?.LogInformation("OnDisconnected {Name} Id {Id}", Name, clientId);
         Disconnected?.Invoke(this, new DisconnectedEventArgs(clientId));
 
-        // Indexing throws KeyNotFoundException if the id was already removed, for example after
-        // Dispose cleared the dictionaries.
-        if (Pipe[clientId].IsConnected)
+        // An id that was already removed, for example after Dispose cleared the dictionaries,
+        // is left alone.
+        if (!Pipe.TryRemove(clientId, out var pipe))
         {
-            Pipe[clientId].Close();
+            return;
         }
 
-        Pipe[clientId].Dispose();
-        Pipe.Remove(clientId);
+        if (pipe.IsConnected)
+        {
+            pipe.Close();
+        }
 
-        Stream[clientId].Dispose();
-        Stream.Remove(clientId);
+        pipe.Dispose();
+
+        if (Stream.TryRemove(clientId, out var stream))
+        {
+            stream.Dispose();
+        }
     }
 
     /// <inheritdoc />

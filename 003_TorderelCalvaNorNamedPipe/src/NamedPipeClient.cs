@@ -83,6 +83,7 @@ public class NamedPipeClient : NamedPipeBase<NamedPipeClientStream>, IClient
         catch (Exception ex)
         {
             Logger?.LogCritical("Critical (Exception) in Connect() - " + ex.Message);
+            throw;
         }
     }
 

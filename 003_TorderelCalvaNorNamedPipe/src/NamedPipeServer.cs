@@ -22,6 +22,7 @@ public class NamedPipeServer : NamedPipeBase<NamedPipeServerStream>, IServer
     private readonly int _bufferSize;
     private readonly InterProcessAccess _interProcessAccess;
     private CancellationTokenSource _cancellationTokenSource;
+    private int _nextClientId;
 
     public NamedPipeServer(ILogger logger, string name, int bufferSize = DefaultBufferSize, InterProcessAccess interProcessAccess = DefaultInterProcessAccess)
         : base(logger, name)
@@ -139,7 +140,8 @@ public class NamedPipeServer : NamedPipeBase<NamedPipeServerStream>, IServer
         {
             // https://docs.microsoft.com/de-de/dotnet/standard/io/how-to-use-named-pipes-for-network-interprocess-communication
             var pipeSecurity = PipeSecurityFactory.Create(_interProcessAccess);
-            var clientId = 0;
+            // Counting goes on after Stop and Start, since earlier clients may still be connected.
+            var clientId = _nextClientId;
 
             // Each pass creates a fresh pipe instance, so one instance always waits for the next
             // client while earlier ones serve theirs.
@@ -161,7 +163,7 @@ public class NamedPipeServer : NamedPipeBase<NamedPipeServerStream>, IServer
                 // Receive the waiting client.
                 _ = OnNamedPipeClientConnectedAsync(Pipe[clientId], clientId, _cancellationTokenSource.Token);
                 // Ids are never reused; after ids 0 and 1 disconnect the next client still gets 2.
-                clientId++;
+                _nextClientId = ++clientId;
             }
         }
         catch (OperationCanceledException ex)
@@ -191,8 +193,9 @@ public class NamedPipeServer : NamedPipeBase<NamedPipeServerStream>, IServer
             // the read loop to finish.
             StartReading(clientId, cancellationToken).GetAwaiter().GetResult();
         }
-        catch
+        catch (Exception ex)
         {
+            Logger?.LogCritical("Critical (Exception) in OnNamedPipeClientConnectedAsync() - {Exception}", ex.Message);
             // A violation in access rights would normally result at this point
 #pragma warning disable S108 // Nested blocks of code should not be left empty
             // Cannot be recovered anyway - should fail securely => Or do nothing and just hope that the connection did not fail

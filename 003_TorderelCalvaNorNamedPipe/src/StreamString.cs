@@ -18,6 +18,9 @@ public class StreamString(PipeStream ioStream)
         // true; a 1300 byte message takes three reads.
         var messageBytes = new byte[512];
         var message = new StringBuilder();
+        // One decoder for the whole message keeps a multi-byte character that is split across
+        // two 512 byte chunks.
+        var decoder = Encoding.UTF8.GetDecoder();
 
         // A stream that cannot read yields an empty string instead of an error.
         if (ioStream.CanRead == false)
@@ -31,9 +34,8 @@ public class StreamString(PipeStream ioStream)
 
             if (count > 0)
             {
-                // Each chunk is decoded on its own, so a multi-byte character split across a 512
-                // byte boundary becomes replacement characters.
-                _ = message.Append(Encoding.UTF8.GetString(messageBytes, 0, count));
+                var chars = new char[decoder.GetCharCount(messageBytes, 0, count)];
+                _ = message.Append(chars, 0, decoder.GetChars(messageBytes, 0, count, chars, 0));
                 System.Array.Clear(messageBytes, 0, messageBytes.Length);
             }
             else
