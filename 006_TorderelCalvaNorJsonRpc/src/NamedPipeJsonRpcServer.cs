@@ -106,9 +106,9 @@ public class NamedPipeJsonRpcServer<T> : INamedPipeJsonRpcServer<T> where T : ID
                 this._logger.LogInformation("Connecting Rpc Target #{owner}", target?.GetHashCode().ToString());
                 jsonRpc.AddLocalRpcTarget(target ?? throw new InvalidOperationException());
                 jsonRpc.StartListening();
-                // This registration is never removed, so each connection adds a callback to the
-                // token for the lifetime of the token.
-                _ = this._token.Register(() =>
+                // The registration is removed when this session ends, so finished connections
+                // leave no callback on the token.
+                using var registration = this._token.Register(() =>
                 {
                     this._logger.LogInformation("Connection #{Id} terminated by cancellation token.", clientId);
                     jsonRpc.Dispose();
