@@ -137,7 +137,7 @@ public class DefaultEventLaunchDelegate : IUriLaunchDelegate
         var eventIdentifier = eventNamespace + eventName;
         // The default getter throws when no event with that name exists, so nothing is created
         // implicitly.
-        var eventHandle = _eventHandleGetter.TryGet(eventIdentifier);
+        using var eventHandle = _eventHandleGetter.TryGet(eventIdentifier);
         eventHandle.Set();
     }
 

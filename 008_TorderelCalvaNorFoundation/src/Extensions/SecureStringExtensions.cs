@@ -187,8 +187,10 @@ public static class SecureStringExtensions
         {
             otherDangerStringPointer = Marshal.SecureStringToGlobalAllocUnicode(otherSecureString);
             using var currentChar = new TracelessArray<char>(1);
+            // The end is taken once, since appending a string to itself makes its length grow.
+            var endPos = IntPtr.Add(otherDangerStringPointer, otherSecureString.Length * 2);
             // Append characters from one to another once at a time. This way we can keep sensitive data in memory as short as possible.
-            for (var currentPos = otherDangerStringPointer; currentPos != IntPtr.Add(otherDangerStringPointer, otherSecureString.Length * 2); currentPos = IntPtr.Add(currentPos, 2))
+            for (var currentPos = otherDangerStringPointer; currentPos != endPos; currentPos = IntPtr.Add(currentPos, 2))
             {
                 Marshal.Copy(currentPos, currentChar.Values, 0, 1);
                 secureString.AppendChar(currentChar.Values[0]);

@@ -45,6 +45,16 @@ public class ExtensionsTests
     }
 
     [Fact]
+    public void SecureString_AppendsItsOwnCharactersOnce()
+    {
+        using var pin = Secure("12");
+
+        using var chars = pin.Append(pin).ToUnprotectedCharacters();
+
+        Assert.Equal("1212", new string(chars.Values));
+    }
+
+    [Fact]
     public void TracelessArray_WipesOnDisposeAndCopiesCapped()
     {
         var values = new byte[] { 1, 2, 3 };
