@@ -87,8 +87,8 @@ namespace Torderel.Security.SmartVerify.App
             }
             catch (Exception e)
             {
-                // Only these two errors get a host. This rebuild omits ConfigureApp, so no user
-                // settings file is read at all.
+                // Only these two errors get a host; any other is thrown on. This rebuild omits
+                // ConfigureApp, so no user settings file is read at all.
                 if (e is FileNotFoundException || e is UnauthorizedAccessException)
                 {
                     host = Host.CreateDefaultBuilder()
@@ -101,6 +101,10 @@ namespace Torderel.Security.SmartVerify.App
                     ServiceProvider.GetRequiredService<ILoginViewModel>().LoginMode = LoginMode.UserSettingsAccessRightsFailure;
 
                     ServiceProvider.GetRequiredService<ILogger<App>>().LogError("Error (Exception) - {ExMessage} - Zugriffsrechte UserSettings.json prüfen.", e.Message);
+                }
+                else
+                {
+                    throw;
                 }
             }
         }
@@ -241,7 +245,7 @@ namespace Torderel.Security.SmartVerify.App
             dispatcherUnhandledException.Handled = false;
         }
 
-        protected override async void OnExit(ExitEventArgs e)
+        protected override void OnExit(ExitEventArgs e)
         {
             ILogger<App> logger = ServiceProvider.GetRequiredService<ILogger<App>>();
             if (logger != null)
@@ -259,8 +263,8 @@ namespace Torderel.Security.SmartVerify.App
                 using (host)
                 {
                     // Waits at most 5 seconds for hosted services to stop before the host is
-                    // disposed.
-                    await host.StopAsync(TimeSpan.FromSeconds(5));
+                    // disposed; OnExit blocks for it, so the process does not end before.
+                    host.StopAsync(TimeSpan.FromSeconds(5)).GetAwaiter().GetResult();
                 }
             }
             else

@@ -226,7 +226,7 @@ namespace Torderel.Security.SmartVerify.App.ViewModels
         /// </summary>
         public void Dispose()
         {
-            logger.LogInformation(nameof(Dispose));
+            logger?.LogInformation(nameof(Dispose));
             Dispose(true);
             System.GC.SuppressFinalize(this);
         }
@@ -241,8 +241,9 @@ namespace Torderel.Security.SmartVerify.App.ViewModels
         {
             if (disposing && !isDisposed)
             {
-                this.transactionsService.TransactionEntityPosted -= OnTransactionsServiceTransactionEntityPosted;
-                this.transactionsService.TransactionEntityExpired -= OnTransactionsServiceTransactionEntityExpired;
+                // The parameterless constructor leaves the service null and attaches nothing.
+                this.transactionsService?.TransactionEntityPosted -= OnTransactionsServiceTransactionEntityPosted;
+                this.transactionsService?.TransactionEntityExpired -= OnTransactionsServiceTransactionEntityExpired;
 
                 this.isDisposed = true;
             }

@@ -168,7 +168,7 @@ namespace Torderel.Security.SmartVerify.App.ViewModels
                    {
                        try
                        {
-                           Process.Start(psi);
+                           Process.Start(psi)?.Dispose();
                        }
                        catch (Exception e)
                        {

@@ -130,8 +130,9 @@ public class LoginViewModel : BindableBase, ILoginViewModel
             this.SetProperty(ref this.pin, value);
 
             // A keypad reader takes the PIN on the device, so the command stays active with an
-            // empty PIN in keypad mode; otherwise at least one character is needed.
-            this.AuthenticateCommand.IsActive = (this.pin.Length > 0) || (this.LoginMode == LoginMode.Keypad);
+            // empty PIN in keypad mode; otherwise at least one character is needed. The
+            // design-time constructor has no command.
+            this.AuthenticateCommand?.IsActive = (this.pin.Length > 0) || (this.LoginMode == LoginMode.Keypad);
         }
     }
 

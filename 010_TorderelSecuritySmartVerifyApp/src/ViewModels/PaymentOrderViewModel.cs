@@ -208,6 +208,7 @@ namespace Torderel.Security.SmartVerify.App.ViewModels
             // Cleared first so a failed lookup below leaves Undefined rather than the previous
             // order's step.
             OrderStep = PaymentOrderStep.Undefined;
+            IsTransActionTypeKonto = false;
 
             // The id from NavigatedTo must already be a key in TransactionEntities.
             var transactionEntity = transactionsService.TransactionEntities[transactionId];
@@ -252,7 +253,7 @@ namespace Torderel.Security.SmartVerify.App.ViewModels
                     break;
 
                 case KontoTransactionEntity _:
-                    isTransActionTypeKonto = true;
+                    IsTransActionTypeKonto = true;
                     OrderStep = PaymentOrderStep.Konto;
                     ReleasePaymentCommand = commandFactory.CreateAsyncCommand(ExecuteConfirmationReleaseAsync);
                     EbicsName = string.Empty;
@@ -394,7 +395,8 @@ namespace Torderel.Security.SmartVerify.App.ViewModels
 
         private async Task SavePasswordAsync()
         {
-            if (IsSavePasswordChecked)
+            // Only a password the user typed is saved; a loaded one shows only a placeholder.
+            if (IsSavePasswordChecked && isPasswordChanged)
             {
                 await ebicsPasswordService.SavePasswordAsync(ebicsId, EbicsName, EbicsPassword).ConfigureAwait(true);
                 await userSettingsService.SaveAsync().ConfigureAwait(true);

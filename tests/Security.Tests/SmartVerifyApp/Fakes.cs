@@ -74,9 +74,11 @@ internal sealed class Transactions : ITransactionsService
 
 internal sealed class EbicsPasswords : IEbicsPasswordService
 {
-    public Task<string> GetEncryptedPasswordAsync(string ebicsId) => Task.FromResult(string.Empty);
+    public string Stored { get; set; } = string.Empty;
+    public int Saves { get; private set; }
+    public Task<string> GetEncryptedPasswordAsync(string ebicsId) => Task.FromResult(Stored);
     public Task<SecureString> DecryptPasswordAsync(string encryptedPassword) => throw new NotSupportedException();
-    public Task SavePasswordAsync(string ebicsId, string ebicsName, SecureString password) => Task.CompletedTask;
+    public Task SavePasswordAsync(string ebicsId, string ebicsName, SecureString password) { Saves++; return Task.CompletedTask; }
     public void Dispose() { }
 }
 

@@ -29,6 +29,10 @@ public class PaymentOrderViewModelTests
 
         var steps = new[] { "c", "e", "k", "x" }.Select(id => { viewModel.NavigatedTo(id); return viewModel.OrderStep; });
         Assert.Equal([PaymentOrderStep.Confirmation, PaymentOrderStep.Ebics, PaymentOrderStep.Konto, PaymentOrderStep.Expired], steps);
+        viewModel.NavigatedTo("k");
+        Assert.True(viewModel.IsTransActionTypeKonto);
+        viewModel.NavigatedTo("c");
+        Assert.False(viewModel.IsTransActionTypeKonto);
         Assert.Equal(("Ok", "No", "late", values), (viewModel.ReleasePaymentButtonText, viewModel.RejectPaymentButtonText,
             viewModel.PaymentExpiredText, viewModel.TransactionValues));
 
@@ -37,5 +41,24 @@ public class PaymentOrderViewModelTests
         Assert.False(viewModel.ReleasePaymentCommand.CanExecute(null));
         viewModel.EbicsPassword = "geheim".ToSecureString();
         Assert.True(viewModel.ReleasePaymentCommand.CanExecute(null) && viewModel.RejectPaymentCommand.CanExecute(null));
+    }
+
+    [Fact]
+    public async Task Reject_KeepsTheStoredPasswordOfAnEbicsOrder()
+    {
+        var transactions = new Transactions();
+        TransactionValueEntity[] values = [new("Betrag", "10,00 €")];
+        transactions.TransactionEntities.Add("e", new EbicsTransactionEntity("e", "E1", "T", "D", "Ok", "No", "ok", "no", "late",
+            "Bank", false, DateTime.UtcNow.AddHours(1), values, values));
+        var passwords = new EbicsPasswords { Stored = "stored cms" };
+        var viewModel = new PaymentOrderViewModel(NullLogger<PaymentOrderViewModel>.Instance, new Navigator(), transactions,
+            passwords, new UserSettings(), new Commands());
+
+        viewModel.NavigatedTo("e");
+        Assert.True(viewModel.IsSavePasswordChecked);
+        await viewModel.RejectPaymentCommand.ExecuteAsync();
+
+        Assert.Equal(PaymentOrderStep.Rejected, viewModel.OrderStep);
+        Assert.Equal(0, passwords.Saves);
     }
 }
