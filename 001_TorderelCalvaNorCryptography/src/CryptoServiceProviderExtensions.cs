@@ -142,7 +142,7 @@ namespace Torderel.CalvaNor.Cryptography
     {
       // Throws when the container has no key of this spec; the listing caller relies on that to
       // skip missing key specs.
-      using var hKey = Crypt.GetUserKey(hProvider, keySpec);
+      var hKey = Crypt.GetUserKey(hProvider, keySpec);
       var keyAlgorithm = Crypt.GetUserKeyAlgorithm(hKey);
 
       ProviderImplementation implementation;

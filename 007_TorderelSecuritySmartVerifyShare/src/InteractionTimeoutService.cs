@@ -80,6 +80,7 @@ public class InteractionTimeoutService : IInteractionTimeoutService {
   protected virtual void Dispose(bool disposing) {
     if (disposing && !isDisposed) {
       // dispose managed state (managed objects)
+      expiredTimer.Stop();
       expiredTimer.Tick -= OnExpiredTimerTick;
 
       isDisposed = true;

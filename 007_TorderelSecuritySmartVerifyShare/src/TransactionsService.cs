@@ -126,14 +126,16 @@ namespace Torderel.Security.SmartVerify.Shared.Services
 		}
 
 		/// <summary>
-		/// Only the Tick handler is detached. The timer keeps running, and the handlers on
-		/// tmsRestApiService stay subscribed.
+		/// Stops the timer and detaches its Tick handler and the handlers on tmsRestApiService.
 		/// </summary>
 		protected virtual void Dispose(bool disposing)
 		{
 			if (disposing && !isDisposed)
 			{
+				expiredTimer.Stop();
 				expiredTimer.Tick -= OnExpiredTimerTick;
+				tmsRestApiService.TransactionAdded -= OnTmsRestApiServiceTransactionAdded;
+				tmsRestApiService.TransactionRemoved -= OnTmsRestApiServiceTransactionRemoved;
 				isDisposed = true;
 			}
 		}
@@ -161,8 +163,7 @@ namespace Torderel.Security.SmartVerify.Shared.Services
 		/// <summary>
 		/// The steps run in order: raise Posted, encrypt with the transaction's certificate, sign
 		/// the request holding the ciphertext and hash, then post. If encryption or signing returns
-		/// null or whitespace, the post is skipped and TmsApiError.None is returned, so callers
-		/// cannot tell that failure from success.
+		/// null or whitespace, the post is skipped and TmsApiError.NotSuccessful is returned.
 		/// </summary>
 		private async Task<TmsApiError> PostResponseAsync(
 			Transaction transaction,
@@ -209,11 +210,13 @@ namespace Torderel.Security.SmartVerify.Shared.Services
 				}
 				else
 				{
+					apiError = TmsApiError.NotSuccessful;
 					logger.LogError("Error - Sign the encrypted response was not successful.");
 				}
 			}
 			else
 			{
+				apiError = TmsApiError.NotSuccessful;
 				logger.LogError("Error - Encrypt the response was not successful.");
 			}
 

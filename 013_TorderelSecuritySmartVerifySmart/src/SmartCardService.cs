@@ -219,12 +219,10 @@ namespace Torderel.Security.SmartVerify.SmartCard
 
                     X509Certificate2 authCert;
                     X509Certificate2 cryptCert;
-                    // Read once: a card event may clear the field while this call runs.
-                    var cachedAuthCert = _actualAuthCert2Use;
 
-                    if (cachedAuthCert != null)
+                    if (_actualAuthCert2Use != null)
                     {
-                        authCert = cachedAuthCert;
+                        authCert = _actualAuthCert2Use;
                     }
                     else
                     {
@@ -370,7 +368,7 @@ namespace Torderel.Security.SmartVerify.SmartCard
                     {
                         // A certificate that was looked up only for this call is released here.
                         // The one cached by Authenticate stays alive for later calls.
-                        if (cachedAuthCert == null)
+                        if (_actualAuthCert2Use == null)
                         {
                             authCert?.Dispose();
                         }
@@ -462,14 +460,12 @@ namespace Torderel.Security.SmartVerify.SmartCard
                 using var passwordToEncrypt = text.ToUnprotectedBytes(Encoding.UTF8);
                     
                 X509Certificate2 authCert2Use;
-                // Read once: a card event may clear the field while this call runs.
-                var cachedAuthCert = _actualAuthCert2Use;
                 
                 // Here the authentication certificate is only resolved and checked. The encryption
                 // itself uses the certificate passed in by the caller.
-                if (cachedAuthCert != null)
+                if (_actualAuthCert2Use != null)
                 {
-                    authCert2Use = cachedAuthCert;
+                    authCert2Use = _actualAuthCert2Use;
                 }
                 else
                 {
@@ -546,7 +542,7 @@ namespace Torderel.Security.SmartVerify.SmartCard
                 }
                 finally
                 {
-                    if (cachedAuthCert == null)
+                    if (_actualAuthCert2Use == null)
                     {
                         authCert2Use?.Dispose();
                     }
@@ -582,10 +578,8 @@ namespace Torderel.Security.SmartVerify.SmartCard
                 _logger.LogInformation("{0}", dataToSign == null
                     ? "Sign: Parameter dataToSign == null."
                     : "Sign: Parameter dataToSign != null.");
-                // Read once: a card event may clear the field while this call runs.
-                var cachedAuthCert = _actualAuthCert2Use;
                 
-                if (cachedAuthCert == null)
+                if (_actualAuthCert2Use == null)
                 {
                     try
                     {
@@ -645,7 +639,7 @@ namespace Torderel.Security.SmartVerify.SmartCard
                 }
                 else
                 {
-                    authCert2Use = cachedAuthCert;
+                    authCert2Use = _actualAuthCert2Use;
                 }
                 
                 try
@@ -673,7 +667,7 @@ namespace Torderel.Security.SmartVerify.SmartCard
                 }
                 finally
                 {
-                    if (cachedAuthCert == null)
+                    if (_actualAuthCert2Use == null)
                     {
                         authCert2Use?.Dispose();
                     }

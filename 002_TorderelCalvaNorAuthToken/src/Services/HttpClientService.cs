@@ -41,8 +41,8 @@ namespace Torderel.CalvaNor.AuthToken.Services
         {
             get
             {
-                // The lock covers lazy creation and the rebuild in SetProxy; a client fetched before
-                // SetProxy is still replaced while another thread holds it.
+                // The lock covers only lazy creation; a concurrent SetProxy does not take it and
+                // can replace the client while another thread holds the old one.
                 lock(this)
                 {
                     if (_httpClient == null)
@@ -71,10 +71,7 @@ namespace Torderel.CalvaNor.AuthToken.Services
             _userPassword  = proxyUserPassword;
             // Rebuilds at once, so a client fetched earlier from HttpClient is disposed and must
             // not be used after this call.
-            lock(this)
-            {
-                UpdateHttpClient();
-            }
+            UpdateHttpClient();
             _logger.LogInformation("End {0}", nameof(SetProxy));
         }
 

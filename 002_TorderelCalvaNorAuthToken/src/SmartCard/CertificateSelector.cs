@@ -157,7 +157,7 @@ namespace Torderel.CalvaNor.AuthToken.SmartCard
                     var attrs = sbj.Name.Split(',');
                     foreach (var attr in attrs)
                     {
-                        if (attr.ToLowerInvariant().Contains("serialnumber"))
+                        if (attr.ToLower().Contains("serialnumber"))
                         {
                             var pos = attr.IndexOf("=", StringComparison.Ordinal);
                             userId = attr.Substring(pos + 1);
