@@ -345,6 +345,11 @@ namespace Torderel.CalvaNor.CredentialUi
                     _exception = ex;
                 }
                 _initSignal.Set();
+                // A window that failed to build gets no message loop, so the thread ends here.
+                if (_exception != null)
+                {
+                    return;
+                }
 
                 // This runs the message loop for the window on this thread. It returns only after
                 // the dispatcher is shut down, for example from UiThread.Dispose.

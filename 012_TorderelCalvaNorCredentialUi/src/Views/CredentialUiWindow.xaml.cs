@@ -31,6 +31,7 @@ public partial class CredentialUiWindow
         Closed += (_, _) =>
         {
            dataContext.ViewClosed?.Execute(null);
+           InputLanguageManager.Current.InputLanguageChanged -= Current_InputLanguageChanged;
         };
         this.InputLanguage = InputLanguageManager.Current.CurrentInputLanguage;
 
