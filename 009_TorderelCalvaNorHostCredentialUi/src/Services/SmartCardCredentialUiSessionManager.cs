@@ -206,11 +206,17 @@ public class SmartCardCredentialUiSessionManager(
         {
             _logger.LogInformation("#{owner} Retry", owner.GetHashCode().ToString());
 
-            // The owner check runs without the lock, so the session may close before Retry
-            // continues.
-            if (!IsSessionOwner(owner))
+            // The owner check and the UI of that session are taken under the lock, so a session
+            // opened meanwhile by another owner does not lend its UI.
+            ISmartCardCredentialUi? scUi;
+            lock (_atomicOperationLock)
             {
-                throw new InvalidOperationException("cannot call Retry without being the session owner.");
+                if (!IsSessionOwner(owner))
+                {
+                    throw new InvalidOperationException("cannot call Retry without being the session owner.");
+                }
+
+                scUi = _scUi;
             }
 
             lockTaken = await _semaphore.WaitAsync(TimeSpan.Zero);
@@ -219,7 +225,7 @@ public class SmartCardCredentialUiSessionManager(
                 // With no previous action the UI is allowed; this uses IsExternalAction, while
                 // Begin uses IsExternalPinAction.
                 var allowShowUi = !_lastAction.HasValue || !_lastAction.Value.IsExternalAction();
-                return await _scUi!.Retry(error, allowShowUi);
+                return await scUi!.Retry(error, allowShowUi);
             }
             else
             {
