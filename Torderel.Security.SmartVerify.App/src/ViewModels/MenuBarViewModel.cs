@@ -152,17 +152,17 @@ public class MenuBarViewModel : BindableBase, IMenuBarViewModel
     private void OnSmartCardServiceAdapterIsAuthenticatedChanged(object sender, bool authenticated)
     {
         this.IsAuthenticated = authenticated;
-        // IsAuthenticated has to be set before this call, because GetCurrentUserName reads it.
-        this.LoginLogoutText = this.GetCurrentUserName();
+        // IsAuthenticated has to be set before this call, because GetLoginLogoutText reads it.
+        this.LoginLogoutText = this.GetLoginLogoutText();
 
         this.UpdateIsOpenOverviewVisible();
     }
     #endregion
 
     /// <summary>
-    ///     Gets the current user name.
+    ///     Gets the current login or logout text.
     /// </summary>
-    private string GetCurrentUserName()
+    private string GetLoginLogoutText()
     {
         var userName = this.smartCardServiceAdapter.UserName;
         // If there is no user name or it is only whitespace, the text is "Anmelden", even when
@@ -183,7 +183,7 @@ public class MenuBarViewModel : BindableBase, IMenuBarViewModel
         this.LoginLogoutCommand = this.commandFactory.CreateAsyncCommand(this.ExecuteLogoutAsync);
 
         this.IsAuthenticated = this.smartCardServiceAdapter.IsAuthenticated;
-        this.LoginLogoutText = this.GetCurrentUserName();
+        this.LoginLogoutText = this.GetLoginLogoutText();
 
         this.UpdateIsOpenOverviewVisible();
     }
