@@ -110,10 +110,10 @@ namespace Torderel.Security.SmartVerify.App.ViewModels
 
             // Loading writes the backing fields directly, so no setter runs; nothing is saved back
             // and no validation error is raised while the page opens.
-            FetchProxyStateToUserSettingsService();
+            FetchProxyStateFromUserSettingsService();
             // The logging switch is read after the proxy state; either order works, since both
             // only fill backing fields.
-            FetchLoggingStateToUserSettingsService();
+            FetchLoggingStateFromUserSettingsService();
         }
 
         /// <summary>
@@ -469,7 +469,7 @@ namespace Torderel.Security.SmartVerify.App.ViewModels
 
         /// <summary>"Init proxy settings from app state. (type=XYZType)"</summary>
         /// <stereotype>method</stereotype>
-        private void FetchProxyStateToUserSettingsService()
+        private void FetchProxyStateFromUserSettingsService()
         {
             _proxyMode = _userSettingsService.ProxySettings.ProxyMode;
             _proxyPort = _userSettingsService.ProxySettings.Port.ToString(CultureInfo.InvariantCulture);
@@ -481,7 +481,7 @@ namespace Torderel.Security.SmartVerify.App.ViewModels
 
         /// <summary>"Init logging settings from app state. (type=XYZType)"</summary>
         /// <stereotype>method</stereotype>
-        private void FetchLoggingStateToUserSettingsService()
+        private void FetchLoggingStateFromUserSettingsService()
         {
             _isLoggingEnabled = GetIsLoggingEnabled();
         }
