@@ -25,10 +25,10 @@ namespace Torderel.Security.SmartVerify.App.Views
         protected override void OnSourceInitialized(EventArgs e)
         {
             base.OnSourceInitialized(e);
-            var windowHwndHost = (HwndSource)HwndSource.FromVisual(this);
-            ICalvaNorHostApi loginAdapter = App.ServiceProvider.GetRequiredService<ICalvaNorHostApi>();
-            windowHwndHost.AddHook(loginAdapter.WndProc);
-            loginAdapter.SetWndHandlePtr(windowHwndHost.Handle);
+            var hwndSource = (HwndSource)HwndSource.FromVisual(this);
+            ICalvaNorHostApi hostApi = App.ServiceProvider.GetRequiredService<ICalvaNorHostApi>();
+            hwndSource.AddHook(hostApi.WndProc);
+            hostApi.SetWndHandlePtr(hwndSource.Handle);
         }
     }
 }
