@@ -11,9 +11,8 @@ namespace Torderel.Security.SmartVerify.App.Resources.Converter
             // Anything that is not a bool, including null, collapses the element.
             switch (value)
             {
-                case bool _:
+                case bool input:
                 {
-                    var input = (bool)value;
                     return input ? Visibility.Visible : Visibility.Collapsed;
                 }
                 default:
@@ -26,9 +25,8 @@ namespace Torderel.Security.SmartVerify.App.Resources.Converter
             // Hidden converts back to false, the same as Collapsed.
             switch (value)
             {
-                case Visibility _:
+                case Visibility input:
                 {
-                    var input = (Visibility)value;
                     return input == Visibility.Visible;
                 }
                 default:
