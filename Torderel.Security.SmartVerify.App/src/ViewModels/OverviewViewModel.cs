@@ -399,7 +399,7 @@ namespace Torderel.Security.SmartVerify.App.ViewModels
         {
             IAsyncCommand openDetailCommand = null;
 
-            var transactions = new ObservableCollection<ITransactionViewModel>(new List<ITransactionViewModel>
+            return new ObservableCollection<ITransactionViewModel>(new List<ITransactionViewModel>
             {
                 new ConfirmationTransactionViewModel
                 {
@@ -457,8 +457,6 @@ namespace Torderel.Security.SmartVerify.App.ViewModels
                     ValidTo = DateTime.Now
                 }
             });
-
-            return transactions;
         }
 
         #endregion UI
