@@ -34,9 +34,9 @@ internal class X509SilentSecurityKeyCryptoProviderFactory : ICryptoProvider
         }
 
         bool privateKeyRequired;
-        if (args[1] is bool x)
+        if (args[1] is bool isRequired)
         {
-            privateKeyRequired = x;
+            privateKeyRequired = isRequired;
         }
         else
         {
@@ -75,9 +75,9 @@ internal class X509SilentSecurityKeyCryptoProviderFactory : ICryptoProvider
                 }
 
                 bool privateKeyRequired;
-                if (args[1] is bool x)
+                if (args[1] is bool isRequired)
                 {
-                    privateKeyRequired = x;
+                    privateKeyRequired = isRequired;
                 }
                 else
                 {
