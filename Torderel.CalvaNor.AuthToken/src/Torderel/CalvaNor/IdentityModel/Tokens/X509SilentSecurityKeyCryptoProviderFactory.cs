@@ -28,7 +28,7 @@ internal class X509SilentSecurityKeyCryptoProviderFactory : ICryptoProvider
             throw new ArgumentException($"{nameof(X509SilentSecurityKeyCryptoProviderFactory)}.Create: unexpected count of arguments. Expected <{2}> Actual <{args.Length}>");
         }
 
-        if (args[0] is not X509SilentSecurityKey x509SecurityKey)
+        if (args[0] is not X509SilentSecurityKey silentSecurityKey)
         {
             throw new ArgumentException($"{nameof(X509SilentSecurityKeyCryptoProviderFactory)}.Create: argument 1: unexpected argument type. Expected: <{nameof(X509SilentSecurityKey)}> Actual: <{args[0].GetType().FullName}>");
         }
@@ -51,7 +51,7 @@ internal class X509SilentSecurityKeyCryptoProviderFactory : ICryptoProvider
             throw new NotSupportedException($"{nameof(X509SilentSecurityKeyCryptoProviderFactory)}.Create: key wrapping and key agreement are not supported.");
         }
 
-        return new X509SilentSecurityKeySignatureProvider(x509SecurityKey, algorithm);
+        return new X509SilentSecurityKeySignatureProvider(silentSecurityKey, algorithm);
     }
 
     /// <summary>
