@@ -20,7 +20,7 @@ namespace Torderel.CalvaNor.AuthToken.SmartCard
         {
             _logger = logger;
 
-            _logger.LogInformation("Constructor", Array.Empty<object>());
+            _logger.LogInformation("Constructor");
         }
 
         /// <summary>
@@ -241,7 +241,7 @@ namespace Torderel.CalvaNor.AuthToken.SmartCard
         /// </summary>
         ~CertificateApi()
         {
-            _logger.LogInformation("Destructor", Array.Empty<object>());
+            _logger.LogInformation("Destructor");
             Dispose(false);
         }
     }

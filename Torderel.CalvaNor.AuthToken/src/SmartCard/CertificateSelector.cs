@@ -21,7 +21,7 @@ namespace Torderel.CalvaNor.AuthToken.SmartCard
 
             // The logger may be null, for example when CertificateApi creates a selector only to
             // parse a subject.
-            _logger?.LogInformation("Constructor", Array.Empty<object>());
+            _logger?.LogInformation("Constructor");
 
             _certCollectionCurrentUserStore = GetCertCollectionFromCurrentUserStore();
         }
@@ -233,7 +233,7 @@ namespace Torderel.CalvaNor.AuthToken.SmartCard
 
         ~CertificateSelector()
         {
-            _logger?.LogInformation("Destructor", Array.Empty<object>());
+            _logger?.LogInformation("Destructor");
             Dispose(false);
         }
 
