@@ -102,7 +102,7 @@ namespace Torderel.CalvaNor.AuthToken.SmartCard
             // dwKeySpec
             // This member of the CERT_CONTEXT structure can be AT_SIGNATURE, AT_KEYEXCHANGE, or 0. For more information,
             // see the definition of CRYPT_KEY_PROV_INFO.
-            KeyNumber keySpec = (KeyNumber)(int)certKeyProvInfo.dwKeySpec;
+            KeyNumber keySpec = (KeyNumber)certKeyProvInfo.dwKeySpec;
             if (!Enum.IsDefined(typeof(KeyNumber), keySpec))
             {
                 throw new Exception("invalid KeySpec: " + certKeyProvInfo.dwKeySpec);
