@@ -36,15 +36,15 @@ namespace Torderel.CalvaNor.AuthToken.SmartCard
         {
             // X509Store defaults to the "My" (personal) store. Store.Certificates returns a
             // collection that stays usable after Close.
-            X509Certificate2Collection cert;
+            X509Certificate2Collection certCollection;
             using (X509Store store = new X509Store(StoreLocation.CurrentUser))
             {
                 store.Open(OpenFlags.ReadOnly);
-                cert = store.Certificates;
+                certCollection = store.Certificates;
                 store.Close();
             }
 
-            return cert;
+            return certCollection;
         }
 
         /// <summary>
