@@ -133,15 +133,13 @@ public class NullTerminatedMessageHandler : PipeMessageHandler
             else
             {
                 var sliced = result.Buffer.Slice(0, positionOf.Value);
-                JsonRpcMessage message;
                 try
                 {
                     // An empty frame, such as two consecutive terminators, is skipped and reading
                     // continues.
                     if (sliced.Length > 0)
                     {
-                        message = this.Formatter.Deserialize(sliced);
-                        return message;
+                        return this.Formatter.Deserialize(sliced);
                     }
                 }
                 finally
