@@ -117,8 +117,8 @@ public class NullTerminatedMessageHandler : PipeMessageHandler
                 return null;
             }
 
-            var positionOf = this.PositionOf(result.Buffer, this._nullBytes);
-            if (positionOf == null)
+            var delimiterPosition = this.PositionOf(result.Buffer, this._nullBytes);
+            if (delimiterPosition == null)
             {
                 // Data that ends without a terminator is a truncated message.
                 if (result.IsCompleted)
@@ -132,7 +132,7 @@ public class NullTerminatedMessageHandler : PipeMessageHandler
             }
             else
             {
-                var sliced = result.Buffer.Slice(0, positionOf.Value);
+                var sliced = result.Buffer.Slice(0, delimiterPosition.Value);
                 try
                 {
                     // An empty frame, such as two consecutive terminators, is skipped and reading
@@ -146,7 +146,7 @@ public class NullTerminatedMessageHandler : PipeMessageHandler
                 {
                     // Always consumes the frame and its terminator, even when deserialization
                     // throws, so a bad message is not read again.
-                    this.Reader.AdvanceTo(result.Buffer.GetPosition(this._nullBytes.Length, positionOf.Value));
+                    this.Reader.AdvanceTo(result.Buffer.GetPosition(this._nullBytes.Length, delimiterPosition.Value));
                 }
             }
         }
