@@ -17,9 +17,9 @@ public class CryptographicKeyCollection : IReadOnlyList<CryptographicKey>
   /// </remarks>
   public CryptographicKeyCollection FindByTorderelKeyAttribute(TorderelKeyType torderelKeyType, bool excludeHistory = false)
   {
-    // Despite the name, this keeps only keys whose provider has both the Hardware and Removable
+    // This keeps only keys whose provider has both the Hardware and Removable
     // flags, since HasFlag requires every bit given.
-    var softwareKeyCollection = FindByProviderAttribute(ProviderImplementation.Hardware | ProviderImplementation.Removable);
+    var removableHardwareKeys = FindByProviderAttribute(ProviderImplementation.Hardware | ProviderImplementation.Removable);
 
     var result = new CryptographicKeyCollection();
     // Each requested flag adds its own matches, so a key that fits two requested types is added
@@ -37,7 +37,7 @@ public class CryptographicKeyCollection : IReadOnlyList<CryptographicKey>
             if (excludeHistory)
             {
               // for example Calvanor:s;19990437 Wallet:e;19990437;01
-              fittingKeys.AddRange(softwareKeyCollection.Where(x => x.ContainerOrKeyName == $@"s;{x.Certificate.TorderelUserId}" || x.ContainerOrKeyName == $@"e;{x.Certificate.TorderelUserId};01").ToList());
+              fittingKeys.AddRange(removableHardwareKeys.Where(x => x.ContainerOrKeyName == $@"s;{x.Certificate.TorderelUserId}" || x.ContainerOrKeyName == $@"e;{x.Certificate.TorderelUserId};01").ToList());
             }
             else
             {
@@ -45,7 +45,7 @@ public class CryptographicKeyCollection : IReadOnlyList<CryptographicKey>
               // counts, except the suffixes reserved for Elster (;23, ;21) and Payment (;24). The
               // && binds tighter than ||, so each exclusion applies only to its own prefix.
               // StartsWith can also match a longer user ID that begins with the same digits.
-              fittingKeys.AddRange(softwareKeyCollection.Where(x => (x.ContainerOrKeyName.StartsWith(@$"s;{x.Certificate.TorderelUserId}") && !x.ContainerOrKeyName.EndsWith(@";23") && !x.ContainerOrKeyName.EndsWith(@";24")) || x.ContainerOrKeyName.StartsWith(@$"e;{x.Certificate.TorderelUserId}") && !x.ContainerOrKeyName.EndsWith(@";21")).ToList());
+              fittingKeys.AddRange(removableHardwareKeys.Where(x => (x.ContainerOrKeyName.StartsWith(@$"s;{x.Certificate.TorderelUserId}") && !x.ContainerOrKeyName.EndsWith(@";23") && !x.ContainerOrKeyName.EndsWith(@";24")) || x.ContainerOrKeyName.StartsWith(@$"e;{x.Certificate.TorderelUserId}") && !x.ContainerOrKeyName.EndsWith(@";21")).ToList());
             }
             // Issuers are added one after another, so the output is ordered by issuer, and a key
             // whose issuer name matches more than one search string is added more than once.
@@ -59,7 +59,7 @@ public class CryptographicKeyCollection : IReadOnlyList<CryptographicKey>
           case TorderelKeyType.Elster:
             // Elster keys are matched by exact name: ;23 for s-keys and ;21 for e-keys.
             // for example Calvanor:s;19990437;23 Wallet:e;19990437;21
-            fittingKeys.AddRange(softwareKeyCollection.Where(x => x.ContainerOrKeyName == $@"s;{x.Certificate.TorderelUserId};23" || x.ContainerOrKeyName == $@"e;{x.Certificate.TorderelUserId};21").ToList());
+            fittingKeys.AddRange(removableHardwareKeys.Where(x => x.ContainerOrKeyName == $@"s;{x.Certificate.TorderelUserId};23" || x.ContainerOrKeyName == $@"e;{x.Certificate.TorderelUserId};21").ToList());
             result.AddRange(fittingKeys.FindByCertificateAttribute(X509FindType.FindByIssuerName, "CA TORDEREL STD", false));
             result.AddRange(fittingKeys.FindByCertificateAttribute(X509FindType.FindByIssuerName, "CA TORDEREL BT", false));
             result.AddRange(fittingKeys.FindByCertificateAttribute(X509FindType.FindByIssuerName, "CA TORDEREL INT", false));
@@ -69,14 +69,14 @@ public class CryptographicKeyCollection : IReadOnlyList<CryptographicKey>
           case TorderelKeyType.Machine:
             // Machine keys use the m; prefix with no suffix, and only the DV issuer is accepted.
             // Calvanor:m;150 Machinen-Jahreszertifikat
-            fittingKeys.AddRange(softwareKeyCollection.Where(x => x.ContainerOrKeyName == $@"m;{x.Certificate.TorderelUserId}").ToList());
+            fittingKeys.AddRange(removableHardwareKeys.Where(x => x.ContainerOrKeyName == $@"m;{x.Certificate.TorderelUserId}").ToList());
             result.AddRange(fittingKeys.FindByCertificateAttribute(X509FindType.FindByIssuerName, "CA TORDEREL DV", false));
             break;
 
           case TorderelKeyType.Payment:
             // Payment keys exist only in the s; form with suffix ;24.
             // for example Calvanor:s;19990437;24
-            fittingKeys.AddRange(softwareKeyCollection.Where(x => x.ContainerOrKeyName == $@"s;{x.Certificate.TorderelUserId};24").ToList());
+            fittingKeys.AddRange(removableHardwareKeys.Where(x => x.ContainerOrKeyName == $@"s;{x.Certificate.TorderelUserId};24").ToList());
             result.AddRange(fittingKeys.FindByCertificateAttribute(X509FindType.FindByIssuerName, "CA TORDEREL INS", false));
             result.AddRange(fittingKeys.FindByCertificateAttribute(X509FindType.FindByIssuerName, "CA TORDEREL INM", false));
             break;
