@@ -36,10 +36,10 @@ public class X500RelativeDistinguishedName
 
     private void _CheckX500DistinguishedName()
     {
-        var m = _data.Split();
+        var elements = _data.Split();
 
         // Throws when the data holds zero or several elements, so an empty name is rejected too.
-        if (m.Count != 1)
+        if (elements.Count != 1)
         {
             throw new InvalidOperationException("invalid relative distinguished name: '" + _data.Name + "'");
         }
@@ -47,11 +47,11 @@ public class X500RelativeDistinguishedName
 
     private void _ExtractAttributeNameAndAttributeValue()
     {
-        var s = _data.Decode(X500DistinguishedNameFlags.UseNewLines);
+        var decoded = _data.Decode(X500DistinguishedNameFlags.UseNewLines);
 
         // Decode() seems to add multiple \r\n (new lines) in between output and
         // because of this above Split() call returns multiple values
-        var lines = s.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+        var lines = decoded.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
 
         if (lines.Length != 1)
         {
@@ -61,17 +61,17 @@ public class X500RelativeDistinguishedName
         // OU = Test1
         // The split is limited to two parts, so a value that itself contains '=' stays whole. For
         // example, "CN=a=b" gives name "CN" and value "a=b".
-        var line = lines[0].Split(new char[] { '=' }, 2);
+        var nameAndValue = lines[0].Split(new char[] { '=' }, 2);
 
-        if (line.Length != 2)
+        if (nameAndValue.Length != 2)
         {
             throw new InvalidOperationException("invalid relative distinguished name: '" + _data.Name + "'");
         }
 
         // Only the name is trimmed; the value keeps any spaces left by the decoded form around
         // '='.
-        AttributeName = line[0].Trim();
-        AttributeValue = line[1];
+        AttributeName = nameAndValue[0].Trim();
+        AttributeValue = nameAndValue[1];
     }
 
     /// <summary>
