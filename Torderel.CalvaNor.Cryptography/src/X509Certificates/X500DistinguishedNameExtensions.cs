@@ -23,14 +23,14 @@ public static class X500DistinguishedNameExtensions
         var result = new List<X500DistinguishedName>();
         // Decoding with UseNewLines puts each RDN on its own line, and RemoveEmptyEntries drops
         // the blank lines between them.
-        var list = dn.Decode(X500DistinguishedNameFlags.UseNewLines)
+        var lines = dn.Decode(X500DistinguishedNameFlags.UseNewLines)
             .Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
 
-        foreach (var item in list)
+        foreach (var line in lines)
         {
             // Each line is parsed again as a distinguished name, giving one single-element name
             // per RDN.
-            result.Add(new X500DistinguishedName(item));
+            result.Add(new X500DistinguishedName(line));
         }
 
         return result;
