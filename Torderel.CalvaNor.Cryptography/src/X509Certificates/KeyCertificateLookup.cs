@@ -113,9 +113,9 @@ internal class KeyCertificateLookup : IDisposable
 
     private void DisposeManagedResources()
     {
-        foreach (var certificate in _entries)
+        foreach (var entry in _entries)
         {
-            certificate.Certificate.Dispose();
+            entry.Certificate.Dispose();
         }
 
         _entries.Clear();
