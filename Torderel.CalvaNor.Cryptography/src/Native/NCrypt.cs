@@ -61,7 +61,7 @@ internal class NCrypt
           hObject,
           propertyName,
           dataBuffer,
-          (uint)dataBuffer.AllocatedSize,
+          dataBuffer.AllocatedSize,
           ref propertySize,
           dwFlags);
         if (status != SECURITY_STATUS.ERROR_SUCCESS)

@@ -44,7 +44,7 @@ internal class KeyCertificateLookup : IDisposable
                 _entries.Add(new Entry(
                     certificate,
                     providerInfo.pwszProvName,
-                    (ProviderType)providerInfo.dwProvType,
+                    providerInfo.dwProvType,
                     providerInfo.pwszContainerName,
                     providerInfo.dwKeySpec
                 ));

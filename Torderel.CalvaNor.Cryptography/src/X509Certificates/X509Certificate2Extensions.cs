@@ -103,7 +103,7 @@ public static class X509Certificate2Extensions
         {
             // CNG and CSP keys need different native calls, so the provider type reported in the
             // certificate picks the branch.
-            if ((ProviderType)providerInfo.dwProvType == ProviderType.Cng)
+            if (providerInfo.dwProvType == ProviderType.Cng)
             {
                 OpenStorageProviderFlags openStorageProviderFlags = NCrypt.GetOpenStorageProviderFlags(SilentMode.On, cryptographicContext);
 
