@@ -31,11 +31,11 @@ namespace Torderel.CalvaNor.Cryptography
     }
 
     /// <summary>
-    /// The code goes through uint so values with the high bit set keep their bits as a negative
+    /// Values with the high bit set keep their bits as a negative
     /// HResult.
     /// </summary>
     [SecuritySafeCritical]
-    public CalvaNorCryptographicException(Torderel.CalvaNor.Cryptography.Native.Define hr) : base((int) (uint) hr)
+    public CalvaNorCryptographicException(Torderel.CalvaNor.Cryptography.Native.Define hr) : base((int) hr)
     {
     }
 

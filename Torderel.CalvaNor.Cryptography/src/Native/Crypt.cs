@@ -32,7 +32,7 @@ namespace Torderel.CalvaNor.Cryptography.Native
             {
                 // GetLastWin32Error must be read right after the P/Invoke call, before any other
                 // native call can overwrite it.
-                return (Define)(uint)Marshal.GetLastWin32Error();
+                return (Define)Marshal.GetLastWin32Error();
             }
 
             return Define.ERROR_SUCCESS;
