@@ -40,24 +40,24 @@ public static class CryptographicExceptionExtensions
     // falsche PIN eingegeben
     // Matches only this single HResult; any other error returns false, even if it is also
     // about the PIN.
-    const int SCARD_W_WRONG_CHV = unchecked((int)0x8010006B);
+    const int SCARD_W_WRONG_CHV = unchecked((int)Native.Define.SCARD_W_WRONG_CHV);
 
     // The constants are unchecked casts because HRESULTs with the high bit set exceed int.MaxValue
-    // as literals.
+    // as uint values.
     return (e.HResult == SCARD_W_WRONG_CHV);
   }
 
   public static bool SmartcardNotAuthenticated(this CryptographicException e)
   {
     // Karte wurde nicht authentifiziert
-    const int SCARD_W_CARD_NOT_AUTHENTICATED = unchecked((int)0x8010006F);
+    const int SCARD_W_CARD_NOT_AUTHENTICATED = unchecked((int)Native.Define.SCARD_W_CARD_NOT_AUTHENTICATED);
     return (e.HResult == SCARD_W_CARD_NOT_AUTHENTICATED);
   }
 
   public static bool SmartCardParameterIsInvalid(this CryptographicException e)
   {
     // ungültiger Parameter
-    const int SCARD_E_INVALID_PARAMETER = unchecked((int)0x80100004);
+    const int SCARD_E_INVALID_PARAMETER = unchecked((int)Native.Define.SCARD_E_INVALID_PARAMETER);
     return (e.HResult == SCARD_E_INVALID_PARAMETER);
   }
 
@@ -91,7 +91,7 @@ public static class CryptographicExceptionExtensions
   public static bool KeyContainerCouldNotOpened(this CryptographicException e)
   {
     // Key Container wurde nicht gefunden
-    const int NTE_BAD_KEYSET = unchecked((int)0x80090016);
+    const int NTE_BAD_KEYSET = unchecked((int)Native.Define.NTE_BAD_KEYSET);
     return (e.HResult == NTE_BAD_KEYSET);
   }
 
@@ -99,7 +99,7 @@ public static class CryptographicExceptionExtensions
   public static bool KeyDoesNotExist(this CryptographicException e)
   {
     // Key Container mit der angegebenen Bezeichnung wurde nicht gefunden
-    const int NTE_NO_KEY = unchecked((int)0x8009000D);
+    const int NTE_NO_KEY = unchecked((int)Native.Define.NTE_NO_KEY);
     return (e.HResult == NTE_NO_KEY);
   }
 
@@ -107,7 +107,7 @@ public static class CryptographicExceptionExtensions
   public static bool KeyHasBadType(this CryptographicException e)
   {
     // falscher Typ
-    const int NTE_BAD_TYPE = unchecked((int)0x8009000A);
+    const int NTE_BAD_TYPE = unchecked((int)Native.Define.NTE_BAD_TYPE);
     return (e.HResult == NTE_BAD_TYPE);
   }
 

@@ -17,7 +17,7 @@ namespace Torderel.CalvaNor.Cryptography
     /// <summary>
     /// Passed as property options so the key property is set without UI.
     /// </summary>
-    private const CngPropertyOptions NCryptSilentFlag = (CngPropertyOptions)0x40;
+    private const CngPropertyOptions NCryptSilentFlag = (CngPropertyOptions)Define.NCRYPT_SILENT_FLAG;
 
     /// <summary>
     /// Maps a persisted CNG RSA key back to its stored key description in a provider.
