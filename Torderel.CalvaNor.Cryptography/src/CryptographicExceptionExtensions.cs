@@ -83,8 +83,8 @@ public static class CryptographicExceptionExtensions
   public static bool ProviderDoesNotExist(this CryptographicException e)
   {
     // Provider wurde nicht gefunden
-    const int NTE_PROV_TYPE_NOT_DEF = unchecked((int)0x80090019);
-    return (e.HResult == NTE_PROV_TYPE_NOT_DEF);
+    const int NTE_KEYSET_NOT_DEF = unchecked((int)Native.Define.NTE_KEYSET_NOT_DEF);
+    return (e.HResult == NTE_KEYSET_NOT_DEF);
   }
 
   ///	The key container could not be opened.
