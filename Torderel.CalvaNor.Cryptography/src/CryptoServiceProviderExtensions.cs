@@ -232,9 +232,7 @@ namespace Torderel.CalvaNor.Cryptography
           {
             try
             {
-              var cryptographicKey = _QueryCryptographicKey(csp, cryptographicContext, containerName, hProvider, (KeyNumber)keySpec);
-
-              keys.Add(cryptographicKey);
+              keys.Add(_QueryCryptographicKey(csp, cryptographicContext, containerName, hProvider, (KeyNumber)keySpec));
             }
             catch (CryptographicException ex) when (ex.KeyDoesNotExist() || ex.KeyHasBadType())
             {

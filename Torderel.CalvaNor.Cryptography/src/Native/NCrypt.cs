@@ -186,9 +186,7 @@ internal class NCrypt
         // The raw value is cast straight to ProviderImplementation, so set bits without a named
         // member are kept.
         const GetPropertyFlags dwFlags = GetPropertyFlags.NCRYPT_SILENT_FLAG;
-        var implementationFlags = (ProviderImplementation)GetDWORDProperty(hProvider, "Impl Type", dwFlags);
-
-        return implementationFlags;
+        return (ProviderImplementation)GetDWORDProperty(hProvider, "Impl Type", dwFlags);
     }
 
     /// <inheritdoc cref="GetImplementationFlags(Torderel.CalvaNor.Cryptography.Native.NCryptApi.SafeCngProviderHandle)" />
