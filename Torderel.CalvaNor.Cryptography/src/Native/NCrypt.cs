@@ -128,7 +128,7 @@ internal class NCrypt
     /// </summary>
     public static List<CngProvider> EnumStorageProviders()
     {
-        var providerNames = new List<CngProvider>();
+        var providers = new List<CngProvider>();
 
         var status = NCryptDll
        .NCryptEnumStorageProviders(
@@ -151,10 +151,10 @@ internal class NCrypt
 
             foreach (var marshaledProviderName in marshaledProviderNames)
             {
-                providerNames.Add(new CngProvider(marshaledProviderName.pszName));
+                providers.Add(new CngProvider(marshaledProviderName.pszName));
             }
 
-            return providerNames;
+            return providers;
         }
     }
 
