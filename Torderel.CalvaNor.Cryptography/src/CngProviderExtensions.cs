@@ -81,10 +81,10 @@ public static class CngProviderExtensions
       {
         providerImplementationFlags = NCrypt.GetImplementationFlags(providerHandle);
       }
-      catch (CryptographicException x)
+      catch (CryptographicException ex)
       {
         // Provider unterstützt Implementation flags noch nicht
-        if (!x.ObjectOrPropertyNotFound())
+        if (!ex.ObjectOrPropertyNotFound())
         {
           throw;
         }
@@ -126,10 +126,10 @@ public static class CngProviderExtensions
                 // versucht das Zertifikat vom Key zu lesen
                 keyCertificate = NCrypt.GetKeyCertificate(keyHandle);
               }
-              catch (CryptographicException x)
+              catch (CryptographicException ex)
               {
                 // typischer fall: Provider unterstützt GetKeyCertificate noch nicht (alter Provider)
-                if (!x.ObjectOrPropertyNotFound())
+                if (!ex.ObjectOrPropertyNotFound())
                 {
                   throw;
                 }
