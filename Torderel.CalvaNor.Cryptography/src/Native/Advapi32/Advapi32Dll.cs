@@ -77,7 +77,7 @@ internal static class Advapi32Dll
 
     [DllImport(DllName, SetLastError = true, BestFitMapping = false, ThrowOnUnmappableChar = true)]
     public static extern bool CryptGetKeyParam(
-        SafeCspUserKeyHandle hProv,
+        SafeCspUserKeyHandle hKey,
         KeyParam dwParam,
         SafeHGlobalMemoryHandle pbData,
         ref uint pdwDataLen,

@@ -18,8 +18,8 @@ namespace Torderel.CalvaNor.Cryptography.Native.Advapi32;
         {
         }
 
-        public SafeCspUserKeyHandle(IntPtr hProvider, bool ownsHandle)
-            : base(hProvider, ownsHandle)
+        public SafeCspUserKeyHandle(IntPtr hKey, bool ownsHandle)
+            : base(hKey, ownsHandle)
         {
         }
 

@@ -14,8 +14,8 @@ internal class SafeCngBufferHandle : SafeHandle
     {
     }
 
-    protected SafeCngBufferHandle(IntPtr hProvider, bool ownsHandle)
-      : base(hProvider, ownsHandle)
+    protected SafeCngBufferHandle(IntPtr pBuffer, bool ownsHandle)
+      : base(pBuffer, ownsHandle)
     {
     }
 

@@ -17,8 +17,8 @@ internal class SafeCngEnumState : SafeCngBufferHandle
     {
     }
 
-    public SafeCngEnumState(IntPtr hProvider, bool ownsHandle)
-      : base(hProvider, ownsHandle)
+    public SafeCngEnumState(IntPtr pEnumState, bool ownsHandle)
+      : base(pEnumState, ownsHandle)
     {
     }
 

@@ -16,8 +16,8 @@ internal class SafeCngKeyNameHandle : SafeCngBufferHandle
     {
     }
 
-    public SafeCngKeyNameHandle(IntPtr hProvider, bool ownsHandle)
-      : base(hProvider, ownsHandle)
+    public SafeCngKeyNameHandle(IntPtr pKeyName, bool ownsHandle)
+      : base(pKeyName, ownsHandle)
     {
     }
 

@@ -19,8 +19,8 @@ internal class SafeCngObjectHandle : SafeHandle
     /// With ownsHandle false, the handle is never freed here. The handle wrappers in NCrypt rely on
     /// this when borrowing another owner's handle.
     /// </summary>
-    protected SafeCngObjectHandle(IntPtr hProvider, bool ownsHandle)
-      : base(hProvider, ownsHandle)
+    protected SafeCngObjectHandle(IntPtr hObject, bool ownsHandle)
+      : base(hObject, ownsHandle)
     {
     }
 

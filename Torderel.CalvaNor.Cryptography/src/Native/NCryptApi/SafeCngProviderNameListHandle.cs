@@ -18,8 +18,8 @@ namespace Torderel.CalvaNor.Cryptography.Native.NCryptApi;
             {
             }
 
-            public SafeCngProviderNameListHandle(IntPtr hProvider, bool ownsHandle)
-                : base(hProvider, ownsHandle)
+            public SafeCngProviderNameListHandle(IntPtr pProviderList, bool ownsHandle)
+                : base(pProviderList, ownsHandle)
             {
             }
 
