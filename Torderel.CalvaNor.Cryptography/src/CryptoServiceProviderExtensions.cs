@@ -78,7 +78,7 @@ namespace Torderel.CalvaNor.Cryptography
     /// <param name="csp">the instance to be queried for being able to be acquired</param>
     /// <exception cref="CryptographicException">source of exceptions</exception>
     [SuppressMessage("Microsoft.Usage", "CA1806:DoNotIgnoreMethodResults", MessageId = "Torderel.CalvaNor.Cryptography.Native.Advapi32.SafeCryptContextHandle.#Close()")]
-    private static void IsAcquireable(this CryptoServiceProvider csp, CryptographicContext cryptographicContext)
+    private static void ThrowIfNotAcquirable(this CryptoServiceProvider csp, CryptographicContext cryptographicContext)
     {
       // The acquire is always silent, so probing a provider never raises a PIN prompt.
       var acquireContextFlags = Crypt.GetAcquireContextFlags(SilentMode.On, cryptographicContext);
@@ -112,7 +112,7 @@ namespace Torderel.CalvaNor.Cryptography
       KeyNumber keySpec)
     {
       // Fails early with the provider's own error before a named container is opened.
-      IsAcquireable(csp, cryptographicContext);
+      ThrowIfNotAcquirable(csp, cryptographicContext);
 
       return _QueryCryptographicKey(csp, cryptographicContext, containerName, keySpec);
     }
@@ -209,7 +209,7 @@ namespace Torderel.CalvaNor.Cryptography
     /// <param name="containerName">the container name in where to look for the keys</param>
     public static CryptographicKeyCollection QueryCryptographicKeys(this CryptoServiceProvider csp, CryptographicContext cryptographicContext, string containerName)
     {
-      IsAcquireable(csp, cryptographicContext);
+      ThrowIfNotAcquirable(csp, cryptographicContext);
 
       return _QueryCryptographicKeys(csp, cryptographicContext, containerName);
     }
@@ -271,7 +271,7 @@ namespace Torderel.CalvaNor.Cryptography
     /// <exception cref="CryptographicException">source of exceptions</exception>
     public static CryptographicKeyCollection QueryCryptographicKeys(this CryptoServiceProvider csp, CryptographicContext cryptographicContext)
     {
-      IsAcquireable(csp, cryptographicContext);
+      ThrowIfNotAcquirable(csp, cryptographicContext);
 
       return _QueryCryptographicKeys(csp, cryptographicContext);
     }
@@ -288,7 +288,7 @@ namespace Torderel.CalvaNor.Cryptography
     internal static CryptographicKeyCollection QueryCryptographicKeys(this CryptoServiceProvider csp, 
       CryptographicContext cryptographicContext, CryptographicKeyStoreParams parameters)
     {
-      IsAcquireable(csp, cryptographicContext);
+      ThrowIfNotAcquirable(csp, cryptographicContext);
 
       return _QueryCryptographicKeys(csp, cryptographicContext, parameters);
     }
