@@ -65,31 +65,31 @@ namespace Torderel.CalvaNor.Cryptography
             ///     Microsoft software key storage provider CNG key provider.
             /// </summary>
             public static CryptographicKeyProvider MicrosoftSoftwareKeyStorageProvider { get; } =
-                (CryptographicKeyProvider)System.Security.Cryptography.CngProvider.MicrosoftSoftwareKeyStorageProvider;
+                System.Security.Cryptography.CngProvider.MicrosoftSoftwareKeyStorageProvider;
 
             /// <summary>
             ///     Microsoft smart card key storage provider CNG key provider.
             /// </summary>
             public static CryptographicKeyProvider MicrosoftSmartCardKeyStorageProvider { get; } =
-                (CryptographicKeyProvider)System.Security.Cryptography.CngProvider.MicrosoftSmartCardKeyStorageProvider;
+                System.Security.Cryptography.CngProvider.MicrosoftSmartCardKeyStorageProvider;
 
             /// <summary>
             ///     Microsoft platform cryptographic provider CNG key provider.
             /// </summary>
             public static CryptographicKeyProvider MicrosoftPlatformCryptoProvider { get; } =
-                (CryptographicKeyProvider)System.Security.Cryptography.CngProvider.MicrosoftPlatformCryptoProvider;
+                System.Security.Cryptography.CngProvider.MicrosoftPlatformCryptoProvider;
 
             /// <summary>
             ///     Microsoft passport key storage provider CNG key provider.
             /// </summary>
             public static CryptographicKeyProvider MicrosoftPassportKeyStorageProvider { get; } =
-                (CryptographicKeyProvider)new System.Security.Cryptography.CngProvider("Microsoft Passport Key Storage Provider");
+                new System.Security.Cryptography.CngProvider("Microsoft Passport Key Storage Provider");
 
             /// <summary>
             ///     Microsoft Pluton cryptographic provider CNG key provider.
             /// </summary>
             public static CryptographicKeyProvider MicrosoftPlutonCryptographicProvider { get; } =
-                (CryptographicKeyProvider)new System.Security.Cryptography.CngProvider("Microsoft Pluton Cryptographic Provider");
+                new System.Security.Cryptography.CngProvider("Microsoft Pluton Cryptographic Provider");
         }
 
         /// <summary>
@@ -101,61 +101,61 @@ namespace Torderel.CalvaNor.Cryptography
             ///     Microsoft base cryptographic provider v1.0 CSP key provider.
             /// </summary>
             public static CryptographicKeyProvider MicrosoftBaseCryptographicProviderV10 { get; } =
-                (CryptographicKeyProvider)CryptoServiceProvider.MicrosoftBaseCryptographicProviderV10;
+                CryptoServiceProvider.MicrosoftBaseCryptographicProviderV10;
 
             /// <summary>
             ///     Microsoft base DSS and Diffie-Hellman cryptographic provider CSP key provider.
             /// </summary>
             public static CryptographicKeyProvider MicrosoftBaseDssAndDiffieHellmanCryptographicProvider { get; } =
-                (CryptographicKeyProvider)CryptoServiceProvider.MicrosoftBaseDssAndDiffieHellmanCryptographicProvider;
+                CryptoServiceProvider.MicrosoftBaseDssAndDiffieHellmanCryptographicProvider;
 
             /// <summary>
             ///     Microsoft base DSS cryptographic provider CSP key provider.
             /// </summary>
             public static CryptographicKeyProvider MicrosoftBaseDssCryptographicProvider { get; } =
-                (CryptographicKeyProvider)CryptoServiceProvider.MicrosoftBaseDssCryptographicProvider;
+                CryptoServiceProvider.MicrosoftBaseDssCryptographicProvider;
 
             /// <summary>
             ///     Microsoft base smart card crypto provider CSP key provider.
             /// </summary>
             public static CryptographicKeyProvider MicrosoftBaseSmartCardCryptoProvider { get; } =
-                (CryptographicKeyProvider)CryptoServiceProvider.MicrosoftBaseSmartCardCryptoProvider;
+                CryptoServiceProvider.MicrosoftBaseSmartCardCryptoProvider;
 
             /// <summary>
             ///     Microsoft DH schannel cryptographic provider CSP key provider.
             /// </summary>
             public static CryptographicKeyProvider MicrosoftDhSChannelCryptographicProvider { get; } =
-                (CryptographicKeyProvider)CryptoServiceProvider.MicrosoftDhSChannelCryptographicProvider;
+                CryptoServiceProvider.MicrosoftDhSChannelCryptographicProvider;
 
             /// <summary>
             ///     Microsoft enhanced cryptographic provider v1.0 CSP key provider.
             /// </summary>
             public static CryptographicKeyProvider MicrosoftEnhancedCryptographicProviderV10 { get; } =
-                (CryptographicKeyProvider)CryptoServiceProvider.MicrosoftEnhancedCryptographicProviderV10;
+                CryptoServiceProvider.MicrosoftEnhancedCryptographicProviderV10;
 
             /// <summary>
             ///     Microsoft enhanced DSS and Diffie-Hellman cryptographic provider CSP key provider.
             /// </summary>
             public static CryptographicKeyProvider MicrosoftEnhancedDssAndDiffieHellmanCryptographicProvider { get; } =
-                (CryptographicKeyProvider)CryptoServiceProvider.MicrosoftEnhancedDssAndDiffieHellmanCryptographicProvider;
+                CryptoServiceProvider.MicrosoftEnhancedDssAndDiffieHellmanCryptographicProvider;
 
             /// <summary>
             ///     Microsoft enhanced RSA and AES cryptographic provider CSP key provider.
             /// </summary>
             public static CryptographicKeyProvider MicrosoftEnhancedRsaAndAesCryptographicProvider { get; } =
-                (CryptographicKeyProvider)CryptoServiceProvider.MicrosoftEnhancedRsaAndAesCryptographicProvider;
+                CryptoServiceProvider.MicrosoftEnhancedRsaAndAesCryptographicProvider;
 
             /// <summary>
             ///     Microsoft RSA schannel cryptographic provider CSP key provider.
             /// </summary>
             public static CryptographicKeyProvider MicrosoftRsaSChannelCryptographicProvider { get; } =
-                (CryptographicKeyProvider)CryptoServiceProvider.MicrosoftRsaSChannelCryptographicProvider;
+                CryptoServiceProvider.MicrosoftRsaSChannelCryptographicProvider;
 
             /// <summary>
             ///     Microsoft strong cryptographic provider CSP key provider.
             /// </summary>
             public static CryptographicKeyProvider MicrosoftStrongCryptographicProvider { get; } =
-                (CryptographicKeyProvider)CryptoServiceProvider.MicrosoftStrongCryptographicProvider;
+                CryptoServiceProvider.MicrosoftStrongCryptographicProvider;
         }
 
         /// <summary>
