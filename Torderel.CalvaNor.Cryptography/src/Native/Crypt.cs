@@ -19,7 +19,7 @@ namespace Torderel.CalvaNor.Cryptography.Native
         /// <summary>
         /// Key spec returned by CryptAcquireCertificatePrivateKey when the handle is an NCrypt key handle.
         /// </summary>
-        private const uint CERT_NCRYPT_KEY_SPEC = 0xFFFFFFFF;
+        private const uint CERT_NCRYPT_KEY_SPEC = (uint)Define.CERT_NCRYPT_KEY_SPEC;
 
         /// <summary>
         /// Check given boolean value and deceide is it is a success or error by default.
