@@ -380,7 +380,7 @@ public class CalvaNorHostApi : ICalvaNorHostApi, IDisposable
             // The filter lets the helper's messages reach the window.
             WindowMessageCenter.WindowMessageFilter filter = WindowMessageCenter.GetWindowFilter(_wndHandle);
             filter.Allow(WmCalvanorTimeToSayGoodbye);
-            filter.Allow((uint)WmCalvanorStateBase, WmCalvanorStateBaseCount);
+            filter.Allow(WmCalvanorStateBase, WmCalvanorStateBaseCount);
         }
         catch (Exception ex)
         {
