@@ -343,7 +343,7 @@ public class CalvaNorHostApi : ICalvaNorHostApi, IDisposable
                 }
             // Reader-events id (base + 5). Both flags may be set in one message; then ExternalPin
             // and then InternalPin are raised in that order, so InternalPin wins.
-            case (WmCalvanorStateBase + 5): // ****** 0x0400 + 0xE4 = 1252
+            case WmCalvaNorReaderEvents: // ****** 0x0400 + 0xE4 = 1252
             case WmCurrentReaderState:  // ****** 0x0400 + 0xE6 = 1254
                 {
                     var readerEventWParam = (CalvanorHostReaderStateEventWParamFlags)(int)wParam;
