@@ -48,9 +48,8 @@ internal class SmartCardOperations : IDisposable
         var ai = new AlgorithmIdentifier(oidToUse);
         var cms = new EnvelopedCms(contentInfo, ai);
         cms.Encrypt(recipient);
-        var byteCms = cms.Encode();
 
-        return byteCms;
+        return cms.Encode();
     }
 
     public TracelessArray<byte> DecryptCms(byte[] encryptedEnvelopedCms)
