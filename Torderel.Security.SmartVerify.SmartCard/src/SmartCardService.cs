@@ -215,7 +215,7 @@ namespace Torderel.Security.SmartVerify.SmartCard
                         nameof(EncryptPassword), password.Length);
                     // Converts the password to plain UTF-8 bytes held by a disposable wrapper. The
                     // using statement releases it on every return path, including the early ones.
-                    using var tA = password.ToUnprotectedBytes(Encoding.UTF8);
+                    using var passwordToEncrypt = password.ToUnprotectedBytes(Encoding.UTF8);
 
                     X509Certificate2 authCert;
                     X509Certificate2 cryptCert;
@@ -351,7 +351,7 @@ namespace Torderel.Security.SmartVerify.SmartCard
                         var oidToUse = new Oid("2.16.840.1.101.3.4.1.42");
                         // The password is enveloped for the encryption certificate only.
                         // Decryption therefore needs that certificate's private key on the card.
-                        encryptedPasswordCms = smartCardOperations.EncryptCms(tA, cryptCert, oidToUse);
+                        encryptedPasswordCms = smartCardOperations.EncryptCms(passwordToEncrypt, cryptCert, oidToUse);
 
                         result = new EncryptPasswordResponse(EncryptPasswordResponse.ErrorStateEnum.Successful,
                             encryptedPasswordCms);
