@@ -488,23 +488,23 @@ namespace Torderel.Security.SmartVerify.SmartCard
                             }
                             else
                             {
-                                var result2 = new EncryptResponse(EncryptResponse.ErrorStateEnum.EncryptionError,String.Empty);
-                                _logger.LogInformation("{EncryptName}: {EncryptResponse}", nameof(Encrypt), result2);
-                                return result2;
+                                var result = new EncryptResponse(EncryptResponse.ErrorStateEnum.EncryptionError,String.Empty);
+                                _logger.LogInformation("{EncryptName}: {EncryptResponse}", nameof(Encrypt), result);
+                                return result;
                             }
                         }
                         else
                         {
-                            var result2 = new EncryptResponse(EncryptResponse.ErrorStateEnum.EncryptionError,String.Empty);
-                            _logger.LogInformation("{EncryptName}: {EncryptResponse}", nameof(Encrypt), result2);
-                            return result2;
+                            var result = new EncryptResponse(EncryptResponse.ErrorStateEnum.EncryptionError,String.Empty);
+                            _logger.LogInformation("{EncryptName}: {EncryptResponse}", nameof(Encrypt), result);
+                            return result;
                         }
                     }
                     catch (Exception ex)
                     {
-                        var result2 = new EncryptResponse(EncryptResponse.ErrorStateEnum.EncryptionError,String.Empty, ex );
-                        _logger.LogInformation("{EncryptName}: {EncryptResponse}", nameof(Encrypt), result2);
-                        return result2;
+                        var result = new EncryptResponse(EncryptResponse.ErrorStateEnum.EncryptionError,String.Empty, ex );
+                        _logger.LogInformation("{EncryptName}: {EncryptResponse}", nameof(Encrypt), result);
+                        return result;
                     }
                 }
 
