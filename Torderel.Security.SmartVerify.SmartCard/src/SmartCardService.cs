@@ -554,8 +554,7 @@ namespace Torderel.Security.SmartVerify.SmartCard
                 }
                 
                 _logger.LogInformation($"Encrypt: End ");
-                var finalResult = new EncryptResponse(EncryptResponse.ErrorStateEnum.Successful,encryptedText);
-                return finalResult;
+                return new EncryptResponse(EncryptResponse.ErrorStateEnum.Successful,encryptedText);
             }
         }
         
