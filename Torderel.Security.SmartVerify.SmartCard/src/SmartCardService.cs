@@ -62,12 +62,12 @@ namespace Torderel.Security.SmartVerify.SmartCard
             
             // Reads the 32-bit registry view path under HKLM. If the key is absent, the result is
             // null and the check reports false without throwing.
-            using var adCertificatesComponentRegistryKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\WOW6432Node\TORDEREL Calvanor compact");
+            using var calvanorRegistryKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\WOW6432Node\TORDEREL Calvanor compact");
             try
             {
-                if (adCertificatesComponentRegistryKey != null)
+                if (calvanorRegistryKey != null)
                 {
-                    calvanorRegistryValue = adCertificatesComponentRegistryKey.GetValue("CompVersion")?.ToString();
+                    calvanorRegistryValue = calvanorRegistryKey.GetValue("CompVersion")?.ToString();
                     // A missing value, an empty value or the literal "0" all mean the package is
                     // not installed.
                     if (!string.IsNullOrEmpty(calvanorRegistryValue) && calvanorRegistryValue != "0")
