@@ -405,7 +405,7 @@ namespace Torderel.Security.SmartVerify.SmartCard
                     // The whole envelope is logged as hex before decryption.
                     var byteAsString = encryptedPasswordCms.ToHexStringUpperCase();
                     _logger.LogInformation("{DecryptPasswordName}: Parameter encryptedPasswordCms = {EncryptedPasswordCmsAsHexString}",
-                        nameof(DecryptPassword), byteAsString.ToString());
+                        nameof(DecryptPassword), byteAsString);
                     using var smartCardOperations = new SmartCardOperations(_logger);
                     // The decrypted bytes are in a disposable holder, so they are released when
                     // the method leaves, after being copied into the SecureString.
@@ -520,7 +520,7 @@ namespace Torderel.Security.SmartVerify.SmartCard
                     var byteAsString = encryptedTextAsCms.ToHexStringUpperCase();
                     
                     _logger.LogInformation("{EncryptName}: encryptedText as ByteArray = {EncryptedTextByteArrayAsHexString}",
-                        nameof(Encrypt), byteAsString.ToString());
+                        nameof(Encrypt), byteAsString);
                     
                     // Callers get the envelope as Base64. The raw byte array is then cleared
                     // because it is no longer needed.
