@@ -571,7 +571,7 @@ namespace Torderel.Security.SmartVerify.SmartCard
                 SignResponse result;
                 
                 X509Certificate2 authCert2Use;
-                var dataToSignWithoutStandardNonce = string.Empty;
+                var emptyResponse = string.Empty;
                 var signedResponse = string.Empty;
                 // Only whether the data is null is logged, never the data itself.
                 _logger.LogInformation("{0}", dataToSign == null
@@ -598,7 +598,7 @@ namespace Torderel.Security.SmartVerify.SmartCard
                             else
                             {
                                 result = new SignResponse(SignResponse.ErrorStateEnum.WrongKeyContainerName,
-                                    dataToSignWithoutStandardNonce);
+                                    emptyResponse);
                                 _logger.LogInformation("{SignName}: {SignResponse}", nameof(Sign), result);
                                 return result;
                             }
@@ -611,27 +611,27 @@ namespace Torderel.Security.SmartVerify.SmartCard
                             if (authCertResponse.ErrorState == CertResponse.ErrorStateEnum.NoCertificate)
                             {
                                 result = new SignResponse(SignResponse.ErrorStateEnum.NoAuthenticationCertificate,
-                                    dataToSignWithoutStandardNonce );
+                                    emptyResponse );
                                 _logger.LogInformation("{SignName}: {SignResponse}", nameof(Sign), result);
                                 return result;
                             }
                             if (authCertResponse.ErrorState == CertResponse.ErrorStateEnum.MultipleCertificates)
                             {
                                 result = new SignResponse(SignResponse.ErrorStateEnum.MultipleAuthenticationCertificates,
-                                    dataToSignWithoutStandardNonce);
+                                    emptyResponse);
                                 _logger.LogInformation("{SignName}: {SignResponse}", nameof(Sign), result);
                                 return result;
                             }
 
                             result = new SignResponse(SignResponse.ErrorStateEnum.NoAuthenticationCertificate,
-                                dataToSignWithoutStandardNonce);
+                                emptyResponse);
                             _logger.LogInformation("{SignName}: {SignResponse}", nameof(Sign), result);
                             return result;
                         }
                     }
                     catch (Exception ex)
                     {
-                        result = new SignResponse(SignResponse.ErrorStateEnum.Exception, dataToSignWithoutStandardNonce, ex );
+                        result = new SignResponse(SignResponse.ErrorStateEnum.Exception, emptyResponse, ex );
                         _logger.LogInformation("{SignName}: {SignResponse}", nameof(Sign), result);
                         return result;
                     }
