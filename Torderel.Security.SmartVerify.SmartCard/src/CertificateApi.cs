@@ -140,7 +140,7 @@ public class CertificateApi : IDisposable
     /// </summary>
     public string GetCommonName(X509Certificate2 cert)
     {
-        var fqn = string.Empty;
+        var commonName = string.Empty;
 
         try
         {
@@ -152,17 +152,17 @@ public class CertificateApi : IDisposable
                 if (str.ToLower().Contains("cn"))
                 {
                     var indexOfWert = str.IndexOf("=", StringComparison.Ordinal);
-                    fqn = str.Substring(indexOfWert + 1);
+                    commonName = str.Substring(indexOfWert + 1);
                     break;
                 }
             }
         }
         catch (Exception)
         {
-            fqn = string.Empty;
+            commonName = string.Empty;
         }
 
-        return fqn;
+        return commonName;
     }
 
     public void Dispose()
