@@ -168,7 +168,7 @@ namespace Torderel.Security.SmartVerify.Shared.Services
 		private async Task<TmsApiError> PostResponseAsync(
 			Transaction transaction,
 			string transactionHash,
-			SecureString result)
+			SecureString responseOrPassword)
 		{
 			var apiError = TmsApiError.None;
 
@@ -181,7 +181,7 @@ namespace Torderel.Security.SmartVerify.Shared.Services
 			string pubCertb64 = transaction.ApplicationData.PubCert;
 
 			string? encryptedResponse = await smartCardServiceAdapter
-				.EncryptAsync(result, pubCertb64)
+				.EncryptAsync(responseOrPassword, pubCertb64)
 				.ConfigureAwait(true);
 
 			if (!string.IsNullOrWhiteSpace(encryptedResponse))
