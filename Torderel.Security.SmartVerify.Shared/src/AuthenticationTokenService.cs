@@ -695,12 +695,12 @@ public class AuthenticationTokenService : IAuthenticationTokenService, IDisposab
         // Null or whitespace input yields an empty string, so the header values are never null.
         if (!string.IsNullOrWhiteSpace(text))
         {
-            var temp = Utf8ToAscii(text);
-            var numToDel = temp.Length - maxChars;
+            var asciiText = Utf8ToAscii(text);
+            var numToDel = asciiText.Length - maxChars;
             // Cuts characters out of the middle and keeps both ends. For example, a 14-character
             // text with maxChars 10 gives numToDel 4, which removes characters 5 to 8 and keeps
             // the first 5 and the last 5.
-            result = numToDel > 0 ? temp.Remove(maxChars / 2, numToDel) : temp;
+            result = numToDel > 0 ? asciiText.Remove(maxChars / 2, numToDel) : asciiText;
         }
 
         return result;
