@@ -712,7 +712,6 @@ public class AuthenticationTokenService : IAuthenticationTokenService, IDisposab
         // Non-ASCII characters become the ASCII encoder's replacement character '?', so the string
         // length stays the same and the cut in AsciifyAndTrim counts whole characters.
         var asciiBytes = Encoding.Convert(Encoding.UTF8, Encoding.ASCII, utf8Bytes);
-        var asciiText = Encoding.ASCII.GetString(asciiBytes);
-        return asciiText;
+        return Encoding.ASCII.GetString(asciiBytes);
     }
 }
