@@ -202,10 +202,9 @@ public class AuthenticationTokenService : IAuthenticationTokenService, IDisposab
             // generated each time.
             using (var discoveryDocumentRequest = CreateDiscoveryDocumentRequest())
             {
-                var discoveryResponse = await _httpClientService.HttpClient
+                _lastDiscoveryResponse = await _httpClientService.HttpClient
                     .GetDiscoveryDocumentAsync(discoveryDocumentRequest).ConfigureAwait(true);
 
-                _lastDiscoveryResponse = discoveryResponse;
                 if (_lastDiscoveryResponse.IsError)
                 {
                     // Clearing the endpoints keeps a later refresh or revoke from targeting
