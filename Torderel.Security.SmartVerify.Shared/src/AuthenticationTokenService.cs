@@ -390,9 +390,7 @@ public class AuthenticationTokenService : IAuthenticationTokenService, IDisposab
                         if (erList.Count > 0)
                             foreach (var er in erList)
                             {
-                                var keyName = er.Key;
-                                var keyValue = er.Value;
-                                _logger.LogError("{KeyName}: {KeyValue}", keyName, keyValue);
+                                _logger.LogError("{KeyName}: {KeyValue}", er.Key, er.Value);
                             }
                     }
                 }
