@@ -383,14 +383,14 @@ public class AuthenticationTokenService : IAuthenticationTokenService, IDisposab
                         // Assumes the error body is a flat object of string values. Any other
                         // shape throws here, the generic catch below handles it, and the result
                         // stays NotSuccessful.
-                        var erList =
+                        var errorFields =
                             JsonSerializer
                                 .Deserialize<Dictionary<string, string>>(tokenResponse.Json.Value)
                                 .ToList();
-                        if (erList.Count > 0)
-                            foreach (var er in erList)
+                        if (errorFields.Count > 0)
+                            foreach (var errorField in errorFields)
                             {
-                                _logger.LogError("{KeyName}: {KeyValue}", er.Key, er.Value);
+                                _logger.LogError("{KeyName}: {KeyValue}", errorField.Key, errorField.Value);
                             }
                     }
                 }
