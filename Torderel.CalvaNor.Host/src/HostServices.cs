@@ -70,11 +70,11 @@ internal static class HostServices
 
     private static bool IsServiceEnabled(IConfiguration configuration, string serviceName)
     {
-        var hostedPluginService =
+        var serviceConfig =
             configuration.GetSection($"HostedPlugins:{serviceName}").Get<ServiceConfig>();
 
         // A missing section binds to null and a section without Enabled binds to false, so a
         // plugin starts only when HostedPlugins:<Name>:Enabled is set to true.
-        return hostedPluginService != null && hostedPluginService.Enabled;
+        return serviceConfig != null && serviceConfig.Enabled;
     }
 }
