@@ -92,8 +92,7 @@ public class SmartCardCredentialUiRpcServer : ISmartCardCredentialUiRpcServer
 
     public int End()
     {
-        var hash = Hash();
-        _logger.LogInformation("#{owner} End {n}", hash, _counter);
+        _logger.LogInformation("#{owner} End {n}", Hash(), _counter);
         _manager.End(this);
         return 0;
     }

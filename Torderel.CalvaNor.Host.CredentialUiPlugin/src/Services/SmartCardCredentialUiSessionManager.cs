@@ -243,14 +243,12 @@ public class SmartCardCredentialUiSessionManager(
 
     private static int GetCurrentThreadId()
     {
-        var managedThreadId = Thread.CurrentThread.ManagedThreadId;
-        return managedThreadId;
+        return Thread.CurrentThread.ManagedThreadId;
     }
 
     public bool End(object owner)
     {
-        var tid = GetCurrentThreadId();
-        _logger.LogInformation("#{owner} t({threadId}) End", owner.GetHashCode().ToString(), tid);
+        _logger.LogInformation("#{owner} t({threadId}) End", owner.GetHashCode().ToString(), GetCurrentThreadId());
         return TryCloseSession(owner);
     }
 
