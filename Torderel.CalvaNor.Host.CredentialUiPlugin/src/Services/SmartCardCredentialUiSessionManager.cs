@@ -110,9 +110,9 @@ public class SmartCardCredentialUiSessionManager(
 
     private void WaitForOtherOperationInProgress(object owner)
     {
-        var id = CurrentOwner?.GetHashCode().ToString();
-        var hashcode = owner.GetHashCode().ToString();
-        _logger.LogInformation("#{owner} waiting for #{id}", hashcode, id);
+        var currentOwnerHash = CurrentOwner?.GetHashCode().ToString();
+        var ownerHash = owner.GetHashCode().ToString();
+        _logger.LogInformation("#{owner} waiting for #{id}", ownerHash, currentOwnerHash);
         // Brings the owner's dialog forward before blocking, so a user is not left waiting behind
         // a dialog they cannot see.
         _scUi?.BringToFront(); // should come before WaitOne();
@@ -121,7 +121,7 @@ public class SmartCardCredentialUiSessionManager(
         // the session.
         _sessionFinished.Wait();
 
-        _logger.LogInformation("#{owner} waiting for #{id} finished. result: {action}", hashcode, id, Enum.GetName(typeof(SmartCardAction), _lastAction));
+        _logger.LogInformation("#{owner} waiting for #{id} finished. result: {action}", ownerHash, currentOwnerHash, Enum.GetName(typeof(SmartCardAction), _lastAction));
     }
 
     private Task<(SmartCardAction? exitAction, SecureString? pins, SecureString? puk, string? transactionText, uint? codepage)> GetResultForRunningOperation(object owner, string[]? waitForActions = null)
