@@ -18,7 +18,7 @@ public class SmartCardCredentialUiSessionManager(
     private IServiceProvider _services = services;
     private ILogger<SmartCardCredentialUiSessionManager> _logger = logger;
     /// <summary>
-    /// This static lock is never taken in the shown code.
+    /// This static lock is never taken.
     /// </summary>
     private static readonly object AtomicEndLock = new();
     private ISmartCardCredentialUi? _scUi;
