@@ -6,6 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Torderel.CalvaNor.Host.NotificationUiPlugin.Contract;
 using Torderel.CalvaNor.Ipc.Commons;
+using Torderel.CalvaNor.JsonRpc;
 using Torderel.CalvaNor.JsonRpc.Contract;
 using Torderel.CalvaNor.NamedPipe;
 using Torderel.CalvaNor.NotificationUi;
@@ -64,14 +65,14 @@ public class MessageBoxUiPluginService : BackgroundService
 
 		var endpointName = WellKnownIpcNameFactory.MessageBoxUi.CreateLocalServiceEndpointName(true);
 
-		// The stopping token is passed to the server so host shutdown ends the listen loop; 2048
-		// and AcrossSessions are handed through unchanged to the factory.
+		// The stopping token is passed to the server so host shutdown ends the listen loop; the
+		// buffer size and AcrossSessions are handed through unchanged to the factory.
 		var server = _factory.Get<IMessageBoxUiRpcServer>(
 			_services,
 			_logger,
 			endpointName,
 			stoppingToken,
-			2048,
+			Constants.DefaultBufferSize,
 			InterProcessAccess.AcrossSessions
 		);
 
