@@ -426,11 +426,11 @@ public class SmartCardCredentialUi : ISmartCardCredentialUi, IDisposable
         // bounds are also passed into the message text.
         switch (pin.Length)
         {
-            case < 6:
-                errors.Add(new Tuple<string, ErrorObject>(InputIdCurrentPin, E(Tr("ErrorPinChangeTooShort", 6, 16))));
+            case < SmartCardPinConstants.PinLenMin:
+                errors.Add(new Tuple<string, ErrorObject>(InputIdCurrentPin, E(Tr("ErrorPinChangeTooShort", SmartCardPinConstants.PinLenMin, SmartCardPinConstants.PinLenMax))));
                 break;
-            case > 16:
-                errors.Add(new Tuple<string, ErrorObject>(InputIdCurrentPin, E(Tr("ErrorPinChangeTooLong", 6, 16))));
+            case > SmartCardPinConstants.PinLenMax:
+                errors.Add(new Tuple<string, ErrorObject>(InputIdCurrentPin, E(Tr("ErrorPinChangeTooLong", SmartCardPinConstants.PinLenMin, SmartCardPinConstants.PinLenMax))));
                 break;
         }
 
@@ -447,11 +447,11 @@ public class SmartCardCredentialUi : ISmartCardCredentialUi, IDisposable
         // long.
         switch (pinLength)
         {
-            case < 8:
-                errors.Add(new Tuple<string, ErrorObject>(InputIdCurrentPin, E(Tr("ErrorTransportPinTooShort", 8))));
+            case < SmartCardPinConstants.TransportPinLen:
+                errors.Add(new Tuple<string, ErrorObject>(InputIdCurrentPin, E(Tr("ErrorTransportPinTooShort", SmartCardPinConstants.TransportPinLen))));
                 break;
-            case > 8:
-                errors.Add(new Tuple<string, ErrorObject>(InputIdCurrentPin, E(Tr("ErrorTransportPinTooLong", 8))));
+            case > SmartCardPinConstants.TransportPinLen:
+                errors.Add(new Tuple<string, ErrorObject>(InputIdCurrentPin, E(Tr("ErrorTransportPinTooLong", SmartCardPinConstants.TransportPinLen))));
                 break;
         }
 
@@ -468,11 +468,11 @@ public class SmartCardCredentialUi : ISmartCardCredentialUi, IDisposable
         // PUK views reuse.
         switch (pin.Length)
         {
-            case < 8:
-                errors.Add(new Tuple<string, ErrorObject>(InputIdCurrentPin, E(Tr("ErrorPukTooShort", 8))));
+            case < SmartCardPinConstants.PukLen:
+                errors.Add(new Tuple<string, ErrorObject>(InputIdCurrentPin, E(Tr("ErrorPukTooShort", SmartCardPinConstants.PukLen))));
                 break;
-            case > 8:
-                errors.Add(new Tuple<string, ErrorObject>(InputIdCurrentPin, E(Tr("ErrorPukTooLong", 8))));
+            case > SmartCardPinConstants.PukLen:
+                errors.Add(new Tuple<string, ErrorObject>(InputIdCurrentPin, E(Tr("ErrorPukTooLong", SmartCardPinConstants.PukLen))));
                 break;
         }
 
@@ -516,11 +516,11 @@ public class SmartCardCredentialUi : ISmartCardCredentialUi, IDisposable
         var errors = new List<Tuple<string, ErrorObject>>();
         switch (newPin1.Length)
         {
-            case < 6:
-                errors.Add(new Tuple<string, ErrorObject>(InputIdNewPin1, E(Tr("ErrorPinChangeTooShort", 6, 16))));
+            case < SmartCardPinConstants.PinLenMin:
+                errors.Add(new Tuple<string, ErrorObject>(InputIdNewPin1, E(Tr("ErrorPinChangeTooShort", SmartCardPinConstants.PinLenMin, SmartCardPinConstants.PinLenMax))));
                 break;
-            case > 16:
-                errors.Add(new Tuple<string, ErrorObject>(InputIdNewPin1, E(Tr("ErrorPinChangeTooLong", 6, 16))));
+            case > SmartCardPinConstants.PinLenMax:
+                errors.Add(new Tuple<string, ErrorObject>(InputIdNewPin1, E(Tr("ErrorPinChangeTooLong", SmartCardPinConstants.PinLenMin, SmartCardPinConstants.PinLenMax))));
                 break;
         }
 

@@ -68,10 +68,10 @@ internal class SmartCardErrorTextResolver(ResourceDictionary rd)
     {
         return state switch
         {
-            SmartCardAction.PinEnterExternally => Tr("ErrorPinEnterExternallyInvalidLength", 6, 16),
-            SmartCardAction.PinChangeExternally => Tr("ErrorPinChangeExternallyInvalidLength", 6, 16),
-            SmartCardAction.InitializePinExternally => Tr("ErrorInitializePinExternallyInvalidLength", 8, 6, 16),
-            SmartCardAction.UnblockPinExternally => Tr("ErrorUnblockPinExternallyInvalidLength", 8, 6, 16),
+            SmartCardAction.PinEnterExternally => Tr("ErrorPinEnterExternallyInvalidLength", SmartCardPinConstants.PinLenMin, SmartCardPinConstants.PinLenMax),
+            SmartCardAction.PinChangeExternally => Tr("ErrorPinChangeExternallyInvalidLength", SmartCardPinConstants.PinLenMin, SmartCardPinConstants.PinLenMax),
+            SmartCardAction.InitializePinExternally => Tr("ErrorInitializePinExternallyInvalidLength", SmartCardPinConstants.TransportPinLen, SmartCardPinConstants.PinLenMin, SmartCardPinConstants.PinLenMax),
+            SmartCardAction.UnblockPinExternally => Tr("ErrorUnblockPinExternallyInvalidLength", SmartCardPinConstants.PukLen, SmartCardPinConstants.PinLenMin, SmartCardPinConstants.PinLenMax),
 
             _ => throw new ArgumentOutOfRangeException(nameof(state), state, "Invalid state for GetErrorTextReasonPinInvalidLength")
         };
