@@ -34,7 +34,7 @@ public class SmartCardCredentialUi : ISmartCardCredentialUi, IDisposable
 
     private readonly UriLauncher _uriLauncher;
 
-    private readonly ResourceDictionary _rd;
+    private readonly ResourceDictionary _stringResources;
     private readonly SmartCardErrorTextResolver _errorTextResolver;
 
     // ReSharper disable once InconsistentNaming
@@ -60,8 +60,8 @@ public class SmartCardCredentialUi : ISmartCardCredentialUi, IDisposable
     public SmartCardCredentialUi(ILogger<SmartCardCredentialUi> logger) 
     {
         _logger = logger;
-        _rd = LoadLocalizedStrings();
-        _errorTextResolver = new SmartCardErrorTextResolver(_rd);
+        _stringResources = LoadLocalizedStrings();
+        _errorTextResolver = new SmartCardErrorTextResolver(_stringResources);
 
         // The initial dialog is built for PinEnter. ShowDialog later applies the requested state.
         _state = SmartCardAction.PinEnter;
@@ -557,7 +557,7 @@ public class SmartCardCredentialUi : ISmartCardCredentialUi, IDisposable
     {
         // A missing key does not throw. It logs and returns "!!! key", so the gap shows up in the
         // UI.
-        if (_rd[strKey] is not string stringResource)
+        if (_stringResources[strKey] is not string stringResource)
         {
             _logger.LogError("String Resource {Key} not found", strKey);
             return $"!!! {strKey}";

@@ -8,7 +8,7 @@ namespace Torderel.CalvaNor.CredentialUi;
 /// Maps a smart-card error to a localized message, looking up format strings in the given resource
 /// dictionary.
 /// </summary>
-internal class SmartCardErrorTextResolver(ResourceDictionary rd)
+internal class SmartCardErrorTextResolver(ResourceDictionary stringResources)
 {
     public string Resolve(SmartCardAction state, SmartCardError smartCardError)
     {
@@ -88,7 +88,7 @@ internal class SmartCardErrorTextResolver(ResourceDictionary rd)
     {
         // A missing or non-string resource yields "!!! " plus the key instead of throwing, so gaps
         // show up visibly in the UI.
-        if (rd[strKey] is not string str)
+        if (stringResources[strKey] is not string str)
             return "!!! " + strKey;
 
         // Without arguments the raw text is returned, so braces in argument-free resources are not
