@@ -624,11 +624,11 @@ public class SmartCardCredentialUi : ISmartCardCredentialUi, IDisposable
         // secrets.
         if (waitForUserAction)
         {
-            var (sca, currentPin, newPin, locale, codepage) = await WaitForUserAction();
+            var (exitAction, currentPin, newPin, locale, codepage) = await WaitForUserAction();
             // The dialog stays busy once the input is returned, while the caller works with the
             // card, until Retry or End clears it.
             _dialog.Busy = true;
-            return (sca, currentPin, newPin, locale, codepage);
+            return (exitAction, currentPin, newPin, locale, codepage);
         }
 
         return (_state, null, null, null, null);
@@ -636,7 +636,7 @@ public class SmartCardCredentialUi : ISmartCardCredentialUi, IDisposable
 
 
     public async Task<(SmartCardAction? Action, SecureString CurrentPin, SecureString NewPin, string Locale, uint? Codepage)> Retry(
-        SmartCardError e, 
+        SmartCardError error, 
         bool waitForUserAction)
     {
         // Retry needs an open dialog from Begin. After End it throws.
@@ -644,7 +644,7 @@ public class SmartCardCredentialUi : ISmartCardCredentialUi, IDisposable
             throw new InvalidOperationException($"Retry only allowed after {nameof(Begin)}");
 
         _dialog.Busy = false;
-        SetError(e);
+        SetError(error);
 
         if (waitForUserAction)
         {
