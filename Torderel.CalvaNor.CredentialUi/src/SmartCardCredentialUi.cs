@@ -65,8 +65,7 @@ public class SmartCardCredentialUi : ISmartCardCredentialUi, IDisposable
 
         // The initial dialog is built for PinEnter. ShowDialog later applies the requested state.
         _state = SmartCardAction.PinEnter;
-        var config = GetPinEnterConfig();
-        _dialog = SetupDialog(config);
+        _dialog = SetupDialog(GetPinEnterConfig());
 
         _uriLauncher = new UriLauncher()
             .Add(new DefaultHttpsLaunchDelegate())
@@ -206,7 +205,6 @@ public class SmartCardCredentialUi : ISmartCardCredentialUi, IDisposable
         // clears any earlier one, so Cancel then ends the dialog.
         _statePrevious = previousState;
 
-        var dialog = _dialog;
         CredentialUiConfig config;
 
         switch (state)
@@ -267,7 +265,7 @@ public class SmartCardCredentialUi : ISmartCardCredentialUi, IDisposable
 
         // The new config is applied before _state changes. If building or applying the config
         // throws, _state still names the view that is on screen.
-        dialog.UpdateConfig(config);
+        _dialog.UpdateConfig(config);
         _state = state;
         _diagnosticLinkAdded = false;
     }
@@ -588,8 +586,7 @@ public class SmartCardCredentialUi : ISmartCardCredentialUi, IDisposable
             {
                 // Weil im Close-Handler Resourcen freigegeben werden, den Dialog hier neu erstellen. Sonst kommt es manchmal
                 // zum Exception beim erneuten Öffnen, nachdem der erste Dialog über X beendet wurde.
-                var config = GetPinEnterConfig();
-                _dialog = SetupDialog(config);
+                _dialog = SetupDialog(GetPinEnterConfig());
             }
 
             _dialog.Busy = false;
