@@ -277,9 +277,7 @@ namespace Torderel.CalvaNor.CredentialUi
         /// <param name="linkConfig">Link configuration values.</param>
         public void AddLink(LinkConfig linkConfig)
         {
-            var l = new LinkConfigurationViewModel(linkConfig.Text, linkConfig.ActionUri, linkConfig.AutomationId, linkConfig.ToolTip);
-
-            _viewModel.Links.Add(l);
+            _viewModel.Links.Add(new LinkConfigurationViewModel(linkConfig.Text, linkConfig.ActionUri, linkConfig.AutomationId, linkConfig.ToolTip));
         }
 
         protected virtual void Dispose(bool disposing)
