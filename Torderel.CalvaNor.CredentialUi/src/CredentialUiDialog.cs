@@ -162,11 +162,11 @@ namespace Torderel.CalvaNor.CredentialUi
             _view.Dispatcher?.Invoke(
             () =>
             {
-                var res = _view.BringToFront(_logger);
+                var broughtToFront = _view.BringToFront(_logger);
                 // When normal activation fails, the window is only raised without taking focus.
                 // Input focus is then cleared so keystrokes are not captured by a window the user
                 // is not focused on.
-                if (!res)
+                if (!broughtToFront)
                 {
                     _logger.LogInformation("not able to bring to front, using topmost workaround");
                     _view.BringToFrontWithoutFocus();
