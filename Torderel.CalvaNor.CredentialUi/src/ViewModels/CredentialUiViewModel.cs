@@ -28,7 +28,7 @@ public class CredentialUiViewModel : INotifyPropertyChanged
         {
             // The inputs are copied to the service before the action callback runs, so the
             // callback can read the current values.
-            ClearTextInput();
+            CopyInputToService();
             credentialUi.OnActionButtonClicked();
         });
         CancelButtonClicked =
@@ -38,7 +38,7 @@ public class CredentialUiViewModel : INotifyPropertyChanged
         ViewClosing = credentialUi.OnViewClosing;
         DiagnosticInfo = new VoidCommand(credentialUi.OnDiagnosticInfo);
 
-        void ClearTextInput()
+        void CopyInputToService()
         {
             // The old dictionaries are cleared before being replaced, so entries from earlier
             // submits are emptied as well.
