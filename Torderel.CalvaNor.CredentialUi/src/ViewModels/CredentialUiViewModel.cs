@@ -72,14 +72,14 @@ public class CredentialUiViewModel : INotifyPropertyChanged
         InputFields.Clear();
         if (config.InputField != null)
         {
-            foreach (var iFConfig in config.InputField)
+            foreach (var inputFieldConfig in config.InputField)
             {
-                InputFields.Add(new InputFieldConfigViewModel(iFConfig.Id, iFConfig.IsSecure)
+                InputFields.Add(new InputFieldConfigViewModel(inputFieldConfig.Id, inputFieldConfig.IsSecure)
                 {
-                    Caption = iFConfig.Caption,
-                    Hint = iFConfig.Hint,
-                    Label = iFConfig.Label,
-                    Text = iFConfig.PrefilledText
+                    Caption = inputFieldConfig.Caption,
+                    Hint = inputFieldConfig.Hint,
+                    Label = inputFieldConfig.Label,
+                    Text = inputFieldConfig.PrefilledText
                 });
             }
         }
