@@ -248,13 +248,13 @@ public class CredentialUiViewModel : INotifyPropertyChanged
     /// </summary>
     public void SetInputErrors(IEnumerable<Tuple<string, ErrorObject>> idErrorTuples)
     {
-        var l = idErrorTuples.ToList();
-        if (!l.Any()) return;
-        var (id, err) = l[0];
+        var idErrors = idErrorTuples.ToList();
+        if (!idErrors.Any()) return;
+        var (id, err) = idErrors[0];
         // The first entry is replaced in the copied list, so the caller's sequence stays
         // untouched.
-        l[0] = new Tuple<string, ErrorObject>(id, FocusedError(err));
-        foreach (var (inputId, error) in l)
+        idErrors[0] = new Tuple<string, ErrorObject>(id, FocusedError(err));
+        foreach (var (inputId, error) in idErrors)
         {
             SetInputErrorInternal(inputId, error);
         }
