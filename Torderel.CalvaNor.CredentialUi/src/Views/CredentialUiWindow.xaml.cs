@@ -132,8 +132,7 @@ public partial class CredentialUiWindow
         // keyboard focus so that Enter and Esc still reach the default and cancel buttons.
         if (vm.InputFields.Count > 0)
         {
-            var tr = new TraversalRequest(FocusNavigationDirection.First);
-            MoveFocus(tr);
+            MoveFocus(new TraversalRequest(FocusNavigationDirection.First));
         }
         else
         {
